@@ -1,0 +1,51 @@
+using System;
+using System.Globalization;
+using System.Web.Mvc;
+using Quatefen.SharePoint.Common;
+using Quatefen.SharePoint.Models;
+
+namespace Quatefen.SharePoint.Controllers
+{
+    // / <summary>
+    // / MessageController Class
+    // / <para>Responsible for showing a message screen to the user.</para>
+    // / </summary>
+    [OutputCache(Duration = 0, NoStore = true)]
+    public class MessageController : Controller
+    {
+        public ActionResult Index()
+            {
+                OperationResult operationResult=null;
+                try
+                {
+                    operationResult =(OperationResult) TempData["OperationResult"]; 
+                    if (operationResult != null)
+                    {
+                        ViewBag.type = operationResult.RedirectionType.ToString();                       
+                    }
+
+                    ViewBag.caption =  operationResult.fnGetCaption();
+
+                    ViewBag.message = operationResult.fnGetMessage();
+                    ViewBag.backbutton = operationResult.OriginalUrl;
+                    ViewBag.controller = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(operationResult.Operation.ToString());
+
+                    return View();
+
+                }
+                catch (Exception ex)
+                {
+                    if (operationResult != null)
+                    {
+                        LogHelper.fnLogException(operationResult.SiteTitle, ex);
+                    }
+                    else
+                    {
+                        LogHelper.fnLogException("", ex);
+                    }
+                    return RedirectToAction("Index", "Error");
+                }
+            }
+
+    }
+}
