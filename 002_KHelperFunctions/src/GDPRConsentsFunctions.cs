@@ -5,7 +5,7 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using ConfigReader;
-using QuatefenShareCommon;
+using KConfigManager;
 using MySql.Data.MySqlClient;
 
 namespace KHelperFunctions

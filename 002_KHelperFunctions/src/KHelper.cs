@@ -87,7 +87,7 @@ namespace KHelperFunctions
 			return "<" + strRootTag + "><result>" + strResult.Trim().ToLower() + "</result><message>" + strMessage + "</message><data>" + strData + "</data></" + strRootTag + ">";
 		}
 
-		public static string fnRandomString(int size, bool lowerCase)
+		public static string fnRandomString(int size, bool lowerCase = false)
 		{
 			string strOutput = "";
 			try
@@ -153,7 +153,7 @@ namespace KHelperFunctions
 		}
 
 		public static void fnCaptureExceptionToLogs(string strAppName, string strLogName,
-			string strFunctionName, Exception ex, string strDataToCapture, string siteName = "")
+			string strFunctionName, Exception ex, string strDataToCapture = "", string siteName = "")
 		{
 			string strException = "";
 			string strExceptionMessage = "[APPLICATION: " + strAppName + "]" + "\r\n";

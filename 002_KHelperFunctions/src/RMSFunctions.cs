@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using KSecure;
-using QuatefenShareCommon;
 using MySql.Data.MySqlClient;
 using System.Globalization;
 namespace KHelperFunctions

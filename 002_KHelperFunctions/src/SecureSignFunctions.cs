@@ -13,7 +13,6 @@ using MySql.Data.MySqlClient;
 using System.Data;
 using System.Data.SqlClient;
 using KHelperFunctions;
-using QuatefenShareCommon;
 using System.Reflection;
 using System.Security;
 using System.Globalization;
