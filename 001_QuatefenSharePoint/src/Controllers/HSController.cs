@@ -108,7 +108,7 @@ namespace Quatefen.SharePoint.Controllers
                             if (!string.IsNullOrEmpty(strPKList))
                             {
                                 strReturn = SessionManager.fnGenerateToken(strSiteTitle, email, temp_token);
-                                strReturn = KHelperFunctions.GXKTool.fnEncrypt(strReturn, strPKList, email);
+                                strReturn = KHelperFunctions.GALVOLINTool.fnEncrypt(strReturn, strPKList, email);
                                 if (string.IsNullOrEmpty(strReturn))
                                 {
                                     strReturn = "ERROR: Unable to perform initialisation";

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Xml;
 
-using GXK;
+using GALVOLIN;
 using KSecure;
 using Quatefen.SharePoint.Common;
 
@@ -296,7 +296,7 @@ namespace Quatefen.SharePoint.Models
         /// Value in the Gxk file extension will override the gxk file which is passed
         /// </summary>
         /// <param name="gxkFile"></param>
-        public void fnCopyToGxkFile(ref GXKFile gxkFile)
+        public void fnCopyToGxkFile(ref GALVOLINFile gxkFile)
         {
             try
             {

@@ -7,7 +7,6 @@ namespace GWPSecureService
     using MySql.Data.MySqlClient;
     using System.Xml;
     using System.Web.Script.Serialization;
-    using ConfigReader;
     using System.Reflection;
     using KSecure;
     using Newtonsoft.Json.Linq;
