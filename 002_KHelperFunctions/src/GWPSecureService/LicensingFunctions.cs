@@ -2887,13 +2887,16 @@ namespace GWPSecureService
 
 
                             string strProduct = "product_for_free_users";
+                            string strMode = "1";
                             if (nInvitedMode == (int)E_INVITED_MODE.WORKSPACE)
                             {
                                 strProduct = "product_for_free_workspace_only";
+                                strMode = "2";
                             }
                             else if(nInvitedMode == (int)E_INVITED_MODE.WORKSPACE_AND_EMAIL)
                             {
                                 strProduct = "product_for_free_workspace_and_email";
+                                strMode = "3";
                             }
 
                             
@@ -2922,7 +2925,7 @@ namespace GWPSecureService
                             }
                             
                             // This returns the free user configuration
-                            ProductLicensingConfiguration oConfiguration = fnGetFreeUserProductInformation(nProductForFreeUsers, connection, "1");
+                            ProductLicensingConfiguration oConfiguration = fnGetFreeUserProductInformation(nProductForFreeUsers, connection, strMode);
                             string strReturnData = oConfiguration.fnGetJSON();
 
                             // Universal Bugfix - To handle un-modified json data
@@ -3330,7 +3333,7 @@ namespace GWPSecureService
                                 string strFeatureDescription = strProdAndFeatureCode[1];
                                 string strFeatureCode = strProdAndFeatureCode[2];
 
-                                long nProductID = fnGetProductID(strFeatureDescription, connection);
+                                long nProductID = fnGetProductID(strProduct, connection);
 
                                 string strProductAndCode = nProductID.ToString() + "|" + strFeatureCode;
                                 bool bCodeAvailableInCurrentList = false;
@@ -3450,12 +3453,13 @@ namespace GWPSecureService
                 ProductLicensingConfiguration oConfiguration = fnGetAllCorporateLevelProductAndFeatureS(nUserID, connection);
                 foreach (ProductAndFeatureDetails oProductDetails in oConfiguration.lstProductDetails)
                 {
-                    bool bAvailable = true;
+                    bool bAvailable = false;
                     // Now we must check for L8
                     foreach (Features oFeature in oProductDetails.lstFeatures)
                     {
                         if (oFeature.code == "L8")
                         {
+                            bAvailable = true;
                             for (int i = 0; i < listOfNonAllowedFeatures.Count; i++)
                             {
                                 if (!string.IsNullOrEmpty(listOfNonAllowedFeatures[i]))
@@ -3584,12 +3588,13 @@ namespace GWPSecureService
                 ProductLicensingConfiguration oConfiguration = fnGetAllCorporateLevelProductAndFeatureS(nUserID, connection);
                 foreach (ProductAndFeatureDetails oProductDetails in oConfiguration.lstProductDetails)
                 {
-                    bool bAvailable = true;
+                    bool bAvailable = false;
                     // Now we must check for L11
                     foreach (Features oFeature in oProductDetails.lstFeatures)
                     {
                         if (oFeature.code == "L11")
                         {
+                            bAvailable = true;
                             for (int i = 0; i < listOfNonAllowedFeatures.Count; i++)
                             {
                                 if (!string.IsNullOrEmpty(listOfNonAllowedFeatures[i]))
