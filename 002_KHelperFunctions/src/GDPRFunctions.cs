@@ -98,10 +98,8 @@ namespace KHelperFunctions
                     else
                     {
                         XmlDocument xmldoc = new XmlDocument();
-                        // The emptiness test is on the encrypted text. A non-empty file that
-                        // decrypts to an empty string therefore still goes to LoadXml and throws;
-                        // the exception message ends up in strerror.
-                        if (!string.IsNullOrEmpty(strData))
+                        // A file that decrypts to an empty string starts a new list below.
+                        if (!string.IsNullOrEmpty(strDecrypted))
                         {
                             xmldoc.LoadXml(strDecrypted);
                         }
@@ -169,7 +167,7 @@ namespace KHelperFunctions
                         else
                         {
                             //if the file is empty then we need to prepare the xml
-                            if (string.IsNullOrEmpty(strData))
+                            if (string.IsNullOrEmpty(strDecrypted))
                             {
                                 XmlNode xmlnodeUserlist = xmldoc.CreateNode(XmlNodeType.Element, "userlist", null);
                                 XmlNode xmlnodeUser = xmldoc.CreateNode(XmlNodeType.Element, "user", null);
@@ -763,7 +761,7 @@ namespace KHelperFunctions
                     else
                     {
                         XmlDocument xmldoc = new XmlDocument();
-                        if (!string.IsNullOrEmpty(strData))
+                        if (!string.IsNullOrEmpty(strDecrypted))
                         {
                             xmldoc.LoadXml(strDecrypted);
                         }
@@ -852,7 +850,7 @@ namespace KHelperFunctions
                         else
                         {
                             //if the file is empty then we need to prepare the xml
-                            if (string.IsNullOrEmpty(strData))
+                            if (string.IsNullOrEmpty(strDecrypted))
                             {
                                 XmlNode xmlnodeUserlist = xmldoc.CreateNode(XmlNodeType.Element, "fieldlist", null);
                                 XmlNode xmlnodeUser = xmldoc.CreateNode(XmlNodeType.Element, "customfield", null);
@@ -1042,11 +1040,9 @@ namespace KHelperFunctions
         {
             bool boolReturnvalue = false;
             strerror = string.Empty;
-            // This method appends a "GDPR" subfolder to the path it is given, unlike
-            // GetAllCustomFields and AddCustomField, which use GdprFolderPath directly. Callers
-            // must therefore pass the parent of the GDPR folder here.
-            string strFilePath = Path.Combine(GdprFolderPath, "GDPR");
-            strFilePath += "\\GdprCustomFields.xml";
+            // The custom-field list sits directly in the GDPR folder, as for the other field
+            // functions.
+            string strFilePath = Path.Combine(GdprFolderPath, "GdprCustomFields.xml");
             try
             {
                 KHelper.fnCaptureInfoToLogs(GdprFolderPath, false, "");
@@ -1135,8 +1131,7 @@ namespace KHelperFunctions
             bool boolReturnvalue = false;
             strerror = string.Empty;
             // The file name is appended to GdprFolderPath with a backslash, so this method expects
-            // the GDPR folder itself. That differs from UpdateCustomField, which adds a "GDPR"
-            // subfolder first.
+            // the GDPR folder itself.
             GdprFolderPath += "\\GdprCustomFields.xml";
             try
             {
@@ -1435,9 +1430,9 @@ namespace KHelperFunctions
             strerror = string.Empty;
             try
             {
-                // The user's folder has to exist already. Saving into a missing folder throws
-                // DirectoryNotFoundException, which ends up in strerror.
+                // The user's folder is created when missing.
                 string strFilePath = Path.Combine(GetUserFolder(GdprFolderPath, emailid), "Data.xml");
+                Directory.CreateDirectory(Path.GetDirectoryName(strFilePath));
                 DateTime dt = DateTime.Now;
                 if (System.IO.File.Exists(strFilePath))
                 {
@@ -1451,7 +1446,7 @@ namespace KHelperFunctions
                     else
                     {
                         XmlDocument xmldoc = new XmlDocument();
-                        if (!string.IsNullOrEmpty(strData))
+                        if (!string.IsNullOrEmpty(strDecrypted))
                         {
                             xmldoc.LoadXml(strDecrypted);
                         }
@@ -1461,12 +1456,12 @@ namespace KHelperFunctions
                             foreach (XmlNode xNode in xmlNodeList)
                             {
                                 // The duplicate check compares each stored file name with the
-                                // email argument, not with the new file name.
+                                // new file name.
                                 XmlNode xmlEmail = xNode.SelectSingleNode("name");
                                 if (xmlEmail != null)
                                 {
                                     string xmlemailid = xmlEmail.InnerText;
-                                    if (xmlemailid.Equals(emailid, StringComparison.OrdinalIgnoreCase))
+                                    if (xmlemailid.Equals(name, StringComparison.OrdinalIgnoreCase))
                                     {
                                         strerror = "File already Exists";
                                         return boolResult;
@@ -1526,7 +1521,7 @@ namespace KHelperFunctions
                         else
                         {
                             //if the file is empty then we need to prepare the xml
-                            if (string.IsNullOrEmpty(strData))
+                            if (string.IsNullOrEmpty(strDecrypted))
                             {
                                 XmlNode xmlnodeFilelist = xmldoc.CreateNode(XmlNodeType.Element, "filelist", null);
                                 XmlNode xmlnodeFileinfo = xmldoc.CreateNode(XmlNodeType.Element, "fileinfo", null);
@@ -2063,7 +2058,7 @@ namespace KHelperFunctions
                             DBReader = null;
                         }
                         XmlDocument xmldoc = new XmlDocument();
-                        if (!string.IsNullOrEmpty(metadataVal))
+                        if (!string.IsNullOrEmpty(strDecrypted))
                         {
                             xmldoc.LoadXml(strDecrypted);
                         }
@@ -2082,8 +2077,8 @@ namespace KHelperFunctions
                                 {
                                     string xmlemailid = xmlEmail.InnerText;
                                     // The duplicate check compares each stored companyname with
-                                    // the email argument, not with the new company name.
-                                    if (xmlemailid.Equals(emailid, StringComparison.OrdinalIgnoreCase))
+                                    // the new company name.
+                                    if (xmlemailid.Equals(name, StringComparison.OrdinalIgnoreCase))
                                     {
                                         strerror = "company already Exists";
                                         return boolResult;
@@ -2100,9 +2095,9 @@ namespace KHelperFunctions
                         }
                         else
                         {
-                            // The row exists but holds no metadata, so a new companylist root is
-                            // created.
-                            if (string.IsNullOrEmpty(metadataVal))
+                            // The row's metadata decrypts to an empty string, so a new
+                            // companylist root is created.
+                            if (string.IsNullOrEmpty(strDecrypted))
                             {
                                 XmlNode xmlnodeCompanyList = xmldoc.CreateNode(XmlNodeType.Element, "companylist", null);
                                 XmlNode xmlnodecompany = CreateCompanyNode(xmldoc, name, companyurl, companylogo);
@@ -2381,9 +2376,9 @@ namespace KHelperFunctions
             strerror = string.Empty;
             try
             {
-                // The Notes folder must already exist, or Save throws and the method returns
-                // false.
+                // The Notes folder is created when missing.
                 string strFilePath = Path.Combine(GetUserFolder(GdprFolderPath, sEmail), "Notes", "Notes.xml");
+                Directory.CreateDirectory(Path.GetDirectoryName(strFilePath));
                 if (System.IO.File.Exists(strFilePath))
                 {
                     string strData = File.ReadAllText(strFilePath);
@@ -2396,7 +2391,7 @@ namespace KHelperFunctions
                     else
                     {
                         XmlDocument xmldoc = new XmlDocument();
-                        if (!string.IsNullOrEmpty(strData))
+                        if (!string.IsNullOrEmpty(strDecrypted))
                         {
                             xmldoc.LoadXml(strDecrypted);
                         }
@@ -2437,7 +2432,7 @@ namespace KHelperFunctions
                         else
                         {
                             //if the file is empty then we need to prepare the xml
-                            if (string.IsNullOrEmpty(strData))
+                            if (string.IsNullOrEmpty(strDecrypted))
                             {
                                 XmlNode xmlnodeNotes = xmldoc.CreateNode(XmlNodeType.Element, "notes", null);
                                 XmlNode xmlnodeNote = xmldoc.CreateNode(XmlNodeType.Element, "note", null);
@@ -2611,6 +2606,7 @@ namespace KHelperFunctions
             try
             {
                 string strFilePath = Path.Combine(GetUserFolder(GdprFolderPath, sEmail), "Requests", "Requests.xml");
+                Directory.CreateDirectory(Path.GetDirectoryName(strFilePath));
                 if (System.IO.File.Exists(strFilePath))
                 {
                     string strData = File.ReadAllText(strFilePath);
@@ -2623,7 +2619,7 @@ namespace KHelperFunctions
                     else
                     {
                         XmlDocument xmldoc = new XmlDocument();
-                        if (!string.IsNullOrEmpty(strData))
+                        if (!string.IsNullOrEmpty(strDecrypted))
                         {
                             xmldoc.LoadXml(strDecrypted);
                         }
@@ -2670,7 +2666,7 @@ namespace KHelperFunctions
                         else
                         {
                             //if the file is empty then we need to prepare the xml
-                            if (string.IsNullOrEmpty(strData))
+                            if (string.IsNullOrEmpty(strDecrypted))
                             {
                                 XmlNode xmlnodeNotes = xmldoc.CreateNode(XmlNodeType.Element, "requests", null);
                                 XmlNode xmlnodeNote = xmldoc.CreateNode(XmlNodeType.Element, "request", null);
