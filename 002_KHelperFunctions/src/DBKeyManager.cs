@@ -32,6 +32,7 @@ namespace KHelperFunctions
         public DBKeyManager()
         {
             m_strError = "";
+            m_strConnectionString = ConfigReader.ConfigReader.fnReadConnectionString("quatefendb");
             m_strKeyBasePath = ConfigReader.ConfigReader.fnReadWebConfigData("keysbasefolder", "");
             m_strKeyBasePath = m_strKeyBasePath.ToLower();
             if (!m_strKeyBasePath.EndsWith("\\"))
@@ -262,9 +263,8 @@ namespace KHelperFunctions
             try
             {
                 DirectoryInfo di = new DirectoryInfo(strKeyBasePath);
-                // strLoginId goes into the pattern unescaped, so regex characters in it change
-                // what matches. The unescaped dot before "txt" matches any character.
-                Regex reg = new Regex("^" + strLoginId + "_DECRYPT_[0-9]{4}_[0-9]{2}_[0-9]{2}_[0-9]{2}_[0-9]{2}_[0-9]{2}.txt$", RegexOptions.IgnoreCase);
+                // The unescaped dot before "txt" matches any character.
+                Regex reg = new Regex("^" + Regex.Escape(strLoginId) + "_DECRYPT_[0-9]{4}_[0-9]{2}_[0-9]{2}_[0-9]{2}_[0-9]{2}_[0-9]{2}.txt$", RegexOptions.IgnoreCase);
                 var fileList = di.GetFiles("*.txt").Where(path => reg.IsMatch(path.Name)).ToList();
                 DateTime dtMax = System.DateTime.MinValue;
                 foreach (FileInfo fi in fileList)

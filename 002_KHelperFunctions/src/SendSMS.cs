@@ -20,10 +20,10 @@ namespace KHelperFunctions
                 // the method returns false.
                 var recipient = Convert.ToInt64(mobileno.Replace("+", ""));
                 var messagebirds_message = messagebirds_client.SendMessage("QUATEFEN", message, new[] { recipient });
-                // Only the first recipient's status is checked; any status other than expired or
-                // delivery_failed counts as sent.
+                // Only the first recipient's status is checked; any status other than Expired or
+                // DeliveryFailed (the enum's names) counts as sent.
                 var result = messagebirds_message.Recipients.Items[0].Status.ToString();
-                if (!result.Equals("expired", StringComparison.OrdinalIgnoreCase) && !result.Equals("delivery_failed", StringComparison.OrdinalIgnoreCase))
+                if (!result.Equals("expired", StringComparison.OrdinalIgnoreCase) && !result.Equals("DeliveryFailed", StringComparison.OrdinalIgnoreCase))
                 {
                     sms_status = true;
                 }

@@ -741,7 +741,7 @@ namespace KHelperFunctions
 										if (oNSearch.SelectSingleNode("twofatype").InnerText.Equals("SMS"))
 										{
 											string devicename = oNSearch.SelectSingleNode("secret").InnerText;
-											string devideid = oNSearch.SelectSingleNode("deviceid").InnerText;
+											string devideid = oNSearch.SelectSingleNode("devicename").InnerText;
 											Google.Authenticator.TwoFactorAuthenticator tfa = new Google.Authenticator.TwoFactorAuthenticator();
 											string PIN = tfa.GetCurrentPIN(devicename);
 											string msbody = "OTP for Quatefen Manager Login is " + PIN + ". This OTP is valid for 5 minutes. OTP is confidential. Please do not share it with anyone.";
