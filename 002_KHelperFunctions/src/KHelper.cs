@@ -249,7 +249,6 @@ namespace KHelperFunctions
 					{
 						sURI = strATSServiceURL;
 					}
-					sURI = "http://gwp.internal.example/GWPService.asmx";
 
 					using (WebClient wcp = new WebClient())
 					{

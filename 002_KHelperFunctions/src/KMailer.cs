@@ -12,11 +12,6 @@ namespace KHelperFunctions
         public static bool fnSendEmail(string strEmailID, string strSubject, string strMailBody, string strResellerEmailLogoFileName, string strResellerURLSubdomainReplacementText, string strReplyTo = "", string strPreamble = "", string strHelpURL = "", bool bSendEmailDirectly = false, string strAdditionalData = "", string strAttachmentFileName = "", bool bIgnoreHeaderAndFooter = false, bool bSendBCC = false, string strSendersEmailAddress = "notifications@vendor.example", string strSendersName = "Quatefen Security", bool bSendEmailViaAmazon = false, bool bHTML = true, bool bDeleteAttachment = true, string siteName = "", bool bGeofenced = false)
         {
             KHelper.fnCaptureInfoToLogs("Send email Function",false,"");
-            // TESTING: HACK STARTS
-            //re-route all emails to me
-            strEmailID = "developer@vendor.example";
-            strSubject = "DEBUG HYBRID TESTING - " + strSubject;
-            // TESTING: HACK ENDS  
             string strCCecipients = "";
             if (strEmailID.Contains("|"))
             {
@@ -296,7 +291,8 @@ namespace KHelperFunctions
                             smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
                             if (string.IsNullOrEmpty(strSMTPuser) || string.IsNullOrEmpty(strSMTPPW))
                             {
-                                smtp.UseDefaultCredentials = true;
+                                // Mono has no default (Windows) credentials: without a login the mail goes unauthenticated
+                                smtp.Credentials = null;
                             }
                             else
                             {
@@ -540,14 +536,7 @@ namespace KHelperFunctions
             {
                 // Prepare the mail
                 MailMessage mailMessageToSend = new MailMessage();
-                // TESTING: ROUTE THE EMAILS TO EXCEPTION EMAIL ID 
-
                 string strRecipients = strRecipientEmail;
-                strRecipients = "exceptions@vendor.example";
-                strSubject = "DEVELOPMENT TESTING IGNORE - " + strSubject;
-
-                // TESTING: ROUTE THE EMAILS TO EXCEPTION EMAIL ID
-
                 char[] RecipientSeperator = { ',', ';', ' ' };
 
                 // Add the recipients here

@@ -30,7 +30,7 @@ namespace KHelperFunctions
 			// Converts the base64 data into another string.
 			// Some browsers pass the + as something else other than &#032.
 			// hence we try to encode first, and if that fails, 
-			// we try again with spaces replacing the +
+			// we try again with + replacing the spaces
 			byte[] todecode_byte = null;
 			bool bIsEncoded = false;
 			
@@ -42,7 +42,7 @@ namespace KHelperFunctions
 			}
 			if( bIsEncoded == false )
 			{
-				strData = strData.Replace("+", " ");
+				strData = strData.Replace(" ", "+");
 				try {
 					todecode_byte = Convert.FromBase64String( strData );
 					bIsEncoded = true;
