@@ -1022,6 +1022,7 @@ namespace KHelperFunctions
                                                                                     document_owner = ownervalue,
                                                                                     document_Reference = docreferencevalue,
                                                                                     document_message = filemessage,
+                                                                                    document_file_name = docfilename,
                                                                                     document_file_extension = strFileExtension
                                                                                 };
 
@@ -4668,6 +4669,11 @@ namespace KHelperFunctions
                                 }
                             }
                         }
+                    }
+                    else
+                    {
+                        mysqlDataReader.Close();
+                        mysqlDataReader = null;
                     }
                 }
 
