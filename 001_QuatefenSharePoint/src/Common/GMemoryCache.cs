@@ -40,7 +40,7 @@ namespace Quatefen.SharePoint.Common
         /// <returns></returns>
         public static bool fnUpdateCache(string strSiteTitle, string strCurrentUserEmail, List<string> lstUnionUsers, out List<string> lstUnregisteredQuatefenUsers)
         {
-            lstUnregisteredQuatefenUsers = null;
+            lstUnregisteredQuatefenUsers = new List<string>();
             try
             {
                 LogHelper.fnLogInfo(strSiteTitle, "Updating cache of QuatefenIdentityEssentials");
@@ -73,7 +73,7 @@ namespace Quatefen.SharePoint.Common
                 // passed in this time.
                 if (lstEmailsToFetch != null && lstEmailsToFetch.Count > 0)
                 {
-                    // When nothing needs fetching the out list stays null and the result is true.
+                    // When nothing needs fetching the out list stays empty and the result is true.
                     bFetchSucceeded = fnFetch(strSiteTitle, strCurrentUserEmail, out lstUnregisteredQuatefenUsers);
                 }
                 return bFetchSucceeded;

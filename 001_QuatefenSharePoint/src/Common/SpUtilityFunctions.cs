@@ -254,7 +254,7 @@ namespace Quatefen.SharePoint.Common
             if (string.IsNullOrEmpty(strReturnValue))
             {
                 strReturnValue = "<style type=\"text/css\">";
-                string strEditCSS = File.ReadAllText(HttpContext.Current.Server.MapPath("~/Content/theme/css/" + strCSSFile));
+                string strEditCSS = System.IO.File.ReadAllText(HttpContext.Current.Server.MapPath("~/Content/theme/css/" + strCSSFile));
                 strEditCSS = strEditCSS.Replace("#firstColour", strCorporateColour1);
                 strEditCSS = strEditCSS.Replace("#secondColour", strCorporateColour2);
                 strReturnValue = strReturnValue + strEditCSS;

@@ -88,15 +88,15 @@ namespace Quatefen.SharePoint.Controllers
                 if ((!string.IsNullOrEmpty(e)) && (!string.IsNullOrEmpty(u)))
                 {
                     string strPKList = "";
-                    string email, temp_token;
-                    if ((KSecure.SymmIOS.Decrypt(e, KSecure.Constants.OTHER, out email)) &&
-                        (KSecure.SymmIOS.Decrypt(u, KSecure.Constants.OTHER, out temp_token)))
+                    string email = "", temp_token = "";
+                    if ((KSecure.SymmIOS.Decrypt(e, KSecure.Constants.OTHER, ref email)) &&
+                        (KSecure.SymmIOS.Decrypt(u, KSecure.Constants.OTHER, ref temp_token)))
                     {
                         if (!string.IsNullOrEmpty(email))
                         {
                             if (!string.IsNullOrEmpty(pub))
                             {
-                                KSecure.SymmIOS.Decrypt(pub, KSecure.Constants.OTHER, out strPKList);
+                                KSecure.SymmIOS.Decrypt(pub, KSecure.Constants.OTHER, ref strPKList);
                             }
 
                             if (string.IsNullOrEmpty(strPKList))
@@ -159,20 +159,20 @@ namespace Quatefen.SharePoint.Controllers
 
                 if ((!string.IsNullOrEmpty(a)) && (!string.IsNullOrEmpty(t)))
                 {
-                    string strPKList, strAuth, strTemp;
+                    string strPKList = "", strAuth = "", strTemp = "";
                     
-                    if ((KSecure.SymmIOS.Decrypt(a, KSecure.Constants.OTHER, out strAuth)) &&
-                        (KSecure.SymmIOS.Decrypt(t, KSecure.Constants.OTHER, out strTemp)) &&
-                        (KSecure.SymmIOS.Decrypt(p, KSecure.Constants.OTHER, out strPKList)))
+                    if ((KSecure.SymmIOS.Decrypt(a, KSecure.Constants.OTHER, ref strAuth)) &&
+                        (KSecure.SymmIOS.Decrypt(t, KSecure.Constants.OTHER, ref strTemp)) &&
+                        (KSecure.SymmIOS.Decrypt(p, KSecure.Constants.OTHER, ref strPKList)))
                     {
 
 
                         string strTokenKey = SessionManager.fnGetTokenKey(strTemp, strSiteTitle);
                         if (!string.IsNullOrEmpty(strTokenKey))
                         {
-                            string strDecrypted;
+                            string strDecrypted = "";
 
-                            KSecure.SymmIOS.Decrypt(strAuth, strTokenKey, out strDecrypted);
+                            KSecure.SymmIOS.Decrypt(strAuth, strTokenKey, ref strDecrypted);
                             if (!string.IsNullOrEmpty(strDecrypted))
                             {
                                 SessionManager.fnStoreTemporarySessionData(strTemp, "auth", strAuth, strSiteTitle);
@@ -213,8 +213,8 @@ namespace Quatefen.SharePoint.Controllers
 
                 if (!string.IsNullOrEmpty(id))
                 {
-                    string sessionData;
-                    if (KSecure.SymmIOS.Decrypt(KHelper.fnConvertFromBase64(id), KSecure.Constants.OTHER, out sessionData))
+                    string sessionData = "";
+                    if (KSecure.SymmIOS.Decrypt(KHelper.fnConvertFromBase64(id), KSecure.Constants.OTHER, ref sessionData))
                     {
                         string tokenKey = SessionManager.fnGetTokenKey(sessionData, strSiteTitle);
                         string authData = SessionManager.fnGetEncryptedDataFromTemporarySession(sessionData, "auth", strSiteTitle);
@@ -222,8 +222,8 @@ namespace Quatefen.SharePoint.Controllers
 
                         if ((!string.IsNullOrEmpty(tokenKey)) && (!string.IsNullOrEmpty(authData)) && (!string.IsNullOrEmpty(pklistData)))
                         {
-                            string decrypted;
-                            if (KSecure.SymmIOS.Decrypt(authData, tokenKey, out decrypted))
+                            string decrypted = "";
+                            if (KSecure.SymmIOS.Decrypt(authData, tokenKey, ref decrypted))
                             {
                                 AuthenticationDetails auth = new AuthenticationDetails(decrypted, strSiteTitle);
 
@@ -237,7 +237,7 @@ namespace Quatefen.SharePoint.Controllers
                                 SessionManager.fnSaveSessionData("PKLIST", strPkList, strUserMail, strSiteTitle);
                                 SessionManager.fnSaveSessionData("TIMEOUT", auth.iTimeout.ToString(), strUserMail, strSiteTitle);
                                 
-                                if (original_request != null)
+                                if (original_request != null && original_request.UrlReferrer != null)
                                 {
                                     return Redirect(original_request.UrlReferrer.AbsoluteUri);
                                 }

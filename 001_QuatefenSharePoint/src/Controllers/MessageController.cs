@@ -23,6 +23,14 @@ namespace Quatefen.SharePoint.Controllers
                     {
                         ViewBag.type = operationResult.RedirectionType.ToString();                       
                     }
+                    else if (TempData["message"] != null)
+                    {
+                        // A message without an operation (HS/Init2): type, caption and message as set.
+                        ViewBag.type = TempData["type"];
+                        ViewBag.caption = TempData["caption"];
+                        ViewBag.message = TempData["message"];
+                        return View();
+                    }
 
                     ViewBag.caption =  operationResult.fnGetCaption();
 

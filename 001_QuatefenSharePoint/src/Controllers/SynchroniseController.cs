@@ -84,7 +84,7 @@ namespace Quatefen.SharePoint.Controllers
                                 Session["token"] = KHelper.fnConvertToBase64(clientContextCollection.fnGetUserOnlyToken());
 
                                 string strContext = KHelper.fnConvertToBase64(strSiteTitle + "|" + strLoggedInUserEmail);
-                                return RedirectToAction("Index", "HS", new { context = strContext });
+                                return RedirectToAction("Index", "HS", new { id = strContext });
 
                             }
 

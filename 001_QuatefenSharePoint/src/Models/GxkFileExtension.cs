@@ -7,6 +7,7 @@ using KSecure;
 using Quatefen.SharePoint.Common;
 
 using RestSharp;
+using Constants = GALVOLIN.Constants;
 
 namespace Quatefen.SharePoint.Models
 {

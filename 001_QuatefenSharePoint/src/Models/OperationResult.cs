@@ -142,7 +142,7 @@ namespace Quatefen.SharePoint.Models
                 if (strOriginalUrl.StartsWith("/"))
                     strOriginalUrl = strOriginalUrl.Substring(1, strOriginalUrl.Length - 1);
 
-                if (!strOriginalUrl.StartsWith("https://"))
+                if (!strOriginalUrl.StartsWith("https://") && !strOriginalUrl.StartsWith("http://"))
                     strOriginalUrl = "https://" + strOriginalUrl;
 
                 if (!strOriginalUrl.EndsWith("/"))
@@ -276,7 +276,7 @@ namespace Quatefen.SharePoint.Models
                 if (strOriginalUrl.StartsWith("/"))
                     strOriginalUrl = strOriginalUrl.Substring(1, strOriginalUrl.Length - 1);
 
-                if (!strOriginalUrl.StartsWith("https://"))
+                if (!strOriginalUrl.StartsWith("https://") && !strOriginalUrl.StartsWith("http://"))
                     strOriginalUrl = "https://" + strOriginalUrl;
 
                 if (!strOriginalUrl.EndsWith("/"))
@@ -398,17 +398,17 @@ namespace Quatefen.SharePoint.Models
         }
 
         /// <summary>
-        /// Rebuilds the URL from the referrer host, adding exactly one "/" between parts. Example:
-        /// host "a.com" with parts {"x", "/y"} gives "a.com/x/y". An empty or null array leaves the
-        /// URL unchanged. The scheme is added later by the OriginalUrl getter.
+        /// Rebuilds the URL from the referrer's scheme and host (with its port), adding exactly one
+        /// "/" between parts. Example: "https://a.com" with parts {"x", "/y"} gives "https://a.com/x/y".
+        /// An empty or null array leaves the URL unchanged.
         /// </summary>
-        public void fnAppendToOriginalUrl(string[] arrUrlParts)
+        public void fnAppendToOriginalUrl(params string[] arrUrlParts)
         {
             try
             {
                 if (arrUrlParts != null && arrUrlParts.Length > 0)
                 {
-                    strOriginalUrl = httpRequestBase.UrlReferrer.Host;
+                    strOriginalUrl = httpRequestBase.UrlReferrer.GetLeftPart(UriPartial.Authority);
                     foreach (string part in arrUrlParts)
                     {
                         if (part.StartsWith("/"))
@@ -671,14 +671,10 @@ namespace Quatefen.SharePoint.Models
                     return;
                 }
 
-                // When completed files exist without unregistered users, the field is left
-                // unchanged, so it keeps any earlier value, or null when it has never been set.
-                if (dictFilesCompleted.Count > 0)
+                // Completed files without unregistered users are judged by the tasks.
+                if (dictFilesCompleted.Any(d => d.Key.UnregisteredQuatefenUsers != null && d.Key.UnregisteredQuatefenUsers.Count > 0))
                 {
-                    if (dictFilesCompleted.Any(d => d.Key.UnregisteredQuatefenUsers != null && d.Key.UnregisteredQuatefenUsers.Count > 0))
-                    {
-                        redirectionType = Enums.RedirectionType.Information;
-                    }
+                    redirectionType = Enums.RedirectionType.Information;
                 }
                 else if (taskResults != null && taskResults.Count > 0)
                 {

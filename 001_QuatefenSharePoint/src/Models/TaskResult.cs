@@ -128,8 +128,8 @@ namespace Quatefen.SharePoint.Models
                 Task.Equals(Enums.Task.DocumentCheckedOut) ||
                 Task.Equals(Enums.Task.DocumentCheckedOutCurrentUser) ||
                 Task.Equals(Enums.Task.UploadingFileContents) ||
-                Task.Equals(Enums.Task.GalvolinEncrytion) ||
-                Task.Equals(Enums.Task.GalvolinDecryption) ||
+                Task.Equals(Enums.Task.GxkEncrytion) ||
+                Task.Equals(Enums.Task.GxkDecryption) ||
                 Task.Equals(Enums.Task.Redirection) ||
                 Task.Equals(Enums.Task.ReloadItem)
                 )
@@ -141,10 +141,10 @@ namespace Quatefen.SharePoint.Models
             if (
                 Task.Equals(Enums.Task.ChangingModifiedBy) ||
                 Task.Equals(Enums.Task.SettingIconFile) ||
-                Task.Equals(Enums.Task.AddingGalvolinExtension) ||
+                Task.Equals(Enums.Task.AddingGxkExtension) ||
                 Task.Equals(Enums.Task.SettingIconFolder) ||
                 Task.Equals(Enums.Task.RemovingIconFile) ||
-                Task.Equals(Enums.Task.RemovingGalvolinExtension) ||
+                Task.Equals(Enums.Task.RemovingGxkExtension) ||
                 Task.Equals(Enums.Task.RemovingIconFolder)
                 )
             {

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Quatefen.SharePoint.Web.MvcApplication" Language="C#" %>
