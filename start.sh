@@ -96,5 +96,6 @@ Quatefen SharePoint add-in: $WEB_URL (Home), ${WEB_URL}Error
 SharePoint site stand-in:   $SITE_URL (folder run/site, users alice, bob, carol, dave @contoso.test)
 Launch as SharePoint does:  $SITE_ROOT/launch?user=alice@contoso.test&action=Encrypt&item=2
                             (action Encrypt, Decrypt or Synchronise; item 1 = folder Reports, 2-3 = its files, 4 = budget.csv)
+Install the add-in:         $SITE_ROOT/install (the AppInstalled event to ${WEB_URL}Services/AppEventReceiver.svc)
 Logs: run/logs, run/fastcgi.log, run/site.log.  Stop: ./start.sh stop
 EOF
