@@ -1,8 +1,10 @@
 #!/usr/bin/env bash
 # Starts the add-in on 127.0.0.1 with its stand-ins; "./start.sh stop" stops them.
 #   builds if a source is newer than the build, copies the sample SharePoint site to run/site (a fresh copy each
-#   start), starts the site stand-in (stubs/StandInHost), fastcgi-mono-server4 with the web root and nginx in front.
-# Ports come from 001_QuatefenSharePoint/Web.config: webapp_url (nginx; fastcgi on the next port), sp_site_url.
+#   start), starts the site stand-in (stubs/StandInHost), the Quatefen services stand-in (stubs/QuatefenServices),
+#   fastcgi-mono-server4 with the web root and nginx in front.
+# Ports come from 001_QuatefenSharePoint/Web.config: webapp_url (nginx; fastcgi on the next port), sp_site_url,
+# manager_url (the Quatefen services stand-in, which is also gwp_url).
 set -eu
 cd "$(dirname "$0")"
 ROOT=$PWD
@@ -17,10 +19,10 @@ SITE_ROOT=$(echo "$SITE_URL" | sed 's|^\(http://[^/]*\).*|\1|')
 WEB_PORT=$(port webapp_url); FCGI_PORT=$((WEB_PORT + 1))
 
 stop() {
-  for name in nginx fastcgi site; do
+  for name in nginx fastcgi site services; do
     if [ -f "$RUN/$name.pid" ]; then
       pid=$(cat "$RUN/$name.pid") # only if it is still the process this script started
-      ps -p "$pid" -o args= 2>/dev/null | grep -qE "StandInHost|fastcgi-mono-server4|nginx" && kill "$pid" || true
+      ps -p "$pid" -o args= 2>/dev/null | grep -qE "StandInHost|QuatefenServices|fastcgi-mono-server4|nginx" && kill "$pid" || true
       rm -f "$RUN/$name.pid"
     fi
   done
@@ -44,9 +46,11 @@ done
 
 DLL=$WEB/bin/QuatefenSharePoint.dll
 HOST=$ROOT/stubs/StandInHost/bin/StandInHost.exe
-if [ ! -f "$DLL" ] || [ ! -f "$HOST" ] || [ -n "$(find 001_QuatefenSharePoint/src 002_KHelperFunctions/src stubs -newer "$DLL" \( -name '*.cs' -o -name '*.csproj' \) | head -n 1)" ]; then
+SERVICES=$ROOT/stubs/QuatefenServices/bin/QuatefenServices.exe
+if [ ! -f "$DLL" ] || [ ! -f "$HOST" ] || [ ! -f "$SERVICES" ] || [ -n "$(find 001_QuatefenSharePoint/src 002_KHelperFunctions/src stubs -newer "$DLL" \( -name '*.cs' -o -name '*.csproj' \) | head -n 1)" ]; then
   dotnet build "$WEB/QuatefenSharePoint.csproj" -nologo -v q
   dotnet build stubs/StandInHost/StandInHost.csproj -nologo -v q
+  dotnet build stubs/QuatefenServices/QuatefenServices.csproj -nologo -v q
 fi
 
 mkdir -p "$RUN/logs" "$RUN/nginx"
@@ -55,6 +59,9 @@ cp -r stubs/SharePoint/SampleSite "$RUN/site"
 
 nohup mono "$HOST" "$WEB/Web.config" >"$RUN/site.log" 2>&1 &
 echo $! >"$RUN/site.pid"
+# Key pairs of the registered users are made at its first start and kept in run/quatefen-services.
+nohup mono "$SERVICES" "$(port manager_url)" "$RUN/quatefen-services" >"$RUN/services.log" 2>&1 &
+echo $! >"$RUN/services.pid"
 
 # The web root is the working folder, so the relative folders in Web.config land under run/.
 (cd "$WEB" && exec nohup fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:127.0.0.1:$FCGI_PORT >"$RUN/fastcgi.log" 2>&1) &
@@ -90,12 +97,14 @@ nohup nginx -p "$RUN/nginx" -c "$RUN/nginx/nginx.conf" -e "$RUN/nginx/error.log"
 echo $! >"$RUN/nginx.pid"
 
 wait_for "$SITE_ROOT/launch"
+wait_for "$(setting manager_url)HybridAuth/ConnectDirect"
 wait_for "$WEB_URL"
 cat <<EOF
 Quatefen SharePoint add-in: $WEB_URL (Home), ${WEB_URL}Error
 SharePoint site stand-in:   $SITE_URL (folder run/site, users alice, bob, carol, dave @contoso.test)
 Launch as SharePoint does:  $SITE_ROOT/launch?user=alice@contoso.test&action=Encrypt&item=2
                             (action Encrypt, Decrypt or Synchronise; item 1 = folder Reports, 2-3 = its files, 4 = budget.csv)
+Quatefen services stand-in: $(setting manager_url) (GWPService.asmx; HybridAuth/ConnectDirect signs in alice, bob, carol)
 Install the add-in:         $SITE_ROOT/install (the AppInstalled event to ${WEB_URL}Services/AppEventReceiver.svc)
-Logs: run/logs, run/fastcgi.log, run/site.log.  Stop: ./start.sh stop
+Logs: run/logs, run/fastcgi.log, run/site.log, run/services.log.  Stop: ./start.sh stop
 EOF

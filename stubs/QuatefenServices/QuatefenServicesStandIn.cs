@@ -275,6 +275,11 @@ namespace QuatefenServices
                 strError = strEmail + " is not registered on Quatefen.";
                 return null;
             }
+            if (!Uri.IsWellFormedUriString(strAddinUrl, UriKind.Absolute) || !new Uri(strAddinUrl).IsLoopback)
+            {
+                strError = "The add-in address must be on this machine.";
+                return null;
+            }
             if (!strAddinUrl.EndsWith("/"))
             {
                 strAddinUrl = strAddinUrl + "/";
