@@ -8,6 +8,9 @@
 //      installs the add-in as SharePoint does: posts the AppInstalled event (SOAP, basic HTTP) to the add-in's
 //      Services/AppEventReceiver.svc with a context token for the user (default: the first site admin), and answers
 //      with the add-in's reply.
+//  GET <site>/<library>/Forms/AllItems.aspx[?user=<e-mail or login>], or a folder of the library, without a token
+//      the library page a browser shows: its items with links that launch the add-in's actions for the signed-in user
+//      (clicked there, the add-in gets the page as its referrer and sends the user back to it).
 //  GET <site>/<library>/<folder>/<file> with "Authorization: Bearer <token>" (and Range: bytes=a-b)
 //      the file's bytes, for tokens the site or the add-in (same ClientSecret) issued.
 using System;
@@ -72,6 +75,10 @@ namespace StandInHost
                 {
                     fnAppRedirect(context);
                 }
+                else if (context.Request.Headers["Authorization"] == null && (strPath.EndsWith("/Forms/AllItems.aspx", StringComparison.OrdinalIgnoreCase) || Directory.Exists(SiteStore.fnDiskPath(strFolder, strPath))))
+                {
+                    fnLibraryPage(context);
+                }
                 else
                 {
                     fnServeFile(context, strPath);
@@ -108,6 +115,38 @@ namespace StandInHost
             context.Response.SetCookie(new Cookie(USER_COOKIE, Uri.EscapeDataString(strLogin), "/"));
             fnRedirect(context, string.Format("{0}{1}/Single?SPHostUrl={2}&SPListId={3}&SPListItemId={4}&SPAppToken={5}", strWebAppUrl, strAction,
                 Uri.EscapeDataString(strSiteUrl), Uri.EscapeDataString("{" + (string)xList.Attribute("id") + "}"), query["item"], fnContextToken(strLogin)));
+        }
+
+        /// <summary>The Documents library's items, each with links that launch the add-in's actions for the signed-in user.</summary>
+        private void fnLibraryPage(HttpListenerContext context)
+        {
+            XElement xSite = SiteStore.fnLoad(strFolder);
+            Cookie cookie = context.Request.Cookies[USER_COOKIE];
+            XElement xUser = SiteStore.fnFindUser(xSite, context.Request.QueryString["user"] ?? (cookie == null ? "" : Uri.UnescapeDataString(cookie.Value)));
+            StringBuilder html = new StringBuilder("<html><body><h1>" + WebUtility.HtmlEncode((string)xSite.Attribute("title")) + ": Documents</h1>");
+            if (xUser == null)
+            {
+                html.Append("<p>Sign in: " + string.Join(" ", xSite.Elements("user").Where(u => u.Attribute("email") != null)
+                    .Select(u => "<a href=\"?user=" + Uri.EscapeDataString((string)u.Attribute("email")) + "\">" + WebUtility.HtmlEncode((string)u.Attribute("email")) + "</a>")) + "</p>");
+            }
+            else
+            {
+                context.Response.SetCookie(new Cookie(USER_COOKIE, Uri.EscapeDataString((string)xUser.Attribute("login")), "/"));
+                html.Append("<p>Signed in as " + WebUtility.HtmlEncode((string)xUser.Attribute("email")) + "</p><table>");
+                foreach (XElement xItem in xSite.Elements("list").First(l => SiteStore.fnIs(l, "title", "Documents")).Elements("item"))
+                {
+                    html.Append("<tr><td>" + WebUtility.HtmlEncode(SiteStore.fnUrl(xItem)) + "</td><td>" + WebUtility.HtmlEncode(SiteStore.fnValue(xItem, "QuatefenSecured") ?? "") + "</td>");
+                    foreach (string strAction in new[] { "Encrypt", "Decrypt", "Synchronise" })
+                    {
+                        html.Append("<td><a href=\"/launch?user=" + Uri.EscapeDataString((string)xUser.Attribute("email")) + "&amp;action=" + strAction + "&amp;item=" + (string)xItem.Attribute("id") + "\">" + strAction + "</a></td>");
+                    }
+                    html.Append("</tr>");
+                }
+                html.Append("</table>");
+            }
+            byte[] arrHtml = Encoding.UTF8.GetBytes(html.Append("</body></html>").ToString());
+            context.Response.ContentType = "text/html; charset=utf-8";
+            context.Response.OutputStream.Write(arrHtml, 0, arrHtml.Length);
         }
 
         /// <summary>Posts the AppInstalled remote event to the add-in, as SharePoint does when the add-in is installed.</summary>
