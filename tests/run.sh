@@ -21,16 +21,30 @@ runner=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.ex
 rm -rf /tmp/quatefen-tests; mkdir -p /tmp/quatefen-tests
 passed=0; failed=0; rc=0
 for dll in tests/*/bin/Debug/net48/*.Tests.dll; do
-  out=/tmp/quatefen-tests/$(basename "$dll" .dll).xml
-  mono "$runner" "$dll" -xml "$out" -noshadow || rc=1
+  name=$(basename "$dll" .dll); out=/tmp/quatefen-tests/$name.xml; log=/tmp/quatefen-tests/$name.log
+  mono "$runner" "$dll" -xml "$out" -noshadow -verbose >"$log" 2>&1 &
+  pid=$!; waited=0; done_at=0
+  # Mono may hang while unloading the test domain after the last test (a timer thread aborted mid-sort): once the
+  # runner has said "Finished", give it 60 s to exit, then stop it and count from its log. At most 30 min a run.
+  while kill -0 $pid 2>/dev/null; do
+    sleep 1; waited=$((waited + 1))
+    grep -q "Finished:    $name" "$log" && done_at=$((done_at + 1))
+    if [ $done_at -gt 60 ] || [ $waited -gt 1800 ]; then kill -9 $pid 2>/dev/null; echo "($name: runner stopped after $waited s)"; fi
+  done
+  wait $pid; arc=$?
+  grep -v "\[STARTING\]\|\[FINISHED\]" "$log"
   if [ -f "$out" ]; then
     p=$(grep -o '<assembly [^>]*' "$out" | grep -o ' passed="[0-9]*"' | grep -o '[0-9]*' | paste -sd+ | bc)
     f=$(grep -o '<assembly [^>]*' "$out" | grep -o ' failed="[0-9]*"' | grep -o '[0-9]*' | paste -sd+ | bc)
     e=$(grep -o '<assembly [^>]*' "$out" | grep -o ' errors="[0-9]*"' | grep -o '[0-9]*' | paste -sd+ | bc)
     passed=$((passed + ${p:-0})); failed=$((failed + ${f:-0} + ${e:-0}))
+  elif grep -q "Finished:    $name" "$log"; then
+    t=$(grep -c "\[FINISHED\]" "$log"); f=$(grep -c "\[FAIL\]" "$log")
+    passed=$((passed + t - f)); failed=$((failed + f)); [ "$f" -eq 0 ] && arc=0
   else
     failed=$((failed + 1))
   fi
+  [ "$arc" -eq 0 ] || rc=1
 done
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ] && [ "$rc" -eq 0 ]

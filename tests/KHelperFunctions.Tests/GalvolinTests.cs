@@ -3,6 +3,7 @@ using Xunit;
 
 namespace KHelperFunctions.Tests
 {
+    [Collection("Library")]
     public class GalvolinTests
     {
         private static void fnMakeKeys(out string strPublicKey, out string strPrivateKey)

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace KHelperFunctions.Tests
 {
+    [Collection("Library")]
     public class GdprTests
     {
         private const string SUBJECT = "gdpr-subject@contoso.test";

@@ -3,6 +3,7 @@ using Xunit;
 
 namespace KHelperFunctions.Tests
 {
+    [Collection("Library")]
     public class HelperTests
     {
         [Fact]

@@ -15,6 +15,7 @@ namespace KHelperFunctions.Tests
     /// expired one, groups "LIC Sales" and "LIC Ops"; a corporate "LIC Small" (909002, not migrated, a product
     /// without L8/L11); managed, free (e-mail, old, workspace) and individual (Essentials) users.
     /// </summary>
+    [Collection("Library")]
     public class LicensingTests
     {
         #region Data

@@ -14,6 +14,7 @@ using Xunit;
 
 namespace KHelperFunctions.Tests
 {
+    [Collection("Library")]
     public class MailAndHelperTests
     {
         #region Mail

@@ -12,6 +12,7 @@ namespace KHelperFunctions.Tests
     /// <summary>
     /// RMS release requests (file and MariaDB), SOT encrypted uploads, DBKeyManager and DBFileManager.
     /// </summary>
+    [Collection("Library")]
     public class RmsSotKeyTests
     {
         #region Helpers

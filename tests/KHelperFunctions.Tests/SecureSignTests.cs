@@ -18,6 +18,7 @@ namespace KHelperFunctions.Tests
     /// Secure signing: the owner's metadata file, the signatories' rows in securesign, the audit rows and
     /// the notification mails (caught by a loopback SMTP listener on the configured 127.0.0.1:2525).
     /// </summary>
+    [Collection("Library")]
     public class SecureSignTests
     {
         private const string Owner = "securesign.owner@contoso.test";

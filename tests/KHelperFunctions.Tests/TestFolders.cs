@@ -6,6 +6,19 @@ using Xunit;
 namespace KHelperFunctions.Tests
 {
     /// <summary>
+    /// Every test class of the library is in this collection, so the folders and the appliance config are made
+    /// before the first test, whatever the order.
+    /// </summary>
+    [CollectionDefinition("Library")]
+    public class LibraryCollection : ICollectionFixture<LibraryCollection.Folders>
+    {
+        public class Folders
+        {
+            public Folders() { TestFolders.fnGet(""); }
+        }
+    }
+
+    /// <summary>
     /// The folders that the tests' App.config names, and the appliance folder's QuatefenConfig.xml.
     /// </summary>
     public static class TestFolders

@@ -13,6 +13,7 @@ namespace KHelperFunctions.Tests
     /// Two-factor jobs of TwoFactorFunctions: app pairing, OTP validation, SMS pairing and the login SMS
     /// (the MessageBird stand-in's outbox is the appSetting sms_outbox_folder).
     /// </summary>
+    [Collection("Library")]
     public class TwoFactorTests
     {
         #region Helpers
