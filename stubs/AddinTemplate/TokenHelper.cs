@@ -80,16 +80,12 @@ namespace Quatefen.SharePoint.Authentication
     {
         public SharePointContextToken(string strNameId, string strSiteUrl)
         {
-            NameId = strNameId;
             Realm = strSiteUrl;
             using (SHA256 sha = SHA256.Create())
             {
                 CacheKey = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(strNameId + "\n" + strSiteUrl)));
             }
         }
-
-        /// <summary>The user the token speaks for (login name).</summary>
-        public string NameId { get; private set; }
 
         /// <summary>SharePoint's own principal, as in every SharePoint context token.</summary>
         public string TargetPrincipalName

@@ -76,11 +76,6 @@ namespace QuatefenServices
                 }
             }) { IsBackground = true }.Start();
         }
-
-        public void fnStop()
-        {
-            listener.Close();
-        }
         #endregion
 
         #region Keys

@@ -57,13 +57,6 @@ namespace Microsoft.SharePoint.Client
         public string Description { get; set; }
     }
 
-    public class FieldUserValue
-    {
-        public int LookupId { get; set; }
-        public string LookupValue { get; set; }
-        public string Email { get; set; }
-    }
-
     public class FileSaveBinaryInformation
     {
         public byte[] Content { get; set; }
@@ -129,11 +122,6 @@ namespace Microsoft.SharePoint.Client
         public ListItem GetItemById(string strItemId)
         {
             return new ListItem(ctx, ListItem.fnById(fnFind, strItemId));
-        }
-
-        public ListItem GetItemById(int nItemId)
-        {
-            return GetItemById(nItemId.ToString());
         }
     }
 
@@ -216,11 +204,6 @@ namespace Microsoft.SharePoint.Client
             return fnById(List.fnById((string)xItem.Parent.Attribute("id")), (string)xItem.Attribute("id"));
         }
 
-        public int Id
-        {
-            get { return (int)El.Attribute("id"); }
-        }
-
         public FileSystemObjectType FileSystemObjectType
         {
             get { return (FileSystemObjectType)Enum.Parse(typeof(FileSystemObjectType), fnAttr("type")); }
@@ -241,7 +224,7 @@ namespace Microsoft.SharePoint.Client
             get { return new ClientObjectCollection<RoleAssignment>(ctx, fnFind, s => SiteStore.fnEffectiveRoles(fnFind(s)).Select(r => new RoleAssignment(ctx, fnFind, (string)r.Attribute("principal")))); }
         }
 
-        /// <summary>Every column of the list (null when empty), plus ID and FileRef, with values set since.</summary>
+        /// <summary>Every column of the list (null when empty), with values set since.</summary>
         public Dictionary<string, object> FieldValues
         {
             get
@@ -252,8 +235,6 @@ namespace Microsoft.SharePoint.Client
                 {
                     dictValues[(string)xValue.Attribute("n")] = fnRead(xItem.Document.Root, xValue);
                 }
-                dictValues["ID"] = Id;
-                dictValues["FileRef"] = SiteStore.fnUrl(xItem);
                 foreach (KeyValuePair<string, object> kvChanged in dictChanged)
                 {
                     dictValues[kvChanged.Key] = kvChanged.Value;
@@ -315,9 +296,6 @@ namespace Microsoft.SharePoint.Client
             {
                 case "url":
                     return new FieldUrlValue { Url = xValue.Value, Description = (string)xValue.Attribute("desc") };
-                case "user":
-                    XElement xUser = xSite.Elements("user").FirstOrDefault(u => SiteStore.fnIs(u, "id", xValue.Value));
-                    return new FieldUserValue { LookupId = int.Parse(xValue.Value), LookupValue = (string)xUser?.Attribute("title"), Email = (string)xUser?.Attribute("email") };
                 default:
                     return xValue.Value;
             }
@@ -334,9 +312,9 @@ namespace Microsoft.SharePoint.Client
                 SiteStore.fnSetValue(xItem, strName, ((FieldUrlValue)objValue).Url, "url");
                 xItem.Elements("v").Last().SetAttributeValue("desc", ((FieldUrlValue)objValue).Description);
             }
-            else if (objValue is User || objValue is FieldUserValue)
+            else if (objValue is User)
             {
-                SiteStore.fnSetValue(xItem, strName, (objValue is User ? ((User)objValue).Id : ((FieldUserValue)objValue).LookupId).ToString(), "user");
+                SiteStore.fnSetValue(xItem, strName, ((User)objValue).Id.ToString(), "user");
             }
             else
             {

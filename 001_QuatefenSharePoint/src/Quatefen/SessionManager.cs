@@ -212,10 +212,6 @@ namespace Quatefen.SharePoint.Quatefen
         private static string fnGetFolder(string strSetting)
         {
             string strWorkFolder = SpUtilityFunctions.fnReadWebConfigValue("temporaryworkfolder");
-            if (string.IsNullOrEmpty(strWorkFolder))
-            {
-                strWorkFolder = @"C:\temporaryWorkFolder\SharePoint Addin";
-            }
             return Path.GetFullPath(strSetting.Equals("tempfiledir") ? Path.Combine(strWorkFolder, SpUtilityFunctions.fnReadWebConfigValue("tempfiledir")) : strWorkFolder);
         }
 
