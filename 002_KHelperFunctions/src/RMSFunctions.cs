@@ -623,8 +623,8 @@ namespace KHelperFunctions
                             XmlNode reasonrequestafter = xmlnode.SelectSingleNode("reasonforrequest");
 
                             // The stored row is rewritten only when a new reason is given. With an
-                            // empty reason, blnretres stays true from the match, so the found id is
-                            // returned and no second row is inserted.
+                            // empty reason, blnretres stays false, so the code below inserts a
+                            // second row with a new id even though a matching request was found.
                             if (!string.IsNullOrEmpty(reasonforrequest))
                             {
                                 reasonrequestbefore.InnerText = reasonforrequest;

@@ -1,5 +1,6 @@
 using Quatefen.SharePoint.Common;
 using Quatefen.SharePoint.Enums;
+using Quatefen.SharePoint.SharePointCode;
 using System;
 using System.Web;
 using System.Web.Mvc;

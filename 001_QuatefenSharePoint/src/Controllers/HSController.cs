@@ -237,7 +237,7 @@ namespace Quatefen.SharePoint.Controllers
                                 SessionManager.fnSaveSessionData("PKLIST", strPkList, strUserMail, strSiteTitle);
                                 SessionManager.fnSaveSessionData("TIMEOUT", auth.iTimeout.ToString(), strUserMail, strSiteTitle);
                                 
-                                if (original_request != null && original_request.UrlReferrer != null)
+                                if (original_request != null)
                                 {
                                     return Redirect(original_request.UrlReferrer.AbsoluteUri);
                                 }
