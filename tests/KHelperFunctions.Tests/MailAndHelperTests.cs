@@ -353,55 +353,6 @@ namespace KHelperFunctions.Tests
         }
 
         /// <summary>
-        /// An SMTP server on 127.0.0.1:2525 (the general section's server) that takes every message and keeps
-        /// its envelope and data lines ("\n" between lines).
-        /// </summary>
-        private sealed class LoopbackSmtp : IDisposable
-        {
-            public readonly List<string> Messages = new List<string>();
-            private readonly TcpListener oListener = new TcpListener(IPAddress.Loopback, 2525);
-
-            public LoopbackSmtp()
-            {
-                oListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                oListener.Start();
-                new Thread(fnServe) { IsBackground = true }.Start();
-            }
-
-            private void fnServe()
-            {
-                try
-                {
-                    while (true)
-                    {
-                        using (TcpClient oClient = oListener.AcceptTcpClient())
-                        using (NetworkStream oStream = oClient.GetStream())
-                        {
-                            StreamReader oReader = new StreamReader(oStream);
-                            StreamWriter oWriter = new StreamWriter(oStream) { AutoFlush = true, NewLine = "\r\n" };
-                            oWriter.WriteLine("220 127.0.0.1");
-                            StringBuilder sbMessage = new StringBuilder("\n");
-                            bool bData = false;
-                            string strLine;
-                            while ((strLine = oReader.ReadLine()) != null)
-                            {
-                                if (bData && strLine != ".") { sbMessage.Append(strLine).Append('\n'); continue; }
-                                string strVerb = strLine.Length >= 4 ? strLine.Substring(0, 4).ToUpperInvariant() : strLine;
-                                if (bData) { bData = false; lock (Messages) { Messages.Add(sbMessage.ToString()); } sbMessage = new StringBuilder("\n"); oWriter.WriteLine("250 queued"); }
-                                else if (strVerb == "DATA") { bData = true; oWriter.WriteLine("354 go on"); }
-                                else if (strVerb == "QUIT") { oWriter.WriteLine("221 bye"); break; }
-                                else { if (strVerb == "MAIL" || strVerb == "RCPT") { sbMessage.Append(strLine).Append('\n'); } oWriter.WriteLine("250 ok"); }
-                            }
-                        }
-                    }
-                }
-                catch (Exception) { }
-            }
-
-            public void Dispose() { oListener.Stop(); }
-        }
-
-        /// <summary>
         /// An HTTP server on 127.0.0.1:5995 (gwp_url's address) that keeps "METHOD path\nSOAPAction\nbody" of each
         /// request; /missing answers 404, /auth 401, anything else 200.
         /// </summary>

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Xml;
 using KSecure;
 using MySql.Data.MySqlClient;
@@ -38,7 +35,7 @@ namespace KHelperFunctions.Tests
         [Fact]
         public void ParallelDocument_IsSavedListedSignedDeclinedAndNotified()
         {
-            using (SmtpSink oSmtp = new SmtpSink())
+            using (LoopbackSmtp oSmtp = new LoopbackSmtp())
             {
                 string strRef = fnSave("SS-PAR-1", "Parallel", SignerA, SignerB);
                 Assert.Equal("<StampInfo><SignatoryId>" + SignerA + "</SignatoryId></StampInfo>", SecureSignFunctions.fnGetDocumentStampInfo(strFolder, Owner, strRef, out string strError));
@@ -81,7 +78,7 @@ namespace KHelperFunctions.Tests
         [Fact]
         public void SequentialDocument_GoesToEachSignatoryInTurn()
         {
-            using (SmtpSink oSmtp = new SmtpSink())
+            using (LoopbackSmtp oSmtp = new LoopbackSmtp())
             {
                 string strRef = fnSave("SS-SEQ-1", "Sequential", SignerA, SignerB);
                 Assert.Empty(fnToSign(SignerB, 2));
@@ -239,56 +236,6 @@ namespace KHelperFunctions.Tests
         private static long fnScalar(string strSql)
         {
             using (MySqlConnection oConnection = fnOpen()) { return Convert.ToInt64(new MySqlCommand(strSql, oConnection).ExecuteScalar()); }
-        }
-
-        /// <summary>
-        /// A loopback SMTP listener on the port of the test QuatefenConfig.xml; keeps (recipient, subject) per mail.
-        /// </summary>
-        private sealed class SmtpSink : IDisposable
-        {
-            private readonly TcpListener oListener = new TcpListener(IPAddress.Loopback, 2525);
-            private readonly List<Tuple<string, string>> lstMails = new List<Tuple<string, string>>();
-
-            public SmtpSink()
-            {
-                oListener.Start();
-                new Thread(() => { try { while (true) { TcpClient c = oListener.AcceptTcpClient(); new Thread(() => fnServe(c)) { IsBackground = true }.Start(); } } catch (Exception) { } }) { IsBackground = true }.Start();
-            }
-
-            private void fnServe(TcpClient oClient)
-            {
-                using (oClient)
-                using (StreamReader oReader = new StreamReader(oClient.GetStream()))
-                using (StreamWriter oWriter = new StreamWriter(oClient.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
-                {
-                    oWriter.WriteLine("220 localhost");
-                    string strLine, strSubject = "";
-                    List<string> lstTo = new List<string>();
-                    while ((strLine = oReader.ReadLine()) != null && !strLine.StartsWith("QUIT"))
-                    {
-                        if (strLine.StartsWith("RCPT TO:")) lstTo.Add(strLine.Substring(8).Trim(' ', '<', '>'));
-                        if (strLine == "DATA")
-                        {
-                            oWriter.WriteLine("354 go on");
-                            while ((strLine = oReader.ReadLine()) != ".") if (strLine.StartsWith("Subject: ")) strSubject = strLine.Substring(9);
-                            lock (lstMails) lstTo.ForEach(s => lstMails.Add(Tuple.Create(s, strSubject)));
-                            lstTo.Clear();
-                        }
-                        oWriter.WriteLine("250 ok");
-                    }
-                    oWriter.WriteLine("221 bye");
-                }
-            }
-
-            /// <summary>
-            /// The mails received since the last call, in order.
-            /// </summary>
-            public List<Tuple<string, string>> fnTake()
-            {
-                lock (lstMails) { List<Tuple<string, string>> lst = lstMails.ToList(); lstMails.Clear(); return lst; }
-            }
-
-            public void Dispose() { oListener.Stop(); }
         }
         #endregion
     }
