@@ -1229,8 +1229,8 @@ namespace KHelperFunctions
 
                 // The group query compares gdpr_corporate_user_id with the numeric user_master_id
                 // found by the first query. The join yields one row per member, so a group with
-                // three members comes back as three rows that share the same gId.
-                strquery = @"SELECT a.gdpr_group_id as gId,a.gdpr_group_name as name,a.gdpr_group_email_id as GroupEmail, b.gdpr_user_email  as userEmail FROM gdpr_groups a inner join gdpr_group_user b on a.gdpr_group_id = b.gdpr_group_id where a.gdpr_corporate_user_id=Lower(@strloginid)";
+                // three members comes back as three rows that share the same gId, ordered by gId.
+                strquery = @"SELECT a.gdpr_group_id as gId,a.gdpr_group_name as name,a.gdpr_group_email_id as GroupEmail, b.gdpr_user_email  as userEmail FROM gdpr_groups a inner join gdpr_group_user b on a.gdpr_group_id = b.gdpr_group_id where a.gdpr_corporate_user_id=Lower(@strloginid) order by a.gdpr_group_id, b.gdpr_group_user_id";
                 DbCommand = new MySql.Data.MySqlClient.MySqlCommand(strquery, connection);
                 DbCommand.Parameters.Add("@strloginid", MySql.Data.MySqlClient.MySqlDbType.Int64).Value = loginid;
 
@@ -1249,7 +1249,7 @@ namespace KHelperFunctions
                 {
                     strGroupId = DBReader[0].ToString();
                     string strGroupId1 = DBReader[0].ToString();
-                    // Rows for a group are assumed to arrive next to each other. A new gId closes
+                    // Rows for a group arrive next to each other (ordered by gId). A new gId closes
                     // the previous groupinfo element (after the first one) and opens a new one;
                     // each row then adds one member. For example, rows (1,a), (1,b), (2,c) produce
                     // two groupinfo elements holding members a,b and c.
@@ -1499,8 +1499,6 @@ namespace KHelperFunctions
                             xmlnodeFileinfo.AppendChild(xmlextension);
                             xmlnodeFileinfo.AppendChild(xmlrefno);
                             xmlnodeFileinfo.AppendChild(xmlmemory);
-                            // Only this branch writes request_ref. Entries created by the other
-                            // branches lack it until UpdateFileInfoFromXml adds it.
                             XmlNode xmlnoderequestref = xmldoc.CreateNode(XmlNodeType.Element, "request_ref", null);
                             xmlnoderequestref.InnerText = request_ref;
                             xmlnodeFileinfo.AppendChild(xmlnoderequestref);
@@ -1554,6 +1552,9 @@ namespace KHelperFunctions
                                 xmlnodeFileinfo.AppendChild(xmlextension);
                                 xmlnodeFileinfo.AppendChild(xmlrefno);
                                 xmlnodeFileinfo.AppendChild(xmlmemory);
+                                XmlNode xmlnoderequestref = xmldoc.CreateNode(XmlNodeType.Element, "request_ref", null);
+                                xmlnoderequestref.InnerText = request_ref;
+                                xmlnodeFileinfo.AppendChild(xmlnoderequestref);
 
                                 XmlNode xmlstatus = xmldoc.CreateNode(XmlNodeType.Element, "status", null);
                                 xmlstatus.InnerText = filestatus;
@@ -1600,6 +1601,9 @@ namespace KHelperFunctions
                                 xmlnodeFileinfo.AppendChild(xmlextension);
                                 xmlnodeFileinfo.AppendChild(xmlrefno);
                                 xmlnodeFileinfo.AppendChild(xmlmemory);
+                                XmlNode xmlnoderequestref = xmldoc.CreateNode(XmlNodeType.Element, "request_ref", null);
+                                xmlnoderequestref.InnerText = request_ref;
+                                xmlnodeFileinfo.AppendChild(xmlnoderequestref);
 
                                 XmlNode xmlstatus = xmldoc.CreateNode(XmlNodeType.Element, "status", null);
                                 xmlstatus.InnerText = filestatus;
@@ -1654,6 +1658,9 @@ namespace KHelperFunctions
                     xmlnodeFileinfo.AppendChild(xmlextension);
                     xmlnodeFileinfo.AppendChild(xmlrefno);
                     xmlnodeFileinfo.AppendChild(xmlmemory);
+                    XmlNode xmlnoderequestref = xmldoc.CreateNode(XmlNodeType.Element, "request_ref", null);
+                    xmlnoderequestref.InnerText = request_ref;
+                    xmlnodeFileinfo.AppendChild(xmlnoderequestref);
 
                     XmlNode xmlstatus = xmldoc.CreateNode(XmlNodeType.Element, "status", null);
                     xmlstatus.InnerText = filestatus;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -27,7 +28,14 @@ namespace KHelperFunctions
 
 		public static object m_toLock = new object();
 
-		private static int m_tnBackUpCounter;
+		// backup count of each log file, kept across the instances that write to it (FileLog makes one per write)
+		private static Dictionary<string, int> m_tdictBackUpCounters = new Dictionary<string, int>();
+
+		private int m_tnBackUpCounter
+		{
+			get { int nCounter; m_tdictBackUpCounters.TryGetValue(this.m_strLogFilePath, out nCounter); return nCounter; }
+			set { m_tdictBackUpCounters[this.m_strLogFilePath] = value; }
+		}
 
 		public KEventLogger(string strLogFilePath)
 		{

@@ -69,7 +69,7 @@ namespace KHelperFunctions
                     nTotalNumberOfFilesUploaded = Convert.ToInt64(strFileCount);
                     nTotalNumberOfBytesUploaded = Convert.ToInt64(strBytesCount);
                     //now increment 
-                    nTotalNumberOfFilesUploaded = nTotalNumberOfFilesUploaded + 1;
+                    nTotalNumberOfFilesUploaded = nTotalNumberOfFilesUploaded + nNewFileIncrement;
                     long bytecount = nNewBytesUploaded;
                     nTotalNumberOfBytesUploaded = nTotalNumberOfBytesUploaded + bytecount;
                 }

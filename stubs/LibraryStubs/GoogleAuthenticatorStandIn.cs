@@ -13,12 +13,13 @@ namespace Google.Authenticator
 			return new Totp(Encoding.UTF8.GetBytes(accountSecretKey)).ComputeTotp();
 		}
 
-		// Accepts the code of the current step or of one step either side (clock drift).
+		// Accepts the code of the current step or of a step up to 5 minutes (10 steps) either side, as long as the
+		// SMS texts of TwoFactorFunctions say the OTP is valid.
 		public bool ValidateTwoFactorPIN(string accountSecretKey, string twoFactorCodeFromClient)
 		{
 			long nStep;
 			return new Totp(Encoding.UTF8.GetBytes(accountSecretKey))
-				.VerifyTotp(twoFactorCodeFromClient, out nStep, VerificationWindow.RfcSpecifiedNetworkDelay);
+				.VerifyTotp(twoFactorCodeFromClient, out nStep, new VerificationWindow(10, 10));
 		}
 	}
 }

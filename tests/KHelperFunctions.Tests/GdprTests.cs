@@ -124,7 +124,8 @@ namespace KHelperFunctions.Tests
         {
             string strFolder = fnNewFolder();
             string strError;
-            Assert.True(GDPRFunctions.SaveFileInfoToXml(SUBJECT, "cv.docx", "/files/cv.gxk", strFolder, ".docx", "F-1", "Secured", out strError, 2048, false), strError);
+            Assert.True(GDPRFunctions.SaveFileInfoToXml(SUBJECT, "cv.docx", "/files/cv.gxk", strFolder, ".docx", "F-1", "Secured", out strError, 2048, false, "R-0"), strError);
+            Assert.Equal("R-0", fnValues(GDPRFunctions.GetAllGDPRFiles(strFolder, SUBJECT, out strError), "//request_ref"));
             Assert.True(GDPRFunctions.SaveFileInfoToXml(SUBJECT, "id.pdf", "/files/id.gxk", strFolder, ".pdf", "F-2", "Secured", out strError, 512, false, "R-1"), strError);
             Assert.False(GDPRFunctions.SaveFileInfoToXml(SUBJECT, "CV.docx", "/files/cv2.gxk", strFolder, ".docx", "F-3", "Secured", out strError, 1, false));
             Assert.Equal("File already Exists", strError);
@@ -133,7 +134,7 @@ namespace KHelperFunctions.Tests
             Assert.False(GDPRFunctions.UpdateFileInfoFromXml(SUBJECT, strFolder, "F-9", out strError, "Erased", true));
             Assert.Equal("Unable to update as no such file present", strError);
             string strList = GDPRFunctions.GetAllGDPRFiles(strFolder, SUBJECT, out strError);
-            Assert.Equal("cv-old.docx|/files/cv.gxk|.docx|F-1|4096|Erased|True|R-2", fnValues(strList, "/filelist/fileinfo[1]/*[not(self::createdon or self::modifeidon)]"));
+            Assert.Equal("cv-old.docx|/files/cv.gxk|.docx|F-1|4096|R-2|Erased|True", fnValues(strList, "/filelist/fileinfo[1]/*[not(self::createdon or self::modifeidon)]"));
             Assert.Equal("id.pdf|/files/id.gxk|.pdf|F-2|512|R-1|Secured|False", fnValues(strList, "/filelist/fileinfo[2]/*[not(self::createdon or self::modifeidon)]"));
 
             Assert.True(GDPRFunctions.DeleteFileInfoFromXml(SUBJECT, strFolder, "F-1", out strError), strError);
@@ -192,7 +193,7 @@ namespace KHelperFunctions.Tests
 
             Assert.True(GDPRFunctions.SaveuserInfoToGdprUserXml(SUBJECT, "Ann", "Sales", strFolder, out strError), strError);
             Assert.True(GDPRFunctions.AddCustomField("Phone", "text", "", false, null, strFolder, false, out strError), strError);
-            Assert.True(GDPRFunctions.SaveFileInfoToXml(SUBJECT, "cv.docx", "/files/cv.gxk", strFolder, ".docx", "F-1", "Secured", out strError, 1, false), strError);
+            Assert.True(GDPRFunctions.SaveFileInfoToXml(SUBJECT, "cv.docx", "/files/cv.gxk", strFolder, ".docx", "F-1", "Secured", out strError, 1, false, "R-5"), strError);
             Assert.True(GDPRFunctions.SaveGDPRNoteToFile(strFolder, SUBJECT, "Note", "N-1", "dpo@contoso.test", true, out strError), strError);
             Assert.True(GDPRFunctions.SaveGDPRRequestToFile(strFolder, SUBJECT, "Export", "Q-1", SUBJECT, "access", out strError), strError);
             fnExecute("DELETE FROM gdpr_user_company_info WHERE email LIKE 'gdpr-company-%'");
@@ -201,7 +202,7 @@ namespace KHelperFunctions.Tests
 
             Assert.Equal(SUBJECT, fnValues(GDPRFunctions.GetAllIdentities(strFolder, out strError), "/userlist/user/email"));
             Assert.Equal("Phone", fnValues(GDPRFunctions.GetAllCustomFields(strFolder, out strError), "/fieldlist/customfield/label"));
-            Assert.Equal("cv.docx", fnValues(GDPRFunctions.GetAllGDPRFiles(strFolder, SUBJECT, out strError), "/filelist/fileinfo/name"));
+            Assert.Equal("cv.docx|R-5", fnValues(GDPRFunctions.GetAllGDPRFiles(strFolder, SUBJECT, out strError), "/filelist/fileinfo/name | //request_ref"));
             Assert.Equal("Note", fnValues(GDPRFunctions.GetAllGDPRNotes(strFolder, SUBJECT, out strError), "/notes/note/subject"));
             Assert.Equal("Export", fnValues(GDPRFunctions.GetAllGDPRRequests(strFolder, SUBJECT, out strError), "/requests/request/subject"));
             Assert.Equal("Contoso", fnValues(GDPRFunctions.GetGDPRCompanies(fnConnection(), OWNER, out strError), "/companylist/company/companyname"));
@@ -260,16 +261,18 @@ namespace KHelperFunctions.Tests
                 "INSERT INTO gdpr_groups (gdpr_corporate_user_id, gdpr_group_name, gdpr_group_email_id) VALUES (LAST_INSERT_ID(), 'GdprSales', 'gdpr-admin@contoso.test');" +
                 "INSERT INTO gdpr_group_user (gdpr_group_id, gdpr_user_email) VALUES (LAST_INSERT_ID(), 'gdpr-member-a@contoso.test'), (LAST_INSERT_ID(), 'gdpr-member-b@contoso.test');" +
                 "INSERT INTO gdpr_groups (gdpr_corporate_user_id, gdpr_group_name, gdpr_group_email_id) SELECT gdpr_corporate_user_id, 'GdprHR', gdpr_group_email_id FROM gdpr_groups WHERE gdpr_group_name = 'GdprSales' AND gdpr_group_email_id = 'gdpr-admin@contoso.test';" +
-                "INSERT INTO gdpr_group_user (gdpr_group_id, gdpr_user_email) VALUES (LAST_INSERT_ID(), 'gdpr-member-a@contoso.test');");
+                "INSERT INTO gdpr_group_user (gdpr_group_id, gdpr_user_email) VALUES (LAST_INSERT_ID(), 'gdpr-member-a@contoso.test');" +
+                // a member added to the first group after the second group was made
+                "INSERT INTO gdpr_group_user (gdpr_group_id, gdpr_user_email) SELECT gdpr_group_id, 'gdpr-member-c@contoso.test' FROM gdpr_groups WHERE gdpr_group_name = 'GdprSales' AND gdpr_group_email_id = 'gdpr-admin@contoso.test';");
             string strError, strResult;
             Assert.True(GDPRFunctions.GetAllGdprGroups("GDPR-admin@contoso.test", fnConnection(), out strError, out strResult));
-            Assert.Equal("<grouplist><groupinfo><name>GdprSales</name><corporateadminemail>gdpr-admin@contoso.test</corporateadminemail><members><member>gdpr-member-a@contoso.test</member><member>gdpr-member-b@contoso.test</member></members></groupinfo>"
+            Assert.Equal("<grouplist><groupinfo><name>GdprSales</name><corporateadminemail>gdpr-admin@contoso.test</corporateadminemail><members><member>gdpr-member-a@contoso.test</member><member>gdpr-member-b@contoso.test</member><member>gdpr-member-c@contoso.test</member></members></groupinfo>"
                 + "<groupinfo><name>GdprHR</name><corporateadminemail>gdpr-admin@contoso.test</corporateadminemail><members><member>gdpr-member-a@contoso.test</member></members></groupinfo></grouplist>", strResult);
             Assert.True(GDPRFunctions.GetAllGdprGroups("gdpr-nobody@contoso.test", fnConnection(), out strError, out strResult));
             Assert.Equal("<grouplist></grouplist>", strResult);
 
             Assert.True(GDPRFunctions.GetAllGdprGroupMembers("gdprsales,GdprHR", fnConnection(), out strError, out strResult), strError);
-            Assert.Equal("<members><member>gdpr-member-a@contoso.test</member><member>gdpr-member-b@contoso.test</member><member>gdpr-member-a@contoso.test</member></members>", strResult);
+            Assert.Equal("<members><member>gdpr-member-a@contoso.test</member><member>gdpr-member-b@contoso.test</member><member>gdpr-member-a@contoso.test</member><member>gdpr-member-c@contoso.test</member></members>", strResult);
             Assert.False(GDPRFunctions.GetAllGdprGroupMembers("GdprNone", fnConnection(), out strError, out strResult));
             Assert.Contains("gdprnone", strError);
 

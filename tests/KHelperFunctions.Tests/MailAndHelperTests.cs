@@ -174,6 +174,18 @@ namespace KHelperFunctions.Tests
             Assert.Equal("line10,line11,line12", fnLines(arrBackups[1]));
             Assert.Equal("line13", fnLines(Path.Combine(strFolder, "rotate.log")));
             Assert.Contains("  Error  x", File.ReadAllText(Path.Combine(strFolder, "rotate.log")));
+
+            // a second log file of the process keeps its own backup count, across the instances FileLog makes
+            for (int i = 1; i <= 10; i++)
+            {
+                new KEventLogger(Path.Combine(strFolder, "second.log")) { FileSizeInKb = 1, NoOfBackups = 2 }.fnLogMsg(new string('x', 400) + " line" + i, KEventLogger.INFORMATION);
+                Thread.Sleep(5);
+            }
+            arrBackups = Directory.GetFiles(Path.Combine(strFolder, "second_log_backup")).OrderBy(s => s).ToArray();
+            Assert.Equal(2, arrBackups.Length);
+            Assert.Equal("line4,line5,line6", fnLines(arrBackups[0]));
+            Assert.Equal("line7,line8,line9", fnLines(arrBackups[1]));
+            Assert.Equal("line10", fnLines(Path.Combine(strFolder, "second.log")));
         }
 
         [Fact]
@@ -271,10 +283,10 @@ namespace KHelperFunctions.Tests
             string strFolder = TestFolders.fnGet("mailhelper-stats");
             Directory.Delete(strFolder, true);
             KStatisticsUpdater oUpdater = new KStatisticsUpdater(strFolder);
-            oUpdater.fnUpdateStatistics(500, 1);
-            oUpdater.fnUpdateStatistics(700, 1);
+            oUpdater.fnUpdateStatistics(500, 2);
+            oUpdater.fnUpdateStatistics(700, 3);
             string strToday = DateTime.UtcNow.ToString("yyyy-MM-dd");
-            Assert.Equal("<stat><day>" + strToday + "</day><total_files_uploaded>2</total_files_uploaded><total_bytes_uploaded>1200</total_bytes_uploaded></stat>",
+            Assert.Equal("<stat><day>" + strToday + "</day><total_files_uploaded>5</total_files_uploaded><total_bytes_uploaded>1200</total_bytes_uploaded></stat>",
                 oUpdater.fnReadStatistics(0));
             Assert.Contains("<total_files_uploaded>0</total_files_uploaded><total_bytes_uploaded>0</total_bytes_uploaded>", oUpdater.fnReadStatistics(1));
         }

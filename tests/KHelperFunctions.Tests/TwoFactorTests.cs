@@ -133,6 +133,12 @@ namespace KHelperFunctions.Tests
             Assert.True(TwoFactorFunctions.fnSendOTPforAuthenticationWhileLogin(strKeys, strLogin, out strError));
             string strLoginCode = fnCodeFromOutbox("447009100001", "OTP for Quatefen Manager Login is ");
             Assert.True(TwoFactorFunctions.fnValidDateOTP(strKeys, strLoginCode, strLogin, out strError));
+
+            // the SMS says the code is valid for 5 minutes: one sent 4.5 minutes ago passes, one 6 minutes ago not
+            OtpNet.Totp oTotp = new OtpNet.Totp(System.Text.Encoding.UTF8.GetBytes(strSecret));
+            Assert.True(TwoFactorFunctions.fnValidDateOTP(strKeys, oTotp.ComputeTotp(DateTime.UtcNow.AddSeconds(-270)), strLogin, out strError));
+            Assert.False(TwoFactorFunctions.fnValidDateOTP(strKeys, oTotp.ComputeTotp(DateTime.UtcNow.AddMinutes(-6)), strLogin, out strError));
+            Assert.Equal("Invalid OTP", strError);
         }
 
         [Fact]
