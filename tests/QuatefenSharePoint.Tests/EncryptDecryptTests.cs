@@ -59,6 +59,7 @@ namespace QuatefenSharePoint.Tests
         private const string LIBRARY_PAGE = SITE + "/sites/demo/Shared%20Documents/Forms/AllItems.aspx";
         private readonly string strRun, strSample;
         private readonly Dictionary<string, CookieContainer> dictJars = new Dictionary<string, CookieContainer>();
+        private string strReferrer = LIBRARY_PAGE;
 
         public EncryptDecryptTests(StartedSite site)
         {
@@ -133,6 +134,23 @@ namespace QuatefenSharePoint.Tests
             Assert.Contains("<div>Your session is invalid.</div>", strPage);
             fnBrowse("alice", ADDIN + "HS/Init2?id=" + Uri.EscapeDataString(KHelper.fnConvertToBase64(KSecure.SymmIOS.Encrypt("unknown", KSecure.Constants.OTHER))), out strPage);
             Assert.Contains("<div>Unable to configure the authentication. Incomplete data.</div>", strPage);
+        }
+
+        [Fact]
+        public void HandshakeGoesBackOnlyToAPageOfTheSharePointSite()
+        {
+            string strPage;
+            foreach (string strUser in new[] { "bob", "carol" })
+            {
+                string strSession = Path.Combine(strRun, "work", "sessions", SpUtilityFunctions.fnGetMd5Hash(strUser + "@contoso.test"));
+                if (Directory.Exists(strSession))
+                {
+                    Directory.Delete(strSession, true);
+                }
+                strReferrer = strUser == "bob" ? null : "http://127.0.0.1:8473/";
+                fnLaunch(strUser, "Decrypt", 4, out strPage);
+                Assert.Equal(ADDIN, fnSignIn(strUser, strPage));
+            }
         }
         #endregion
 
@@ -224,7 +242,7 @@ namespace QuatefenSharePoint.Tests
         }
 
         /// <summary>
-        /// Follows redirects as a browser does, with the user's cookies and the library page as the page the user came from.
+        /// Follows redirects as a browser does, with the user's cookies and strReferrer (the library page unless a test sets it) as the page the user came from.
         /// </summary>
         private string fnBrowse(string strUser, string strUrl, out string strPage)
         {
@@ -237,7 +255,7 @@ namespace QuatefenSharePoint.Tests
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strUrl);
                 request.AllowAutoRedirect = false;
                 request.CookieContainer = dictJars[strUser];
-                request.Referer = LIBRARY_PAGE;
+                request.Referer = strReferrer;
                 HttpWebResponse response;
                 try
                 {

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Web;
 using System.Web.Mvc;
 using Quatefen.SharePoint.Filters;
+using Quatefen.SharePoint.Models;
 using SharePointSiteStandIn;
 using Xunit;
 
@@ -93,6 +94,22 @@ namespace QuatefenSharePoint.Tests
             Assert.StartsWith("http://127.0.0.1:8472/sites/demo/_layouts/15/AppRedirect.aspx?redirect_uri=", oRedirect.Url);
 
             Assert.Equal("Error", Assert.IsType<ViewResult>(fnFilter("SPAppToken=" + strToken)).ViewName);
+        }
+
+        [Fact]
+        public void ClientContextCollectionFromAnHttpRequestKeepsBothTokens()
+        {
+            string strToken = SiteTokens.fnIssue(ConfigurationManager.AppSettings["ClientSecret"], "i:0#.f|membership|bob@contoso.test",
+                "http://127.0.0.1:8472/sites/demo", "127.0.0.1:8470", TimeSpan.FromMinutes(10));
+            FieldInfo oField = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object oConfigSystem = oField.GetValue(null);
+            ClientContextCollection clientContextCollection = new ClientContextCollection(new HttpRequest("", "http://127.0.0.1:8470/Encrypt/Single",
+                "SPHostUrl=http%3A%2F%2F127.0.0.1%3A8472%2Fsites%2Fdemo&SPAppToken=" + strToken));
+            oField.SetValue(null, oConfigSystem);
+
+            Assert.True(clientContextCollection.Initialised);
+            Assert.Equal(strToken, clientContextCollection.fnGetUserOnlyToken());
+            Assert.False(string.IsNullOrEmpty(clientContextCollection.fnGetAddinOnlyToken()));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using Quatefen.SharePoint.Common;
 using Xunit;
 
 namespace QuatefenSharePoint.Tests
@@ -38,6 +39,26 @@ namespace QuatefenSharePoint.Tests
             {
                 fnRun(strRoot, "start.sh stop");
             }
+        }
+
+        [Fact]
+        public void LogsOfTwoSitesGoToTheirOwnFiles()
+        {
+            Assert.True(LogHelper.fnFormLogCollectionForSite("Site A"));
+            Assert.True(LogHelper.fnFormLogCollectionForSite("Site B"));
+            LogHelper.fnLogInfo("Site A", "an entry of site A");
+            LogHelper.fnLogInfo("Site B", "an entry of site B");
+            string strFile = DateTime.Now.ToShortDateString().Replace("/", "_") + "_info.log";
+            Assert.Contains("an entry of site A", File.ReadAllText(Path.Combine("/tmp/quatefen-tests/addin-logs", "Site A", strFile)));
+            Assert.DoesNotContain("an entry of site A", File.ReadAllText(Path.Combine("/tmp/quatefen-tests/addin-logs", "Site B", strFile)));
+        }
+
+        [Fact]
+        public void TemporaryFileNameLeavesNoFileBehind()
+        {
+            string strName = SpUtilityFunctions.fnGetTempFileName("Site A");
+            Assert.StartsWith("/tmp/quatefen-tests/addin-work/tempfiles/", strName);
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), Path.GetFileName(strName))));
         }
 
         private static int fnRun(string strFolder, string strArguments)

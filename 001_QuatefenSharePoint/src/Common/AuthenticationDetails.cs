@@ -115,13 +115,11 @@ namespace Quatefen.SharePoint.Common
         }
         /// <summary>
         /// Rebuilds the details from the forms-authentication cookie of the request; bInitialized
-        /// ends false only when the request is null or an exception is thrown.
+        /// ends true only when the user data splits into the 17 fields and is read.
         /// </summary>
         public AuthenticationDetails(HttpRequest Request, string strSiteTitle)
         {
-            // Set before parsing, so user data that is empty or does not split into exactly 17
-            // fields still leaves the object marked initialized with default values.
-            bInitialized = true;
+            bInitialized = false;
             try
             {
                 if (Request != null)
@@ -284,7 +282,7 @@ namespace Quatefen.SharePoint.Common
         /// </summary>
         public AuthenticationDetails(HttpRequestBase Request, string strSiteTitle)
         {
-            this.bInitialized = true;
+            this.bInitialized = false;
             try
             {
                 if (Request != null)

@@ -11,8 +11,9 @@ namespace Quatefen.SharePoint.Common
         /// <summary>
         /// Adds a remote event receiver to the named list for each requested event type, all
         /// pointing at the service called strReceiverName next to the current WCF endpoint.
+        /// False when the registration failed.
         /// </summary>
-        public static void fnRegisterEvents(ClientContext clientContext, string strCollectionName, string strReceiverName, List<EventReceiverType> eventsToRegister)
+        public static bool fnRegisterEvents(ClientContext clientContext, string strCollectionName, string strReceiverName, List<EventReceiverType> eventsToRegister)
         {
             string strSiteTitle = SpUtilityFunctions.fnGetSiteTitle(clientContext);
             try
@@ -48,10 +49,12 @@ namespace Quatefen.SharePoint.Common
                         }
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 LogHelper.fnLogException(strSiteTitle, ex);
+                return false;
             }
         }
     }

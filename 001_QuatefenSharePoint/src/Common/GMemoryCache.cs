@@ -18,7 +18,7 @@ namespace Quatefen.SharePoint.Common
         static MemoryCache cache;
 
         /// <summary>
-        /// Shared by every request and accessed without a lock; entries are only taken out once
+        /// Shared by every request and accessed under a lock on the list; entries are only taken out once
         /// their identity is added to the cache.
         /// </summary>
         static List<string> lstEmailsToFetch;
@@ -62,19 +62,28 @@ namespace Quatefen.SharePoint.Common
                             {
                                 fnAddToCache(quatefenIdentity, strSiteTitle);
                             }
-                            else if (!lstEmailsToFetch.Contains(strUser, StringComparer.InvariantCultureIgnoreCase))
+                            else
                             {
-                                lstEmailsToFetch.Add(strUser);
+                                lock (lstEmailsToFetch)
+                                {
+                                    if (!lstEmailsToFetch.Contains(strUser, StringComparer.InvariantCultureIgnoreCase))
+                                    {
+                                        lstEmailsToFetch.Add(strUser);
+                                    }
+                                }
                             }
                         }
                     }
                 }
                 // The fetch also covers emails left pending by earlier calls, not just the users
                 // passed in this time.
-                if (lstEmailsToFetch != null && lstEmailsToFetch.Count > 0)
+                lock (lstEmailsToFetch)
                 {
-                    // When nothing needs fetching the out list stays empty and the result is true.
-                    bFetchSucceeded = fnFetch(strSiteTitle, strCurrentUserEmail, out lstUnregisteredQuatefenUsers);
+                    if (lstEmailsToFetch != null && lstEmailsToFetch.Count > 0)
+                    {
+                        // When nothing needs fetching the out list stays empty and the result is true.
+                        bFetchSucceeded = fnFetch(strSiteTitle, strCurrentUserEmail, out lstUnregisteredQuatefenUsers);
+                    }
                 }
                 return bFetchSucceeded;
             }
@@ -173,12 +182,13 @@ namespace Quatefen.SharePoint.Common
                     policy.SlidingExpiration = TimeSpan.FromHours(1);
                     // MemoryCache.Add leaves an existing entry with the same key untouched.
                     cache.Add(item, policy);
-                    if (lstEmailsToFetch != null && lstEmailsToFetch.Count > 0 && lstEmailsToFetch.Contains(quatefenIdentity.Email, StringComparer.InvariantCultureIgnoreCase))
+                    lock (lstEmailsToFetch)
                     {
-                        // The case-insensitive Contains can match while Remove, which compares
-                        // exactly, finds nothing, so an address queued with different casing stays
-                        // in the list.
-                        lstEmailsToFetch.Remove(quatefenIdentity.Email);
+                        if (lstEmailsToFetch != null && lstEmailsToFetch.Count > 0 && lstEmailsToFetch.Contains(quatefenIdentity.Email, StringComparer.InvariantCultureIgnoreCase))
+                        {
+                            // Removed whatever its casing, as Contains matched it.
+                            lstEmailsToFetch.RemoveAll(s => s.Equals(quatefenIdentity.Email, StringComparison.InvariantCultureIgnoreCase));
+                        }
                     }
                 }
             }

@@ -92,22 +92,21 @@ namespace Quatefen.SharePoint.Common
                 Logger logger_Info = null;
                 Logger logger_Exception = null;
 
+                // Paths and file names are the same for every site; the site name and date are this site's, carried by
+                // its own loggers as event properties.
+                string strSiteName = "NoSiteName";
                 GlobalDiagnosticsContext.Set("log_directory", strLogDirectory);
                 if (!string.IsNullOrEmpty(strSiteTitle))
                 {
-                    GlobalDiagnosticsContext.Set("site_name", strSiteTitle);
+                    strSiteName = strSiteTitle;
                 }
-                else
-                {
-                    GlobalDiagnosticsContext.Set("site_name", "NoSiteName");
-                }
-                GlobalDiagnosticsContext.Set("date", DateTime.Now.ToShortDateString().Replace("/", "_"));
+                string strDate = DateTime.Now.ToShortDateString().Replace("/", "_");
                 GlobalDiagnosticsContext.Set("info_log_name", strInfoLogFileName);
                 GlobalDiagnosticsContext.Set("exception_log_name", strExceptionLogFileName);
                 GlobalDiagnosticsContext.Set("archive_directory", strLogArchiveDirectory);
 
-                logger_Info = LogManager.GetLogger("Logger_Info");
-                logger_Exception = LogManager.GetLogger("Logger_Exception");
+                logger_Info = LogManager.GetLogger("Logger_Info").WithProperty("site_name", strSiteName).WithProperty("date", strDate);
+                logger_Exception = LogManager.GetLogger("Logger_Exception").WithProperty("site_name", strSiteName).WithProperty("date", strDate);
 
                 if (logger_Info == null || logger_Exception == null)
                 {
@@ -117,9 +116,12 @@ namespace Quatefen.SharePoint.Common
                 Lazy<LogCollection> lzInstance = new Lazy<LogCollection>(() => {
                     return new LogCollection(logger_Info, logger_Exception);
                     });
-                if (!logCollectionFactory.ContainsKey(strSiteTitle))
+                lock (logCollectionFactory)
                 {
-                    logCollectionFactory.Add(strSiteTitle, lzInstance);
+                    if (!logCollectionFactory.ContainsKey(strSiteTitle))
+                    {
+                        logCollectionFactory.Add(strSiteTitle, lzInstance);
+                    }
                 }
                 return true;
             }
@@ -133,11 +135,14 @@ namespace Quatefen.SharePoint.Common
         {
             try
             {
-                if (logCollectionFactory.TryGetValue(strSiteTitle, out Lazy<LogCollection> lz))
+                lock (logCollectionFactory)
                 {
-                    if (lz != null && lz.Value != null)
+                    if (logCollectionFactory.TryGetValue(strSiteTitle, out Lazy<LogCollection> lz))
                     {
-                        logCollectionFactory.Remove(strSiteTitle);
+                        if (lz != null && lz.Value != null)
+                        {
+                            logCollectionFactory.Remove(strSiteTitle);
+                        }
                     }
                 }
             }
@@ -180,6 +185,7 @@ namespace Quatefen.SharePoint.Common
         {
             try
             {
+                new FileInfo(strCommonExceptionLogFileName).Directory.Create();
                 if (!File.Exists(strCommonExceptionLogFileName))
                 {
                     File.Create(strCommonExceptionLogFileName).Dispose();
@@ -199,6 +205,7 @@ namespace Quatefen.SharePoint.Common
         {
             try
             {
+                new FileInfo(strCommonExceptionLogFileName).Directory.Create();
                 if (!File.Exists(strCommonExceptionLogFileName))
                 {
                     File.Create(strCommonExceptionLogFileName).Dispose();
@@ -219,7 +226,13 @@ namespace Quatefen.SharePoint.Common
             try
             {
                 //if there is no entry of specific siteTitle in dictionary then try to form the logCollection again
-                if (!logCollectionFactory.TryGetValue(strSiteTitle, out Lazy<LogCollection> lz))
+                Lazy<LogCollection> lz;
+                bool bFound;
+                lock (logCollectionFactory)
+                {
+                    bFound = logCollectionFactory.TryGetValue(strSiteTitle, out lz);
+                }
+                if (!bFound)
                 {
                     if (!fnFormLogCollectionForSite(strSiteTitle))
                     {
@@ -230,7 +243,10 @@ namespace Quatefen.SharePoint.Common
                 //if the returned instance is null then get the instance from the dictionary without checking whether site title exists in dictionary or not
                 if (lz == null)
                 {
-                    logCollectionFactory.TryGetValue(strSiteTitle, out lz);
+                    lock (logCollectionFactory)
+                    {
+                        logCollectionFactory.TryGetValue(strSiteTitle, out lz);
+                    }
                 }
 
                 return lz.Value;

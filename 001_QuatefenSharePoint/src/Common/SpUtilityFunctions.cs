@@ -162,7 +162,7 @@ namespace Quatefen.SharePoint.Common
                         strBaseUrl += "/";
                     }
 
-                    if (!strBaseUrl.StartsWith("https://"))
+                    if (!strBaseUrl.StartsWith("https://") && !strBaseUrl.StartsWith("http://"))
                     {
                         strBaseUrl = "https://" + strBaseUrl;
                     }
@@ -270,7 +270,7 @@ namespace Quatefen.SharePoint.Common
         {
             //This is the name of the file to upload.
             return (Path.Combine(fnGetTempFileStorageDir(strSiteTitle),
-                                 Path.GetFileName(Path.GetTempFileName())));
+                                 Path.GetRandomFileName()));
         }
 
         private static string fnGetTempFileStorageDir(string strSiteTitle)

@@ -72,6 +72,7 @@ namespace Quatefen.SharePoint.Controllers
                         if ((gieCurrentUser == null) ||
                             (gieCurrentUser.RequiresHs))
                         {
+                            Session["sp_host_url"] = operationResult.OriginalUrl;
                             Session["token"]= KHelperFunctions.KHelper.fnConvertToBase64(clientContextCollection.fnGetUserOnlyToken());
                             string handshakeData = KHelperFunctions.KHelper.fnConvertToBase64(strSiteTitle + "|" + strLoggedInUserEmail);
                             return RedirectToAction("Index", "HS", new { id = handshakeData });
@@ -147,6 +148,12 @@ namespace Quatefen.SharePoint.Controllers
                 bool bIsActive = (gieOfCurrentUser.GetStatus().Equals("active", StringComparison.InvariantCultureIgnoreCase));
 
                 bool bIsRevoked = gieOfCurrentUser.fnIsRevokedIdentity();
+
+                if (!bIsValidIdentity || !bIsActive || bIsRevoked)
+                {
+                    operationResult.fnAddTaskResult(new TaskResult(Task.AuthenticationMode, false, strLoggedInUserEmail), true);
+                    return;
+                }
 
                 bool bOverallOperation = true;
 

@@ -64,6 +64,7 @@ namespace Quatefen.SharePoint.Controllers
             catch (Exception ex)
             {
                 LogHelper.fnLogException(strSiteTitle, ex);
+                return RedirectToAction("Index", "Error");
             }
 
 
@@ -237,7 +238,10 @@ namespace Quatefen.SharePoint.Controllers
                                 SessionManager.fnSaveSessionData("PKLIST", strPkList, strUserMail, strSiteTitle);
                                 SessionManager.fnSaveSessionData("TIMEOUT", auth.iTimeout.ToString(), strUserMail, strSiteTitle);
                                 
-                                if (original_request != null)
+                                // Back to the page the user came from, only when it is in the SharePoint site that started the handshake.
+                                string strSpHostUrl = (string)Session["sp_host_url"];
+                                if (original_request != null && original_request.UrlReferrer != null && !string.IsNullOrEmpty(strSpHostUrl) &&
+                                    original_request.UrlReferrer.AbsoluteUri.StartsWith(strSpHostUrl, StringComparison.OrdinalIgnoreCase))
                                 {
                                     return Redirect(original_request.UrlReferrer.AbsoluteUri);
                                 }
@@ -251,6 +255,10 @@ namespace Quatefen.SharePoint.Controllers
                         {
                             strErrorMessage = "Unable to configure the authentication. Incomplete data.";
                         }
+                    }
+                    else
+                    {
+                        strErrorMessage = "Unable to configure the authentication. Corruption of data.";
                     }
                 }
                 else

@@ -31,6 +31,11 @@ namespace Quatefen.SharePoint.Controllers
                         ViewBag.message = TempData["message"];
                         return View();
                     }
+                    else
+                    {
+                        // Nothing to show (a refresh or a typed address).
+                        return RedirectToAction("Index", "Home");
+                    }
 
                     ViewBag.caption =  operationResult.fnGetCaption();
 

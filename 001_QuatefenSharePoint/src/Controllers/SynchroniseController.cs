@@ -81,6 +81,7 @@ namespace Quatefen.SharePoint.Controllers
                                 // / User either does not have a Hidden Share identity 
                                 // / or
                                 // / the identity requires HS aka Admin action
+                                Session["sp_host_url"] = operationResult.OriginalUrl;
                                 Session["token"] = KHelper.fnConvertToBase64(clientContextCollection.fnGetUserOnlyToken());
 
                                 string strContext = KHelper.fnConvertToBase64(strSiteTitle + "|" + strLoggedInUserEmail);
@@ -153,10 +154,13 @@ namespace Quatefen.SharePoint.Controllers
                     LogHelper.fnLogInfo(strSiteTitle, "We now have 'QuatefenIdentityEssentials'.");
 
                     // / When the control reaches this point, we are assured that we have identity. PS: an identity can be deleted but identity(or object) exists
-                    gieOfCurrentUser.IsValidIdentity();
-
-                    gieOfCurrentUser.GetStatus().Equals("active", StringComparison.InvariantCultureIgnoreCase);
-                    gieOfCurrentUser.fnIsRevokedIdentity();
+                    if (gieOfCurrentUser.IsValidIdentity() != true ||
+                        !gieOfCurrentUser.GetStatus().Equals("active", StringComparison.InvariantCultureIgnoreCase) ||
+                        gieOfCurrentUser.fnIsRevokedIdentity())
+                    {
+                        operationResult.fnAddTaskResult(new TaskResult(Task.AuthenticationMode, false, strLoggedInUserEmail), true);
+                        return;
+                    }
 
                     bool bEverythingOk = true;
 

@@ -175,7 +175,7 @@ namespace Quatefen.SharePoint.Models
                     LogHelper.fnWriteCommonInfoToFile("Quatefen.SharePoint.Models.ClientContextCollection Constructor.", string.Format("Starting to construct ClientContextCollection for SharePoint site - {0}.", strSiteURL));
                     
                     //Get the user only token from request object
-                    string strUserOnlyAccessToken = TokenHelper.GetContextTokenFromRequest(Request);
+                    strUserOnlyAccessToken = TokenHelper.GetContextTokenFromRequest(Request);
 
                     if (strUserOnlyAccessToken != null && string.IsNullOrEmpty(strUserOnlyAccessToken) == false)
                     {
@@ -190,9 +190,7 @@ namespace Quatefen.SharePoint.Models
 
                             if (contextToken != null)
                             {
-                                // This local also shadows its field, so fnGetAddinOnlyToken
-                                // returns null after this overload.
-                                string strAddinOnlyAccessToken = TokenHelper.GetAppOnlyAccessToken(contextToken.TargetPrincipalName, hostWeb.Authority, contextToken.Realm).AccessToken;
+                                strAddinOnlyAccessToken = TokenHelper.GetAppOnlyAccessToken(contextToken.TargetPrincipalName, hostWeb.Authority, contextToken.Realm).AccessToken;
                                 if (strAddinOnlyAccessToken != null && string.IsNullOrEmpty(strAddinOnlyAccessToken) == false)
                                 {
                                     AddinClientContext = TokenHelper.GetClientContextWithAccessToken(hostWeb.ToString(), strAddinOnlyAccessToken);

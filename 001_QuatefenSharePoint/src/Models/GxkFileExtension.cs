@@ -113,7 +113,7 @@ namespace Quatefen.SharePoint.Models
                 this.strSiteTitle = strSiteTitle;
 
                 this.strUrl = string.IsNullOrEmpty(strUrl) == false ? strUrl : throw new Exception("URL cannot be empty");
-                this.strAuthorisationToken = string.IsNullOrEmpty(strAuthorisationToken) == false ? strUrl : throw new Exception("Authorisation token cannot be Empty");
+                this.strAuthorisationToken = string.IsNullOrEmpty(strAuthorisationToken) == false ? strAuthorisationToken : throw new Exception("Authorisation token cannot be Empty");
                 strSignature = string.Empty;
                 strSecondaryPasswordPrompt = string.Empty;
                 strOwner = string.Empty;
@@ -203,7 +203,7 @@ namespace Quatefen.SharePoint.Models
 
                         string strSecuredUsersXml = System.Text.Encoding.UTF8.GetString(response.RawBytes);
                         // When the recipient XML fails to parse, no document is read and the
-                        // method still returns true; the parse message is left in Error.
+                        // method returns false; the parse message is left in Error.
                         if (fnLoadSecuredUsers(strSecuredUsersXml))
                         {
                             // Step 2 -
@@ -237,6 +237,10 @@ namespace Quatefen.SharePoint.Models
 
                             arrDocuments.Add(objDocument);
                         }
+                        else
+                        {
+                            bReturn = false;
+                        }
                     }
                     else // see if it is an error in the file or if its not a valid gxk file
                     {
@@ -259,7 +263,7 @@ namespace Quatefen.SharePoint.Models
                                     int nMinorVersion;
                                     // A minor part that does not parse as an integer, such as
                                     // "2a", is reported as an invalid file.
-                                    if (Int32.TryParse(arrTempArray[1], out nMinorVersion))
+                                    if (arrTempArray.Length > 1 && Int32.TryParse(arrTempArray[1], out nMinorVersion))
                                     {
                                         if (nMinorVersion > 2)
                                         {
@@ -307,9 +311,12 @@ namespace Quatefen.SharePoint.Models
 
                     gxkFile.Users = arrUsers;
 
-                    foreach (SecuredDocument objSecuredDocuemnt in arrDocuments)
+                    if (arrDocuments != null)
                     {
-                        gxkFile.fnAddDocument(objSecuredDocuemnt);
+                        foreach (SecuredDocument objSecuredDocuemnt in arrDocuments)
+                        {
+                            gxkFile.fnAddDocument(objSecuredDocuemnt);
+                        }
                     }
 
                     gxkFile.Owner = strOwner;

@@ -433,7 +433,7 @@ namespace Quatefen.SharePoint.Models
 
         /// <summary>
         /// Priority order: unregistered user first, then any problem-file bucket, then failed
-        /// tasks. Completed files alone do not count here.
+        /// tasks. Completed files alone give no caption.
         /// </summary>
         public string fnGetCaption()
         {
@@ -464,10 +464,10 @@ namespace Quatefen.SharePoint.Models
                         strCaption = "Multiple Errors - " + operation.GetDefaultValue();
                     }
                 }
-                else
+                else if (dictFilesCompleted.Count == 0)
                 {
-                    // Reached when there are no problem files and no task results. It is caught
-                    // below, so the caption becomes "Critical Error".
+                    // Reached when there are no problem files, no completed files and no task
+                    // results. It is caught below, so the caption becomes "Critical Error".
                     throw new Exception("TaskResults corrupted.");
                 }
                 return strCaption;
@@ -658,8 +658,8 @@ namespace Quatefen.SharePoint.Models
         /// <summary>
         /// Precedence: any problem bucket or the unregistered flag gives Information. Otherwise
         /// completed files give Information only when some file has unregistered users. Otherwise
-        /// tasks give Error if any task is Error, else Information if any, else Success. With none
-        /// of these, the result is Error.
+        /// tasks give Error if any task is Error, else Information if any, else Success. With no
+        /// tasks, completed files give Success, and nothing at all gives Error.
         /// </summary>
         private void fnSetRedirectionType()
         {
@@ -701,7 +701,7 @@ namespace Quatefen.SharePoint.Models
                 }
                 else
                 {
-                    redirectionType = Enums.RedirectionType.Error;
+                    redirectionType = dictFilesCompleted.Count > 0 ? Enums.RedirectionType.Success : Enums.RedirectionType.Error;
                 }
             }
             catch (Exception ex)

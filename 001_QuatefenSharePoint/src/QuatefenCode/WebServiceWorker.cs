@@ -32,8 +32,13 @@ namespace Quatefen.SharePoint.QuatefenCode
 
                 var strHost = strServicePoint.Split('/')[2];
 
-                // Replacing < and > means the parameters travel as text inside strXMLParameters
+                // Escaping &, < and > means the parameters travel as text inside strXMLParameters
                 // rather than as child elements. A null strXMLParameters throws here.
+                if (strXMLParameters.Contains("&"))
+                {
+                    strXMLParameters = strXMLParameters.Replace("&", "&amp;");
+                }
+
                 if (strXMLParameters.Contains("<"))
                 {
                     strXMLParameters = strXMLParameters.Replace("<", "&lt;");

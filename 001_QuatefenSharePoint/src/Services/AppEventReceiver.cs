@@ -47,6 +47,13 @@ namespace Quatefen.SharePoint.Services
                 // back.
                 LogHelper.fnLogException(strSiteTitle, ex);
             }
+            finally
+            {
+                if (clientContext != null)
+                {
+                    clientContext.Dispose();
+                }
+            }
 
             // This runs whether or not the column step succeeded, so it marks the end of the
             // attempt rather than success.
