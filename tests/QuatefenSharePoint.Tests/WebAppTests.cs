@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using Quatefen.SharePoint.Common;
+using Quatefen.SharePoint.Enums;
+using Quatefen.SharePoint.Models;
 using Xunit;
 
 namespace QuatefenSharePoint.Tests
@@ -39,6 +41,15 @@ namespace QuatefenSharePoint.Tests
             {
                 fnRun(strRoot, "start.sh stop");
             }
+        }
+
+        [Fact]
+        public void CompletedFilesAloneAreASuccessWithNoErrorCaption()
+        {
+            OperationResult operationResult = new OperationResult(Operation.Encryption, null);
+            operationResult.fnAddSuccessfulFile(new Document(null, null, "Site A", "alice@contoso.test"), Operation.Encryption);
+            Assert.Equal(RedirectionType.Success, operationResult.RedirectionType);
+            Assert.Equal("", operationResult.fnGetCaption());
         }
 
         [Fact]
