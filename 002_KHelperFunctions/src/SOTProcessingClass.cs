@@ -67,9 +67,8 @@ namespace KHelperFunctions
                         // without one it comes from a per-email .ver file.
                         if (connection != null)
                         {
-                            // LIKE makes % and _ in the email act as wildcards, and only the first
-                            // matching row is read.
-                            string strCommand = "SELECT key_version,keysdata.status as status from sot_data,keysdata WHERE sot_data.keys_id=keysdata.keys_id AND keysdata.email like @email";
+                            // Only the identity's own rows match; only the first matching row is read.
+                            string strCommand = "SELECT key_version,keysdata.status as status from sot_data,keysdata WHERE sot_data.keys_id=keysdata.keys_id AND keysdata.email = @email";
                             MySqlCommand cmd = new MySqlCommand(strCommand, connection);
                             cmd.Parameters.AddWithValue("@email", strIdentityEmail);
                             MySqlDataReader reader = cmd.ExecuteReader();
@@ -130,9 +129,9 @@ namespace KHelperFunctions
                                 if (nCurrentServerVersion == Convert.ToInt32(strKeyVersion))
                                 {
                                     if (string.IsNullOrEmpty(strTemporaryWorkFolder)) { strTemporaryWorkFolder = ConfigReader.ConfigReader.fnReadWebConfigData("temporaryworkfolder", ""); }
-                                    string strSampleFile = fnCombineInside(strTemporaryWorkFolder, strFileName.ToLower());
+                                    string strSampleFile = fnCombineInside(strTemporaryWorkFolder, (strIdentityEmail + "_" + strFileName).ToLower());
                                     // Appending lets a sample arrive in several parts under the
-                                    // same lower-cased file name before it is moved.
+                                    // same lower-cased identity and file name before it is moved.
                                     File.AppendAllText(strSampleFile, strData);
                                     //move the file if needed
                                     if (oIsExtractorKeyPublic)
@@ -142,10 +141,9 @@ namespace KHelperFunctions
                                         // Each identity's finished files go into its own folder
                                         // under data.
                                         strFinalDataFilePath = fnCombineInside(strFinalDataFilePath, strIdentityEmail);
-                                        // The random part and the UTC time keep final names
-                                        // unique; "hh" is the 12-hour clock, so morning and
-                                        // evening uploads only differ by the random part.
-                                        string strFinalFileName = strFileName + "_" + KHelper.fnRandomString(5) + "_" + DateTime.UtcNow.ToString("yyyy-MM-dd-hh-mm-ss") + ".dat";
+                                        // The random part and the UTC time (24-hour clock) keep
+                                        // final names unique.
+                                        string strFinalFileName = strFileName + "_" + KHelper.fnRandomString(5) + "_" + DateTime.UtcNow.ToString("yyyy-MM-dd-HH-mm-ss") + ".dat";
                                         if (!Directory.Exists(strFinalDataFilePath)) { Directory.CreateDirectory(strFinalDataFilePath); }
                                         // After the move the sample file no longer exists, so the
                                         // delete below has nothing to remove.

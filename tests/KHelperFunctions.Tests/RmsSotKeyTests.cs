@@ -183,15 +183,15 @@ namespace KHelperFunctions.Tests
         }
 
         /// <summary>
-        /// keysdata rows (ids 911101-911102) with key version 3 for rmssot-active (Active) and
-        /// rmssot-disabled (Disabled).
+        /// keysdata rows (ids 911101-911103) with key version 3 for rmssot-active (Active),
+        /// rmssot-disabled (Disabled) and rmssot-other (Active).
         /// </summary>
         private static void fnSotKeys()
         {
-            fnExecute("DELETE FROM sot_data WHERE keys_id IN (911101,911102)");
-            fnExecute("DELETE FROM keysdata WHERE keys_id IN (911101,911102) OR email LIKE 'rmssot-%'");
-            fnExecute("INSERT INTO keysdata (keys_id,email,status) VALUES (911101,'rmssot-active@rmssot.test','Active'),(911102,'rmssot-disabled@rmssot.test','Disabled')");
-            fnExecute("INSERT INTO sot_data (keys_id,key_version) VALUES (911101,3),(911102,3)");
+            fnExecute("DELETE FROM sot_data WHERE keys_id IN (911101,911102,911103)");
+            fnExecute("DELETE FROM keysdata WHERE keys_id IN (911101,911102,911103) OR email LIKE 'rmssot-%'");
+            fnExecute("INSERT INTO keysdata (keys_id,email,status) VALUES (911101,'rmssot-active@rmssot.test','Active'),(911102,'rmssot-disabled@rmssot.test','Disabled'),(911103,'rmssot-other@rmssot2.test','Active')");
+            fnExecute("INSERT INTO sot_data (keys_id,key_version) VALUES (911101,3),(911102,3),(911103,3)");
         }
 
         [Fact]
@@ -204,15 +204,19 @@ namespace KHelperFunctions.Tests
                 string strPublic = oRsa.ToXmlString(false), strPrivate = oRsa.ToXmlString(true);
                 Assert.Equal("<gwp><result>true</result><message></message><data></data></gwp>",
                     SOTProcessingClass.store_data(fnSotPayload(strPublic, "rmssot-active@rmssot.test", "Sample", false, "3", "AAAA"), strPrivate, fnOpen(), out strEmail, strSot, strWork));
-                Assert.Equal("AAAA", File.ReadAllText(Path.Combine(strWork, "sample")));
+                Assert.Equal("AAAA", File.ReadAllText(Path.Combine(strWork, "rmssot-active@rmssot.test_sample")));
+                // Another identity's upload under the same file name is kept apart.
+                Assert.Equal("<gwp><result>true</result><message>Upload completed</message><data></data></gwp>",
+                    SOTProcessingClass.store_data(fnSotPayload(strPublic, "rmssot-other@rmssot2.test", "Sample", true, "3", "EE"), strPrivate, fnOpen(), out strEmail, strSot, strWork));
                 Assert.Equal("<gwp><result>true</result><message>Upload completed</message><data></data></gwp>",
                     SOTProcessingClass.store_data(fnSotPayload(strPublic, "rmssot-active@rmssot.test", "Sample", true, "3", "BBBBBB"), strPrivate, fnOpen(), out strEmail, strSot, strWork));
             }
             Assert.Equal("rmssot-active@rmssot.test", strEmail);
-            Assert.False(File.Exists(Path.Combine(strWork, "sample")));
+            Assert.Empty(Directory.GetFiles(strWork));
             string[] arrStored = Directory.GetFiles(Path.Combine(strSot, "data", "rmssot-active@rmssot.test"), "Sample_*.dat");
             Assert.Single(arrStored);
             Assert.Equal("AAAABBBBBB", File.ReadAllText(arrStored[0]));
+            Assert.Equal("EE", File.ReadAllText(Directory.GetFiles(Path.Combine(strSot, "data", "rmssot-other@rmssot2.test"), "Sample_*.dat")[0]));
             Assert.Equal(new[] { "1", "10" }, File.ReadAllLines(Path.Combine(strSot, "statistics", "rmssot.test", DateTime.UtcNow.ToString("yyyy-MM-dd") + ".csv")));
         }
 
@@ -231,6 +235,9 @@ namespace KHelperFunctions.Tests
                     SOTProcessingClass.store_data(fnSotPayload(strPublic, "rmssot-disabled@rmssot.test", "Wrong", true, "3", "CCCC"), strPrivate, fnOpen(), out strEmail, strSot, strWork));
                 Assert.Equal("<gwp><result>false</result><message>Unable to validate key version</message><data>3</data></gwp>",
                     SOTProcessingClass.store_data(fnSotPayload(strPublic, "rmssot-nobody@rmssot.test", "Wrong", true, "3", "CCCC"), strPrivate, fnOpen(), out strEmail, strSot, strWork));
+                // An underscore in the identity matches only that identity, not rmssot-active.
+                Assert.Equal("<gwp><result>false</result><message>Unable to validate key version</message><data>3</data></gwp>",
+                    SOTProcessingClass.store_data(fnSotPayload(strPublic, "rmssot_active@rmssot.test", "Wrong", true, "3", "CCCC"), strPrivate, fnOpen(), out strEmail, strSot, strWork));
                 Assert.Equal("<gwp><result>false</result><message>Cannot extract info packet</message><data>2</data></gwp>",
                     SOTProcessingClass.store_data(fnSotPayload(strPublic, "rmssot-active@rmssot.test", "Wrong", true, "3", "CCCC"), oOther.ToXmlString(true), fnOpen(), out strEmail, strSot, strWork));
                 // Without a connection the version comes from keyversions/<email>.ver.
