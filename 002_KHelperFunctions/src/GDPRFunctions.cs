@@ -2322,6 +2322,14 @@ namespace KHelperFunctions
             {
                 KHelper.fnCaptureExceptionToLogs("KhelperFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
             }
+            finally
+            {
+                if (DBReader != null)
+                {
+                    DBReader.Close();
+                    DBReader = null;
+                }
+            }
             return strReturnvalue;
         }
         #region GDPR Notes

@@ -227,8 +227,13 @@ namespace KHelperFunctions.Tests
             Assert.True(GDPRFunctions.DeleteUserFromCompanyXml(OWNER, "HTTPS://contoso.test", out strError, fnConnection()), strError);
             Assert.False(GDPRFunctions.DeleteUserFromCompanyXml(OWNER, "https://contoso.test", out strError, fnConnection()));
             Assert.Contains("no such company present", strError);
-            Assert.Equal("<companylist><company><companyname>Fabrikam</companyname><companyurl>https://fabrikam.test</companyurl><companylogo>logo2</companylogo></company></companylist>",
-                GDPRFunctions.GetGDPRCompanies(fnConnection(), OWNER, out strError));
+            using (MySqlConnection oConnection = fnConnection())
+            {
+                Assert.Equal("<companylist><company><companyname>Fabrikam</companyname><companyurl>https://fabrikam.test</companyurl><companylogo>logo2</companylogo></company></companylist>",
+                    GDPRFunctions.GetGDPRCompanies(oConnection, OWNER, out strError));
+                // The caller's connection takes further commands.
+                Assert.Equal(1L, Convert.ToInt64(new MySqlCommand("SELECT 1", oConnection).ExecuteScalar()));
+            }
         }
 
         [Fact]
