@@ -49,6 +49,7 @@ namespace KHelperFunctions
             }
             catch (Exception ex)
             {
+                strGDPRFolder = "";
                 strError = "Exception occured while getting path of folder for GDPR.";
                 KHelper.fnCaptureInfoToLogs("ERROR: " + ex.Message, false, "");
             }
@@ -165,9 +166,8 @@ namespace KHelperFunctions
                     {
                         object info = dr["metadata"];
                         string metadata = "";
-                        // A database NULL comes back as DBNull, not null, so the byte[] cast below
-                        // throws for it and the read fails through the catch.
-                        if (info != null)
+                        // A database NULL comes back as DBNull and adds nothing.
+                        if (info != null && info != DBNull.Value)
                         {
                             byte[] buffer = (byte[])info;
 

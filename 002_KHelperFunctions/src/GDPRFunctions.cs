@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Security;
 using System.Text;
 using System.Xml;
 namespace KHelperFunctions
@@ -50,8 +51,8 @@ namespace KHelperFunctions
                     string strData = File.ReadAllText(strFilePath);
 
                     string strDecrypted = string.Empty;
-                    // On decryption failure, the method returns an empty string and fills
-                    // strerror. Exceptions are only logged and leave strerror empty.
+                    // On decryption failure or an exception, the method returns an empty string
+                    // and fills strerror.
                     if (!KSecure.SymmIOS.Decrypt(strData, KSecure.Constants.IOSEXCHANGE, ref strDecrypted))
                     {
                         strerror = "Unable to decrypt the file: " + strFilePath;
@@ -68,6 +69,7 @@ namespace KHelperFunctions
             }
             catch (Exception ex)
             {
+                strerror = ex.Message;
                 KHelper.fnCaptureExceptionToLogs("KhelperFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
             }
             return strReturnvalue;
@@ -89,11 +91,12 @@ namespace KHelperFunctions
                     string strData = File.ReadAllText(strFilePath);
 
                     string strDecrypted = string.Empty;
-                    // When decryption fails, this method only logs the problem. It returns false
-                    // and leaves strerror empty.
+                    // When decryption fails, this method logs the problem, fills strerror and
+                    // returns false.
                     if (!KSecure.SymmIOS.Decrypt(strData, KSecure.Constants.IOSEXCHANGE, ref strDecrypted))
                     {
                         KHelper.fnCaptureExceptionToLogs("GDPRFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), null, "Unable to decrypt the GDPR file", "");
+                        strerror = "Unable to decrypt the file: " + strFilePath;
                     }
                     else
                     {
@@ -381,10 +384,10 @@ namespace KHelperFunctions
                                                 break;
                                             }
                                             // This is reached only when the matched user has no
-                                            // name element. The flag update below then runs and
-                                            // can overwrite this false result with true.
+                                            // name element; the loop ends with the failure.
                                             boolReturnvalue = false;
                                             strerror = "Unable to change the name of the " + email;
+                                            break;
                                         }
                                         XmlNode xmlisrequestpending = xmlNodeuser.SelectSingleNode("isrequestpending");
                                         XmlNode xmlisrequestpendingnew = xmlNodeuser.SelectSingleNode("isrequestpending");
@@ -1259,15 +1262,13 @@ namespace KHelperFunctions
                             strResult += "<groupinfo>";
                         else
                             strResult += "</members></groupinfo>" + "<groupinfo>";
-                        // Values from the database are concatenated into the XML without escaping.
-                        // A name or email containing '<' or '&' would produce markup that does not
-                        // parse.
-                        strResult += "<name>" + DBReader[1].ToString() + "</name>";
-                        strResult += "<corporateadminemail>" + DBReader[2].ToString() + "</corporateadminemail>";
+                        // Values from the database are escaped for the XML.
+                        strResult += "<name>" + SecurityElement.Escape(DBReader[1].ToString()) + "</name>";
+                        strResult += "<corporateadminemail>" + SecurityElement.Escape(DBReader[2].ToString()) + "</corporateadminemail>";
                         strResult += "<members>";
                         strGroupIdArray.Add(strGroupId);
                     }
-                    strResult += "<member>" + DBReader[3].ToString() + "</member>";
+                    strResult += "<member>" + SecurityElement.Escape(DBReader[3].ToString()) + "</member>";
                 }
                 strResult += "</members></groupinfo></grouplist>";
                 strreturnvalue = true;
@@ -1373,8 +1374,8 @@ namespace KHelperFunctions
                 {
                     while (DBReader.Read())
                     {
-                        // Member emails are inserted without XML escaping.
-                        strReturnvalue += "<member>" + DBReader["gdpr_user_email"] + "</member>";
+                        // Member emails are escaped for the XML.
+                        strReturnvalue += "<member>" + SecurityElement.Escape(DBReader["gdpr_user_email"].ToString()) + "</member>";
                     }
                     boolReturnvalue = true;
                     strReturnvalue += "</members>";
@@ -2040,7 +2041,7 @@ namespace KHelperFunctions
                 {
                     object dummyVal = DBReader["metadata"];
                     string metadataVal = "";
-                    if (dummyVal != null)
+                    if (dummyVal != null && dummyVal != DBNull.Value)
                     {
                         byte[] metadataBytes = (byte[])dummyVal;
                         if (metadataBytes != null && metadataBytes.Length > 0)
@@ -2049,9 +2050,9 @@ namespace KHelperFunctions
                         }
                     }
                     string strDecrypted = string.Empty;
-                    // On decryption failure, the reader stays open until finally, and the method
-                    // returns false with an empty strerror.
-                    if (!KSecure.SymmIOS.Decrypt(metadataVal, KSecure.Constants.IOSEXCHANGE, ref strDecrypted))
+                    // Empty or NULL metadata is an empty list. On decryption failure, the reader
+                    // stays open until finally, and the method returns false with an empty strerror.
+                    if (!string.IsNullOrEmpty(metadataVal) && !KSecure.SymmIOS.Decrypt(metadataVal, KSecure.Constants.IOSEXCHANGE, ref strDecrypted))
                     {
                         KHelper.fnCaptureExceptionToLogs("GDPRFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), null, "Unable to decrypt the GDPR file", "");
                     }
@@ -2293,10 +2294,8 @@ namespace KHelperFunctions
                 {
                     object dummyVal = DBReader["metadata"];
                     string metadataVal = "";
-                    if (dummyVal != null)
+                    if (dummyVal != null && dummyVal != DBNull.Value)
                     {
-                        // A DBNull metadata value throws InvalidCastException here. The catch only
-                        // logs it, so the caller gets an empty string with no strerror.
                         byte[] metadataBytes = (byte[])dummyVal;
                         if (metadataBytes != null && metadataBytes.Length > 0)
                         {
@@ -2554,6 +2553,7 @@ namespace KHelperFunctions
             }
             catch (Exception ex)
             {
+                strerror = ex.Message;
                 KHelper.fnCaptureExceptionToLogs("KhelperFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
             }
             return boolReturnvalue;
@@ -2845,7 +2845,7 @@ namespace KHelperFunctions
                     // element directly under grouplist.
                     string strGroupId = DBReader[0].ToString().Trim();
 
-                    strResult += "<name>" + strGroupId + "</name>";
+                    strResult += "<name>" + SecurityElement.Escape(strGroupId) + "</name>";
                 }
                 strResult += "</grouplist>";
                 boolReturnvalue = true;
