@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 namespace KHelperFunctions
 {
     /// <summary>
@@ -34,8 +35,10 @@ namespace KHelperFunctions
                     strEncryptedData = System.Convert.ToBase64String(galvolin.OutputData);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The failure is logged; the caller gets an empty string.
+                KHelper.fnCaptureExceptionToLogs("GALVOLINTool", "Application", MethodBase.GetCurrentMethod().ToString(), ex);
             }
             return strEncryptedData;
         }
@@ -63,8 +66,10 @@ namespace KHelperFunctions
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The failure is logged; the caller gets an empty string.
+                KHelper.fnCaptureExceptionToLogs("GALVOLINTool", "Application", MethodBase.GetCurrentMethod().ToString(), ex);
             }
             return strDecryptedData;
         }

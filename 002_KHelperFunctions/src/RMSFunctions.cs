@@ -54,11 +54,12 @@ namespace KHelperFunctions
                 {
                     string strxmlfilecontent = File.ReadAllText(RMSFilePath);
                     string strxmlfilecontentdec = string.Empty;
-                    // When the file cannot be decrypted, the failure is only logged, and the
-                    // method returns false with strerror empty.
+                    // When the file cannot be decrypted, the failure is logged, and the method
+                    // returns false with strerror set.
                     if (!SymmIOS.Decrypt(strxmlfilecontent, KSecure.Constants.IOSEXCHANGE, ref strxmlfilecontentdec))
                     {
                         KHelper.fnCaptureExceptionToLogs("RMSFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), null, "Unable to decrypt the Authorised Data Distribution file", "");
+                        strerror = "Unable to decrypt the Authorised Data Distribution file";
                     }
                     else
                     {

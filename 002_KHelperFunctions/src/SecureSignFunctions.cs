@@ -2351,12 +2351,7 @@ namespace KHelperFunctions
             }
             catch (Exception ex)
             {
-                if (transaction != null)
-                {
-                    transaction.Rollback();
-                    KHelper.fnCaptureInfoToLogs("89. rolling back",false,"");
-                    transaction = null;
-                }
+                // The caller owns the transaction and rolls it back when this returns false.
                 toreturn = false;
                 KHelper.fnCaptureExceptionToLogs("SecureSignFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
                 toreturn = false;
@@ -3123,7 +3118,8 @@ namespace KHelperFunctions
             catch (Exception ex)
             {
                 KHelper.fnCaptureExceptionToLogs("SecureSignFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
-
+                strError = "Unable to save document metadata for signatories";
+                toreturn = false;
             }
             finally
             { 
@@ -4438,12 +4434,7 @@ namespace KHelperFunctions
             }
             catch (Exception ex)
             {
-                if (transaction != null)
-                {
-                    transaction.Rollback();
-                    KHelper.fnCaptureInfoToLogs("89. rolling back in updateNextSignatoryFromOwnerService", false, "");
-                    transaction = null;
-                }
+                // The caller owns the transaction and rolls it back when this returns false.
                 KHelper.fnCaptureExceptionToLogs("SecureSignFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
                 toreturn = false;
             }
