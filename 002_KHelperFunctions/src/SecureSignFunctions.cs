@@ -1734,7 +1734,7 @@ namespace KHelperFunctions
 
 
                                                     bool successfullyUpdated = updateNextSignatoryFromHybrid(strReferanceNo, metadatatobeupdated, out strerror,
-                                                    connection, nextsigname, transaction);
+                                                    connection, nextsigname, ref transaction);
                                                     if (successfullyUpdated)
                                                     {
                                                         transaction.Commit();
@@ -2190,7 +2190,7 @@ namespace KHelperFunctions
         }
 
 
-        public static bool updateNextSignatoryFromHybrid(string strReferanceNo, string metadata, out string strError, MySqlConnection connection,string name,MySqlTransaction transaction)
+        public static bool updateNextSignatoryFromHybrid(string strReferanceNo, string metadata, out string strError, MySqlConnection connection,string name,ref MySqlTransaction transaction)
         {
             MySqlCommand command = null;
             MySqlDataReader mysqlDataReader = null;
@@ -2351,7 +2351,12 @@ namespace KHelperFunctions
             }
             catch (Exception ex)
             {
-                // The caller owns the transaction and rolls it back when this returns false.
+                if (transaction != null)
+                {
+                    transaction.Rollback();
+                    KHelper.fnCaptureInfoToLogs("89. rolling back",false,"");
+                    transaction = null;
+                }
                 toreturn = false;
                 KHelper.fnCaptureExceptionToLogs("SecureSignFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
                 toreturn = false;
@@ -3959,7 +3964,7 @@ namespace KHelperFunctions
                                                     if (strHasDeclined.Equals("False", StringComparison.InvariantCultureIgnoreCase))
                                                     {
                                                         bool successfullyUpdated = updateNextSignatoryFromOwnerService(strReferanceNo, metadatatobeupdated, out strerror,
-                                                        connection, nextsigname, transaction);
+                                                        connection, nextsigname, ref transaction);
                                                         if (successfullyUpdated)
                                                         {
                                                             transaction.Commit();
@@ -4273,7 +4278,7 @@ namespace KHelperFunctions
 
 
 
-        public static bool updateNextSignatoryFromOwnerService(string strReferanceNo, string metadata, out string strError, MySqlConnection connection, string name, MySqlTransaction transaction)
+        public static bool updateNextSignatoryFromOwnerService(string strReferanceNo, string metadata, out string strError, MySqlConnection connection, string name, ref MySqlTransaction transaction)
         {
             MySqlCommand command = null;
             MySqlDataReader mysqlDataReader = null;
@@ -4434,7 +4439,12 @@ namespace KHelperFunctions
             }
             catch (Exception ex)
             {
-                // The caller owns the transaction and rolls it back when this returns false.
+                if (transaction != null)
+                {
+                    transaction.Rollback();
+                    KHelper.fnCaptureInfoToLogs("89. rolling back in updateNextSignatoryFromOwnerService", false, "");
+                    transaction = null;
+                }
                 KHelper.fnCaptureExceptionToLogs("SecureSignFunctions", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "", "");
                 toreturn = false;
             }
