@@ -227,19 +227,21 @@ namespace KHelperFunctions
 
 				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-				System.Net.ServicePointManager.ServerCertificateValidationCallback +=
-					delegate(object se, System.Security.Cryptography.X509Certificates.X509Certificate cert,
-						  System.Security.Cryptography.X509Certificates.X509Chain chain,
-						  System.Net.Security.SslPolicyErrors sslerror)
-					{
-						bool bReturn = true;
-						if (sslerror != System.Net.Security.SslPolicyErrors.None)
+				// Set only while no handler is set: one added at every report would pile up for the life of the process
+				if (System.Net.ServicePointManager.ServerCertificateValidationCallback == null)
+					System.Net.ServicePointManager.ServerCertificateValidationCallback +=
+						delegate(object se, System.Security.Cryptography.X509Certificates.X509Certificate cert,
+							  System.Security.Cryptography.X509Certificates.X509Chain chain,
+							  System.Net.Security.SslPolicyErrors sslerror)
 						{
-							fnCaptureInfoToLogs("SSL Certificate Error: " + sslerror.ToString());
-							bReturn = false;
-						}
-						return bReturn;
-					};
+							bool bReturn = true;
+							if (sslerror != System.Net.Security.SslPolicyErrors.None)
+							{
+								fnCaptureInfoToLogs("SSL Certificate Error: " + sslerror.ToString());
+								bReturn = false;
+							}
+							return bReturn;
+						};
 
 				using (WebClient wcu = new WebClient())
 				{
@@ -292,9 +294,11 @@ namespace KHelperFunctions
 			{
 				HttpWebRequest request = WebRequest.Create(strUrl) as HttpWebRequest;
 				request.Method = "HEAD";
-				HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-				return response.StatusCode == HttpStatusCode.OK ||
-						response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired;
+				using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+				{
+					return response.StatusCode == HttpStatusCode.OK ||
+							response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired;
+				}
 			}
 			catch (Exception exp)
 			{

@@ -4,12 +4,18 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Xml;
 using KConfigManager;
 using KHelperFunctions;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Repository;
 using Xunit;
 
 namespace KHelperFunctions.Tests
@@ -91,6 +97,23 @@ namespace KHelperFunctions.Tests
         }
 
         [Fact]
+        public void ExchangeMailLeavesSelfSignedCertificatesRefused()
+        {
+            string strTag = fnTag();
+            MailClient oClient = new MailClient { ServerUrl = "https://127.0.0.1/EWS/Exchange.asmx", Username = "mailbox@contoso.test", Password = "pw", Subject = "mail cert " + strTag };
+            oClient.Recipients.Add("mail-cert@contoso.test");
+            Assert.Equal(0, oClient.SendMail());
+            Assert.Contains("\nTo: mail-cert@contoso.test\n", fnTakeFromPickup("mail cert " + strTag));
+
+            // The certificate check the mail client leaves for the process refuses a self-signed certificate
+            using (LoopbackTls oTls = new LoopbackTls())
+            using (WebClient oWebClient = new WebClient())
+            {
+                Assert.Throws<WebException>(() => oWebClient.DownloadString("https://127.0.0.1:5996/"));
+            }
+        }
+
+        [Fact]
         public void SigningNotificationsReachSignatoriesAndOwner()
         {
             string strTag = fnTag();
@@ -130,6 +153,12 @@ namespace KHelperFunctions.Tests
                 Assert.Contains("<platform><![CDATA[MailAndHelperTests]]></platform><sitename><![CDATA[LIVE]]></sitename>", strParameters);
                 Assert.Contains("[FUNCTION: fnReport]\r\n[EXCEPTION: mailhelper-boom]", strParameters);
                 Assert.Contains("[CAPTURED DATA: mailhelper-data]", strParameters);
+
+                // A second report leaves the certificate validation handlers as they were
+                int nHandlers = ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length;
+                KHelper.fnCaptureExceptionToLogs("MailAndHelperTests", "Application", "fnReport", new Exception("mailhelper-again"));
+                Assert.Equal(2, oHttp.Requests.Count);
+                Assert.Equal(nHandlers, ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Length);
             }
         }
 
@@ -401,6 +430,47 @@ namespace KHelperFunctions.Tests
             }
 
             public void Dispose() { oListener.Close(); }
+        }
+
+        /// <summary>
+        /// An HTTPS server on 127.0.0.1:5996 with a self-signed certificate for 127.0.0.1 (Data/LoopbackTls.pfx)
+        /// that answers "ok" to each request.
+        /// </summary>
+        private sealed class LoopbackTls : IDisposable
+        {
+            private readonly TcpListener oListener = new TcpListener(IPAddress.Loopback, 5996);
+            private readonly X509Certificate2 oCertificate = new X509Certificate2(
+                Path.Combine(Path.GetDirectoryName(typeof(LoopbackTls).Assembly.Location), "Data", "LoopbackTls.pfx"), "loopback");
+
+            public LoopbackTls()
+            {
+                oListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                oListener.Start();
+                new Thread(fnServe) { IsBackground = true }.Start();
+            }
+
+            private void fnServe()
+            {
+                while (true)
+                {
+                    try
+                    {
+                        using (TcpClient oClient = oListener.AcceptTcpClient())
+                        using (SslStream oStream = new SslStream(oClient.GetStream()))
+                        {
+                            oStream.AuthenticateAsServer(oCertificate);
+                            new StreamReader(oStream).ReadLine();
+                            byte[] arrAnswer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 2\r\n\r\nok");
+                            oStream.Write(arrAnswer, 0, arrAnswer.Length);
+                        }
+                    }
+                    catch (SocketException) { return; }
+                    catch (ObjectDisposedException) { return; }
+                    catch (Exception) { }
+                }
+            }
+
+            public void Dispose() { oListener.Stop(); }
         }
         #endregion
     }
