@@ -52,6 +52,11 @@ namespace KHelperFunctions
 				}
 			}
 			
+			if( bIsEncoded == false )
+			{
+				return "";
+			}
+			
 			// The decompress function needs a raw ascii byte array, 
 			// not a system.char type array. 
 			byte[] raw_ascii = new Byte[todecode_byte.Length]; 
@@ -66,11 +71,12 @@ namespace KHelperFunctions
 			GZipStream zip = new GZipStream(ms, CompressionMode.Decompress); 
 			raw_ascii = new Byte[1024]; 
 			StringBuilder sb = new StringBuilder();
+			// UTF-8, as compressed: the decoder keeps a character split between two reads
+			Decoder utf8 = System.Text.Encoding.UTF8.GetDecoder();
+			char[] chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(raw_ascii.Length)];
 			int readcnt;
 			while ( (readcnt = zip.Read( raw_ascii, 0, raw_ascii.Length)) != 0) {
-				for (int i = 0; i < readcnt; i++) {
-					sb.Append((char) raw_ascii[i]);
-				}
+				sb.Append(chars, 0, utf8.GetChars(raw_ascii, 0, readcnt, chars, 0));
 			}
 			zip.Close(); ms.Close();
 			zip.Dispose(); ms.Dispose();
@@ -136,11 +142,12 @@ namespace KHelperFunctions
 			GZipStream zip = new GZipStream(ms, CompressionMode.Decompress);
 			raw_ascii = new Byte[1024]; 
 			StringBuilder sb = new StringBuilder();
+			// UTF-8, as compressed: the decoder keeps a character split between two reads
+			Decoder utf8 = System.Text.Encoding.UTF8.GetDecoder();
+			char[] chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(raw_ascii.Length)];
 			int readcnt;
 			while ( (readcnt = zip.Read( raw_ascii, 0, raw_ascii.Length)) != 0) {
-				for (int i = 0; i < readcnt; i++) {
-					sb.Append((char) raw_ascii[i]);
-				}
+				sb.Append(chars, 0, utf8.GetChars(raw_ascii, 0, readcnt, chars, 0));
 			}
 			zip.Close(); ms.Close();
 			zip.Dispose(); ms.Dispose();

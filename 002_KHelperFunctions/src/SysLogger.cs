@@ -76,17 +76,24 @@ namespace KHelperFunctions
 
             if (bIsAudit)
             {
-                // Assumes the first appender of the repository is a RemoteSyslogAppender; any
-                // other first appender makes this cast throw.
-                var appender = (log4net.Appender.RemoteSyslogAppender)logger.Logger.Repository.GetAppenders()[0];
-                var originalFacility = appender.Facility;
-                // The facility is switched only for the second write, so an audit message is
-                // logged twice, once under the normal facility and once under Audit.
-                appender.Facility = log4net.Appender.RemoteSyslogAppender.SyslogFacility.Audit;
-                fnSysLog(strFinalMessage, nSeverity);
-                // Restored right after so later non-audit messages keep the configured facility;
-                // the appender is shared, so concurrent calls can see the Audit facility.
-                appender.Facility = originalFacility;
+                // The repository's RemoteSyslogAppender, wherever it stands; with none, the message
+                // is written once only.
+                var appender = Array.Find(logger.Logger.Repository.GetAppenders(), a => a is log4net.Appender.RemoteSyslogAppender) as log4net.Appender.RemoteSyslogAppender;
+                if (appender != null)
+                {
+                    // log4net appends under the appender's own lock, so while this holds it no other
+                    // call's message is written under the Audit facility.
+                    lock (appender)
+                    {
+                        var originalFacility = appender.Facility;
+                        // The facility is switched only for the second write, so an audit message is
+                        // logged twice, once under the normal facility and once under Audit.
+                        appender.Facility = log4net.Appender.RemoteSyslogAppender.SyslogFacility.Audit;
+                        fnSysLog(strFinalMessage, nSeverity);
+                        // Restored right after so later non-audit messages keep the configured facility.
+                        appender.Facility = originalFacility;
+                    }
+                }
             }
             
         }

@@ -210,6 +210,13 @@ namespace KHelperFunctions.Tests
 
                 Assert.Equal("{\"L5\":{\"L5F1\":\"[LIC]\"}}", KHelper.fnConvertFromBase64(LicensingFunctions.fnGetAdditionalConfigurationForCorporateID(909001, connection)));
                 Assert.Equal("", LicensingFunctions.fnGetAdditionalConfigurationForCorporateID(909002, connection));
+
+                // A description or feature name with quotes and a backslash comes back as it is
+                fnExec(connection, "UPDATE product SET description='LIC \"Enterprise\" \\\\ Edition' WHERE product_id=909001");
+                fnExec(connection, "UPDATE features SET name='Secure \"Email\"' WHERE features_id=909001");
+                oJSON = JObject.Parse(KHelper.fnConvertFromBase64ForUTF8(LicensingFunctions.fnGetLicensingCorporateConfiguration(909001, connection)));
+                Assert.Equal("LIC \"Enterprise\" \\ Edition", (string)oJSON["products"][0]["description"]);
+                Assert.Equal("Secure \"Email\"", (string)oJSON["products"][0]["features"][0]["name"]);
             }
         }
 

@@ -230,6 +230,24 @@ namespace KHelperFunctions.Tests
                 Assert.Equal("<188>Quatefen: WARN mailhelper-syslog", Encoding.UTF8.GetString(oUdp.Receive(ref oFrom)).Trim());
                 Assert.Equal("<108>Quatefen: WARN mailhelper-syslog", Encoding.UTF8.GetString(oUdp.Receive(ref oFrom)).Trim());
             }
+
+            // An audit message with another appender first, or with none: written once, nothing thrown
+            ILoggerRepository oRepository = LogManager.GetRepository(typeof(SysLogger).Assembly);
+            try
+            {
+                oRepository.ResetConfiguration();
+                MemoryAppender oMemory = new MemoryAppender();
+                BasicConfigurator.Configure(oRepository, oMemory);
+                SysLogger.fnLog("mailhelper-audit", 2, true);
+                Assert.Equal(new[] { "mailhelper-audit" }, oMemory.GetEvents().Select(e => e.RenderedMessage).ToArray());
+                oRepository.ResetConfiguration();
+                SysLogger.fnLog("mailhelper-audit", 2, true);
+            }
+            finally
+            {
+                oRepository.ResetConfiguration();
+                XmlConfigurator.Configure(oRepository, new FileInfo(Path.Combine(TestFolders.fnGet("appliance"), "Log4Net.config.xml")));
+            }
         }
         #endregion
 
@@ -255,7 +273,12 @@ namespace KHelperFunctions.Tests
             Assert.Equal(2526, oReread.fnGetIntValue("general", "smtpport"));
             Assert.Contains("<general><smtpport>2526</smtpport><flag>true</flag><missing", File.ReadAllText(Path.Combine(strFolder, "QuatefenConfig.xml")).Replace("\n", "").Replace(" ", ""));
             Assert.Contains("<remoteAddress value=\"127.0.0.1\" /><remotePort value=\"5514\" />", File.ReadAllText(Path.Combine(strFolder, "Log4Net.config.xml")));
-            Assert.Equal("value", new KConfigMgr("<quatefen_config><a><b>value</b></a></quatefen_config>", false).fnGetStringValue("a", "b"));
+            KConfigMgr oFromText = new KConfigMgr("<quatefen_config><a><b>value</b></a></quatefen_config>", false);
+            Assert.Equal("value", oFromText.fnGetStringValue("a", "b"));
+            // A missing key of a manager made from text (no file) leaves its other settings in place
+            Assert.Equal("", oFromText.fnGetStringValue("a", "missing"));
+            Assert.False(oFromText.fnGetBooleanValue("a", "missingflag"));
+            Assert.Equal("value", oFromText.fnGetStringValue("a", "b"));
         }
 
         [Fact]
@@ -301,6 +324,7 @@ namespace KHelperFunctions.Tests
             // A browser may hand the + back as a space
             Assert.Equal(strEmails, KZip.fnExtractGWAString(strGwa.Replace("+", " ")));
             Assert.Equal("some data to compress", KZip.fnDecompressStringData(KZip.fnCompressStringData("some data to compress")));
+            Assert.Equal("Grüße 中文", KZip.fnDecompressStringData(KZip.fnCompressStringData("Grüße 中文")));
             Assert.Equal("bytes", KZip.fnDecompressStringData(Convert.ToBase64String(KZip.fnCompressStringDataToBytes("bytes"))));
             Assert.Equal("abc", KZip.fnConvertFromBase64("YWJj"));
             Assert.Null(KZip.fnCreateGWAString(null));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using KConfigManager;
 using KHelperFunctions;
+using Newtonsoft.Json;
 
 namespace GWPSecureService
 {
@@ -71,15 +72,15 @@ namespace GWPSecureService
         }
 
         /// <summary>
-        /// Builds the JSON by hand with no escaping, so every value is written as a string;
-        /// booleans come out as "True" or "False" from ToString.
+        /// Builds the JSON by hand, every value written as a string (text values escaped by
+        /// JsonConvert.ToString); booleans come out as "True" or "False" from ToString.
         /// </summary>
         public string fnGetJSON()
         {
             string strJSON = "{";
-            strJSON += "\"password_policy\":\"" + this.Pwd_Complexity + "\",";
-            strJSON += "\"password_expiry_days\":\"" + this.Pwd_Expiry_Days + "\",";
-            strJSON += "\"feature_extended_conf_data\":\"" + this.feature_extended_conf_data + "\",";
+            strJSON += "\"password_policy\":" + JsonConvert.ToString(this.Pwd_Complexity) + ",";
+            strJSON += "\"password_expiry_days\":" + JsonConvert.ToString(this.Pwd_Expiry_Days) + ",";
+            strJSON += "\"feature_extended_conf_data\":" + JsonConvert.ToString(this.feature_extended_conf_data) + ",";
             strJSON += "\"products\":[";
             foreach (ProductAndFeatureDetails x in this.lstProductDetails)
             {
@@ -87,16 +88,16 @@ namespace GWPSecureService
                 // Each product and each feature object ends with a comma, which the TrimEnd below
                 // strips off the last entry.
                 strJSON += "{";
-                strJSON += "\"description\":\"" + x.description + "\",";
+                strJSON += "\"description\":" + JsonConvert.ToString(x.description) + ",";
                 strJSON += "\"active\":\"" + x.active.ToString() + "\",";
 
                 strJSON += "\"features\":[";
                 foreach (Features y in x.lstFeatures)
                 {
                     strJSON += "{";
-                    strJSON += "\"name\":\"" + y.name + "\",";
-                    strJSON += "\"code\":\"" + y.code + "\",";
-                    strJSON += "\"category\":\"" + y.category + "\",";
+                    strJSON += "\"name\":" + JsonConvert.ToString(y.name) + ",";
+                    strJSON += "\"code\":" + JsonConvert.ToString(y.code) + ",";
+                    strJSON += "\"category\":" + JsonConvert.ToString(y.category) + ",";
                     strJSON += "\"default_enabled_value\":\"" + y.default_enabled_value.ToString() + "\",";
                     strJSON += "\"bEnabledForTheGroup\":\"" + y.bEnabledForTheGroup.ToString() + "\",";
                     strJSON += "\"bEnabledForCorporate\":\"" + y.bEnabledForCorporate.ToString() + "\"";
@@ -148,14 +149,14 @@ namespace GWPSecureService
                     objCorporateJObj.Merge(objGroupJObj);
                 }
 
-                // Any decode or parse failure is swallowed before this point, so
+                // A parse failure goes to the catch below, which logs it, and
                 // feature_extended_conf_data keeps its earlier value.
                 this.feature_extended_conf_data = objCorporateJObj.ToString();
                 this.feature_extended_conf_data = KHelper.fnConvertToBase64(this.feature_extended_conf_data);
             }
-            catch (Exception)
+            catch (Exception exp)
             {
-
+                KHelper.fnCaptureExceptionToLogs("LicensingFunctions", "Application", System.Reflection.MethodBase.GetCurrentMethod().ToString(), exp);
             }
         }
 

@@ -17,8 +17,9 @@ namespace KConfigManager
         private string m_strPath = "";
         XmlDocument m_objXML=null;
         /// <summary>
-        /// When bPath is false, strPath is the XML text itself and m_strPath stays "". A parse
-        /// error leaves m_objXML null, and every getter then returns its default.
+        /// When bPath is false, strPath is the XML text itself and m_strPath stays "": such a
+        /// manager has no file, so fnUpdate and fnReload leave it as it is. A parse error leaves
+        /// m_objXML null, and every getter then returns its default.
         /// </summary>
         public KConfigMgr(string strPath, bool bPath=true)
         {
@@ -62,6 +63,7 @@ namespace KConfigManager
 
         public void fnReload()
         {
+            if (m_strPath.Length == 0) { return; }
             string strData = "";
             if (File.Exists(m_strPath) == true)
             {
@@ -134,7 +136,8 @@ namespace KConfigManager
                     else
                     {
                         // A missing key is created empty and saved at once. This means a read
-                        // writes the file and the log4net config.
+                        // writes the file and the log4net config (a manager made from text keeps
+                        // it in memory only).
                         fnSetValue("", strTopLevelKey, strFirstLevelKey, strSecondLevelKey);                        
                         fnUpdate();
                         fnReload();
@@ -164,7 +167,7 @@ namespace KConfigManager
         /// <returns></returns>
         public bool fnSetValue(string strValue, string strTopLevelKey, string strFirstLevelKey, string strSecondLevelKey = "")
         {
-            Boolean bflag = true;
+            Boolean bflag = (m_objXML != null);
             try
             {
                 if (m_objXML != null)
@@ -243,7 +246,7 @@ namespace KConfigManager
         {
             try
             {
-                if (m_objXML != null)
+                if (m_objXML != null && m_strPath.Length > 0)
                 {
 
                     m_objXML.Save(m_strPath);
@@ -266,9 +269,9 @@ namespace KConfigManager
                     File.WriteAllText(strSysFile, strSysLogConfig);
                 }
             }
-            catch (Exception)
+            catch (Exception exp)
             {
-
+                KHelper.fnCaptureExceptionToLogs("HybridTools", "Application", "fnUpdate", exp, m_strPath);
             }
 
         }
