@@ -87,7 +87,7 @@ namespace KHelperFunctions
 			}
 			catch (Exception exp)
 			{
-				throw exp;
+				throw;
 			}
 			finally
 			{
@@ -127,7 +127,7 @@ namespace KHelperFunctions
 			}
 			catch (Exception exp)
 			{
-				throw exp;
+				throw;
 			}
 			finally
 			{
@@ -139,10 +139,12 @@ namespace KHelperFunctions
             int result = 1;
             try
             {
-                EventLog eventLog = new EventLog();
-                eventLog.Source = "Application";
-                strEventText = "Quatefen : " + strEventText;
-                eventLog.WriteEntry(strEventText, (EventLogEntryType)nLevel);
+                using (EventLog eventLog = new EventLog())
+                {
+                    eventLog.Source = "Application";
+                    strEventText = "Quatefen : " + strEventText;
+                    eventLog.WriteEntry(strEventText, (EventLogEntryType)nLevel);
+                }
             }
             catch (Exception ex)
             {
@@ -157,10 +159,12 @@ namespace KHelperFunctions
             int result = 1;
             try
             {
-                EventLog eventLog = new EventLog();
-                eventLog.Source = "Application";
-                strEventText = "Quatefen : " + strEventText;
-                eventLog.WriteEntry(strEventText, (EventLogEntryType)nLevel);
+                using (EventLog eventLog = new EventLog())
+                {
+                    eventLog.Source = "Application";
+                    strEventText = "Quatefen : " + strEventText;
+                    eventLog.WriteEntry(strEventText, (EventLogEntryType)nLevel);
+                }
             }
             catch (Exception ex)
             {
@@ -187,7 +191,8 @@ namespace KHelperFunctions
 					}
 
 					m_oStreamWriter.Write(Thread.CurrentThread.ManagedThreadId + "  ");
-					m_oStreamWriter.Write(DateTime.Now.ToString() + ":" + DateTime.Now.Millisecond.ToString() + "  ");
+					DateTime dtNow = DateTime.Now;
+					m_oStreamWriter.Write(dtNow.ToString() + ":" + dtNow.Millisecond.ToString() + "  ");
 					if (nSeverity == ERROR) strSeverityText = "Error";
 					if (nSeverity == WARNING) strSeverityText = "Warning";
 					m_oStreamWriter.Write(strSeverityText + "  ");
@@ -218,7 +223,7 @@ namespace KHelperFunctions
 			}
 			catch (Exception exp)
 			{
-				throw exp;
+				throw;
 			}
 			finally
 			{
@@ -249,7 +254,7 @@ namespace KHelperFunctions
 			}
 			catch (Exception exp)
 			{
-				throw exp;
+				throw;
 			}
 			finally
 			{
@@ -270,7 +275,7 @@ namespace KHelperFunctions
 			}
 			catch (Exception exp)
 			{
-				throw exp;
+				throw;
 			}
 			finally
 			{
@@ -285,7 +290,7 @@ namespace KHelperFunctions
 			}
 			catch (Exception exp)
 			{
-				throw exp;
+				throw;
 			}
 			finally
 			{

@@ -321,6 +321,8 @@ namespace KHelperFunctions
                                 KHelper.fnCaptureInfoToLogs("Failed to send email using the SMTP Server: " + error.Message,false,"");
                             }
                         }
+                        // Releases the attachment's file, so it can be deleted below
+                        mail.Dispose();
                         // SMTP mode done
                         if (bDeleteAttachment == true && bGeofenced == false)
                         {
@@ -432,6 +434,8 @@ namespace KHelperFunctions
                         KHelper.fnCaptureInfoToLogs(error.Message,false,"");
                         // Not going to throw this function
                     }
+                    smtpClient.Dispose();
+                    mailMessageToSend.Dispose();
 
 
                 }
@@ -519,8 +523,9 @@ namespace KHelperFunctions
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception error)
             {
+                KHelper.fnCaptureInfoToLogs(error.Message, false, "");
                 // Not going to throw this function
             }
 
@@ -588,6 +593,8 @@ namespace KHelperFunctions
                     KHelper.fnCaptureInfoToLogs(error.Message,false,"");
                     // Not going to throw this function
                 }
+                smtpClient.Dispose();
+                mailMessageToSend.Dispose();
             }
             catch (Exception sendMailError)
             {
@@ -695,7 +702,7 @@ namespace KHelperFunctions
             strSB = strSB + "                                                </td>";
             strSB = strSB + "                                                <td style=\"color:rgb(0,0,0); text-align:right;\"  valign=\"top\">";
             strSB = strSB + "                                                    <p style=\"margin:0;padding:0\">";
-            strSB = strSB + "                                                        Copyright © 2010-" + DateTime.UtcNow.ToString("yyyy") + " Quatefen Limited, All rights reserved<br/><a style=\"border:1;color:#cf3533;\" href=\"www.vendor.example\">www.vendor.example</a>";
+            strSB = strSB + "                                                        Copyright © 2010-" + DateTime.UtcNow.ToString("yyyy") + " Quatefen Limited, All rights reserved<br/><a style=\"border:1;color:#cf3533;\" href=\"http://www.vendor.example\">www.vendor.example</a>";
             strSB = strSB + "                                                    </p>";
             strSB = strSB + "                                                </td>";
             strSB = strSB + "                                            </tr>";
@@ -831,7 +838,7 @@ namespace KHelperFunctions
             strSB = strSB + "                                                        Copyright &copy; 2010-";
             strSB = strSB + DateTime.UtcNow.Year;
             strSB = strSB + "&nbsp;Quatefen Limited, All rights reserved<br />Quatefen&reg; is a Registered Trademark of Quatefen Limited, UK<br/>";
-            strSB = strSB + "                                                        <a style=\"border: 1; color: #cf3533;\" href=\"www.vendor.example\">www.vendor.example</a>";
+            strSB = strSB + "                                                        <a style=\"border: 1; color: #cf3533;\" href=\"http://www.vendor.example\">www.vendor.example</a>";
             strSB = strSB + "                                                    </p>";
             strSB = strSB + "                                                </td>";
             strSB = strSB + "                                            </tr>";

@@ -13,8 +13,8 @@ namespace KHelperFunctions
         string m_strStatisticsFolder;
 
         /// <summary>
-        /// Static, so the lock serializes writes from every instance, but the read of the day's
-        /// counts happens before it, so two uploads at once can lose a count.
+        /// Static, so the lock serializes the read and rewrite of the day's counts from every
+        /// instance, and two uploads at once both count.
         /// </summary>
         public static object m_toLock = new object();
         private FileStream m_oFileStream;
@@ -47,34 +47,34 @@ namespace KHelperFunctions
             {
                 if (!Directory.Exists(m_strStatisticsFolder)) { Directory.CreateDirectory(m_strStatisticsFolder); }
 
-                long nTotalNumberOfFilesUploaded = 0;
-                long nTotalNumberOfBytesUploaded = 0;
-                //find out in the statistics folder the current day's statistics data
-                string strTodaysFile = Path.Combine(m_strStatisticsFolder, DateTime.UtcNow.ToString("yyyy-MM-dd") + ".csv");
-                // One file per UTC day; the first upload of the day starts from the given
-                // increments.
-                if (!File.Exists(strTodaysFile))
-                {
-                    //this day has not been recorded yet
-                    nTotalNumberOfFilesUploaded = nNewFileIncrement;
-                    nTotalNumberOfBytesUploaded = nNewBytesUploaded;
-                }
-                else
-                {
-                    string[] strLines = File.ReadAllLines(strTodaysFile);
-                    // The file must hold the file count on line 1 and the byte count on line 2;
-                    // fewer lines throw and the update is only logged.
-                    string strFileCount = strLines[0];
-                    string strBytesCount = strLines[1];
-                    nTotalNumberOfFilesUploaded = Convert.ToInt64(strFileCount);
-                    nTotalNumberOfBytesUploaded = Convert.ToInt64(strBytesCount);
-                    //now increment 
-                    nTotalNumberOfFilesUploaded = nTotalNumberOfFilesUploaded + nNewFileIncrement;
-                    long bytecount = nNewBytesUploaded;
-                    nTotalNumberOfBytesUploaded = nTotalNumberOfBytesUploaded + bytecount;
-                }
                 lock(m_toLock)
                 {
+                    long nTotalNumberOfFilesUploaded = 0;
+                    long nTotalNumberOfBytesUploaded = 0;
+                    //find out in the statistics folder the current day's statistics data
+                    string strTodaysFile = Path.Combine(m_strStatisticsFolder, DateTime.UtcNow.ToString("yyyy-MM-dd") + ".csv");
+                    // One file per UTC day; the first upload of the day starts from the given
+                    // increments.
+                    if (!File.Exists(strTodaysFile))
+                    {
+                        //this day has not been recorded yet
+                        nTotalNumberOfFilesUploaded = nNewFileIncrement;
+                        nTotalNumberOfBytesUploaded = nNewBytesUploaded;
+                    }
+                    else
+                    {
+                        string[] strLines = File.ReadAllLines(strTodaysFile);
+                        // The file must hold the file count on line 1 and the byte count on line 2;
+                        // fewer lines throw and the update is only logged.
+                        string strFileCount = strLines[0];
+                        string strBytesCount = strLines[1];
+                        nTotalNumberOfFilesUploaded = Convert.ToInt64(strFileCount);
+                        nTotalNumberOfBytesUploaded = Convert.ToInt64(strBytesCount);
+                        //now increment 
+                        nTotalNumberOfFilesUploaded = nTotalNumberOfFilesUploaded + nNewFileIncrement;
+                        long bytecount = nNewBytesUploaded;
+                        nTotalNumberOfBytesUploaded = nTotalNumberOfBytesUploaded + bytecount;
+                    }
                     if (m_oFileStream == null)
                     {
                         // FileMode.Create truncates, so the two lines replace the old totals, e.g.
