@@ -115,11 +115,13 @@ namespace Quatefen.SharePoint.Common
         }
         /// <summary>
         /// Rebuilds the details from the forms-authentication cookie of the request; bInitialized
-        /// ends true only when the user data splits into the 17 fields and is read.
+        /// ends false only when the request is null or an exception is thrown.
         /// </summary>
         public AuthenticationDetails(HttpRequest Request, string strSiteTitle)
         {
-            bInitialized = false;
+            // Set before parsing, so user data that is empty or does not split into exactly 17
+            // fields still leaves the object marked initialized with default values.
+            bInitialized = true;
             try
             {
                 if (Request != null)
@@ -282,7 +284,7 @@ namespace Quatefen.SharePoint.Common
         /// </summary>
         public AuthenticationDetails(HttpRequestBase Request, string strSiteTitle)
         {
-            this.bInitialized = false;
+            this.bInitialized = true;
             try
             {
                 if (Request != null)

@@ -113,7 +113,7 @@ namespace Quatefen.SharePoint.Models
                 this.strSiteTitle = strSiteTitle;
 
                 this.strUrl = string.IsNullOrEmpty(strUrl) == false ? strUrl : throw new Exception("URL cannot be empty");
-                this.strAuthorisationToken = string.IsNullOrEmpty(strAuthorisationToken) == false ? strAuthorisationToken : throw new Exception("Authorisation token cannot be Empty");
+                this.strAuthorisationToken = string.IsNullOrEmpty(strAuthorisationToken) == false ? strUrl : throw new Exception("Authorisation token cannot be Empty");
                 strSignature = string.Empty;
                 strSecondaryPasswordPrompt = string.Empty;
                 strOwner = string.Empty;
