@@ -321,7 +321,8 @@ namespace KHelperFunctions
                                 KHelper.fnCaptureInfoToLogs("Failed to send email using the SMTP Server: " + error.Message,false,"");
                             }
                         }
-                        // Releases the attachment's file, so it can be deleted below
+                        // Releases the attachment's file, so it can be deleted below or rewritten by the caller (Mono's MailMessage.Dispose leaves attachments open)
+                        mail.Attachments.Dispose();
                         mail.Dispose();
                         // SMTP mode done
                         if (bDeleteAttachment == true && bGeofenced == false)

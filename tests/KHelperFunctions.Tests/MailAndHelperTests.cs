@@ -49,6 +49,12 @@ namespace KHelperFunctions.Tests
                 Assert.Contains("\nReply-To: mail-reply@contoso.test\n", oSmtp.Messages[1]);
                 Assert.Equal(new[] { "mail-custom@contoso.test" }, fnRecipients(oSmtp.Messages[2]));
                 Assert.Contains("\nSubject: mail custom " + strTag + "\n", oSmtp.Messages[2]);
+
+                // A kept attachment's file is released once sent, so it can be written again at once
+                string strAttachment = Path.Combine(TestFolders.fnGet("mailhelper-attach"), "note-" + strTag + ".txt");
+                File.WriteAllText(strAttachment, "attached");
+                Assert.True(KMailer.fnSendEmail("mail-to@contoso.test", "mail attached " + strTag, "<p>see attached</p>", "", "", strAttachmentFileName: strAttachment, bDeleteAttachment: false));
+                File.WriteAllText(strAttachment, "signed again");
             }
             // No server listening: the SMTP send fails and says so
             Assert.False(KMailer.fnSendEmailUsingSMTP("mail-plain@contoso.test", "mail none", "b", "127.0.0.1", "", "", 2525, false, 1, "", "mail-sender@contoso.test", "mail-reply@contoso.test"));
