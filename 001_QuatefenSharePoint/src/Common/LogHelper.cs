@@ -225,31 +225,25 @@ namespace Quatefen.SharePoint.Common
         {
             try
             {
-                //if there is no entry of specific siteTitle in dictionary then try to form the logCollection again
-                Lazy<LogCollection> lz;
-                bool bFound;
                 lock (logCollectionFactory)
                 {
-                    bFound = logCollectionFactory.TryGetValue(strSiteTitle, out lz);
-                }
-                if (!bFound)
-                {
-                    if (!fnFormLogCollectionForSite(strSiteTitle))
+                    //if there is no entry of specific siteTitle in dictionary then try to form the logCollection again
+                    if (!logCollectionFactory.TryGetValue(strSiteTitle, out Lazy<LogCollection> lz))
                     {
-                        throw new UnableToFormLogCollectionException(strSiteTitle, "Tried to fetch LogCollection from Dictionary, but couldn't find. Then tried to form LogCollection using site name which raised an exception.");
+                        if (!fnFormLogCollectionForSite(strSiteTitle))
+                        {
+                            throw new UnableToFormLogCollectionException(strSiteTitle, "Tried to fetch LogCollection from Dictionary, but couldn't find. Then tried to form LogCollection using site name which raised an exception.");
+                        }
                     }
-                }
-                
-                //if the returned instance is null then get the instance from the dictionary without checking whether site title exists in dictionary or not
-                if (lz == null)
-                {
-                    lock (logCollectionFactory)
+
+                    //if the returned instance is null then get the instance from the dictionary without checking whether site title exists in dictionary or not
+                    if (lz == null)
                     {
                         logCollectionFactory.TryGetValue(strSiteTitle, out lz);
                     }
-                }
 
-                return lz.Value;
+                    return lz.Value;
+                }
             }
             catch (UnableToFormLogCollectionException excp)
             {
