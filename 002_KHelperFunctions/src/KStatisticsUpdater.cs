@@ -72,8 +72,7 @@ namespace KHelperFunctions
                         nTotalNumberOfBytesUploaded = Convert.ToInt64(strBytesCount);
                         //now increment 
                         nTotalNumberOfFilesUploaded = nTotalNumberOfFilesUploaded + nNewFileIncrement;
-                        long bytecount = nNewBytesUploaded;
-                        nTotalNumberOfBytesUploaded = nTotalNumberOfBytesUploaded + bytecount;
+                        nTotalNumberOfBytesUploaded = nTotalNumberOfBytesUploaded + nNewBytesUploaded;
                     }
                     if (m_oFileStream == null)
                     {
@@ -111,8 +110,8 @@ namespace KHelperFunctions
             try
             {
                 //calculate the final date
-                DateTime strFinalDate = DateTime.UtcNow.Subtract(new TimeSpan(nDay, 0, 0, 0));
-                string strStatisticsFile = Path.Combine(m_strStatisticsFolder, strFinalDate.ToString("yyyy-MM-dd") + ".csv");
+                DateTime dtFinalDate = DateTime.UtcNow.Subtract(new TimeSpan(nDay, 0, 0, 0));
+                string strStatisticsFile = Path.Combine(m_strStatisticsFolder, dtFinalDate.ToString("yyyy-MM-dd") + ".csv");
                 // A day with no file, or an unreadable one, reports zero files and zero bytes.
                 string strFileD = "0";
                 string strBytesD = "0";
@@ -130,7 +129,7 @@ namespace KHelperFunctions
                 }
                 //formulate the return XML
                 strRetVal = "<stat>";
-                strRetVal += ("<day>" + strFinalDate.ToString("yyyy-MM-dd") + "</day>");
+                strRetVal += ("<day>" + dtFinalDate.ToString("yyyy-MM-dd") + "</day>");
                 strRetVal += "<total_files_uploaded>" + strFileD + "</total_files_uploaded>";
                 strRetVal += "<total_bytes_uploaded>" + strBytesD + "</total_bytes_uploaded>";
                 strRetVal += "</stat>";

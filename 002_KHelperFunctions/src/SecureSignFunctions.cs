@@ -588,7 +588,7 @@ namespace KHelperFunctions
                 string file = string.Empty;
                 if (mysqlDataReader.Read())
                 {
-                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                     
                     if (!SymmIOS.Decrypt(fileTobeChecked, Constants.IOSEXCHANGE, ref file))
                     {
@@ -828,7 +828,7 @@ namespace KHelperFunctions
                                     mysqlDataReader = command.ExecuteReader();
                                     if (mysqlDataReader.Read())
                                     {
-                                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                                         if (mysqlDataReader != null)
                                         {
                                             mysqlDataReader.Close();
@@ -836,10 +836,10 @@ namespace KHelperFunctions
                                         }
                                         string strGroupsXML = string.Empty;
                                         SymmIOS.Decrypt(fileTobeChecked, Constants.IOSEXCHANGE, ref strGroupsXML);
-                                        XmlDocument doc1 = new XmlDocument();
-                                        doc1.LoadXml(strGroupsXML);
+                                        XmlDocument metadataDoc = new XmlDocument();
+                                        metadataDoc.LoadXml(strGroupsXML);
 
-                                        XmlNodeList metadatalist = doc1.SelectNodes("/securedocument/metadata");
+                                        XmlNodeList metadatalist = metadataDoc.SelectNodes("/securedocument/metadata");
 
                                         List<string> signatoriesNames = new List<string>();
                                         if (metadatalist.Count > 0)
@@ -869,19 +869,19 @@ namespace KHelperFunctions
                                                             bool readyToMove = false;
 
                                                             XmlNode signatoryNode = metadataInfo.SelectSingleNode("signatories");
-                                                            XmlNodeList signatoryInfo1 = signatoryNode.SelectNodes("signatoryinfo");
+                                                            XmlNodeList signatoryInfoNode = signatoryNode.SelectNodes("signatoryinfo");
                                                             List<SignatoryInfo> signatoryinfolist = new List<SignatoryInfo>();
                                                             if (signtype.Equals("Parallel", StringComparison.OrdinalIgnoreCase))
                                                             {
-                                                                nextidtobeupdated = signatoryInfo1.Count;
+                                                                nextidtobeupdated = signatoryInfoNode.Count;
                                                             }
                                                             else
                                                             {
-                                                                if (signatoryInfo1.Count > 0)
+                                                                if (signatoryInfoNode.Count > 0)
                                                                 {
-                                                                    for (int index = 0; index < signatoryInfo1.Count; index++)
+                                                                    for (int index = 0; index < signatoryInfoNode.Count; index++)
                                                                     {
-                                                                        XmlNode sigininfonode = signatoryInfo1.Item(index);
+                                                                        XmlNode sigininfonode = signatoryInfoNode.Item(index);
                                                                         if (sigininfonode["signatoryname"] != null)
                                                                         {
                                                                             string name = sigininfonode["signatoryname"].InnerText;
@@ -897,19 +897,19 @@ namespace KHelperFunctions
                                                             }
 
                                                             transaction = connection.BeginTransaction();
-                                                            if (signatoryInfo1.Count > 0)
+                                                            if (signatoryInfoNode.Count > 0)
                                                             {
                                                                 for (int index = 0; index <= nextidtobeupdated; index++)
                                                                 {
-                                                                    XmlNode sigininfonode = signatoryInfo1.Item(index);
+                                                                    XmlNode sigininfonode = signatoryInfoNode.Item(index);
                                                                     string name = string.Empty;
                                                                     if (sigininfonode != null && sigininfonode["signatoryname"] != null)
                                                                     {
                                                                         name = sigininfonode["signatoryname"].InnerText;
                                                                         string order = sigininfonode["signatoryorder"].InnerText;
-                                                                        int val = 0;
+                                                                        int nextSignatoryIndex = 0;
 
-                                                                        readyToMove = UpdateSignStatusofsignatory(name, referenceno, useremail, false, hasdeclined, declinedreason, out val, connection, transaction);
+                                                                        readyToMove = UpdateSignStatusofsignatory(name, referenceno, useremail, false, hasdeclined, declinedreason, out nextSignatoryIndex, connection, transaction);
 
                                                                     }
 
@@ -917,7 +917,7 @@ namespace KHelperFunctions
 
                                                                 for (int index = 0; index <= nextidtobeupdated + 1; index++)
                                                                 {
-                                                                    XmlNode sigininfonode = signatoryInfo1.Item(index);
+                                                                    XmlNode sigininfonode = signatoryInfoNode.Item(index);
                                                                     string name = string.Empty;
                                                                     string displayname = string.Empty;
                                                                     if (sigininfonode != null && sigininfonode["signatoryname"] != null)
@@ -943,11 +943,11 @@ namespace KHelperFunctions
                                                                         
                                                                         if (status.ToLower().Equals("completed"))
                                                                         {
-                                                                            if (signatoryInfo1.Count > 0)
+                                                                            if (signatoryInfoNode.Count > 0)
                                                                             {
-                                                                                for (int index = 0; index < signatoryInfo1.Count; index++)
+                                                                                for (int index = 0; index < signatoryInfoNode.Count; index++)
                                                                                 {
-                                                                                    XmlNode sigininfonode = signatoryInfo1.Item(index);
+                                                                                    XmlNode sigininfonode = signatoryInfoNode.Item(index);
                                                                                     if (sigininfonode["signatoryname"] != null)
                                                                                     {
                                                                                         allsignatoriesList += sigininfonode["signatoryname"].InnerText + ",";
@@ -1008,7 +1008,7 @@ namespace KHelperFunctions
                                                                         /* Now put the file for other signatories to sign !! */
                                                                         if (signtype.Equals("Sequential", StringComparison.OrdinalIgnoreCase))
                                                                         {
-                                                                            if (nextidtobeupdated != signatoryInfo1.Count && nextidtobeupdated != 0)
+                                                                            if (nextidtobeupdated != signatoryInfoNode.Count && nextidtobeupdated != 0)
                                                                             {
                                                                                 var list = signatoryinfolist.Where(x => x.SignatoryOrderforNotification == (nextidtobeupdated + 1)).ToList();
                                                                                 foreach (SignatoryInfo li in list)
@@ -1209,7 +1209,7 @@ namespace KHelperFunctions
                 mysqlDataReader = command.ExecuteReader();
                 if (mysqlDataReader.Read())
                 {
-                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                     if (mysqlDataReader != null)
                     {
                         mysqlDataReader.Close();
@@ -1240,7 +1240,7 @@ namespace KHelperFunctions
                                 {
                                     XmlNode root = doc.SelectSingleNode("/securedocument");
                                     XmlNode root1 = doc.SelectSingleNode("/securedocument");
-                                    int rejectedCount = 0;
+                                    int signedCount = 0;
                                     foreach (XmlNode schild in signatoryInfoNode)
                                     {
                                         XmlNode signflag = schild.SelectSingleNode("hassigned");
@@ -1249,12 +1249,12 @@ namespace KHelperFunctions
                                         {
                                             if (signflag.InnerText.Equals("Yes", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                rejectedCount++;
+                                                signedCount++;
                                             }
                                         }
                                     }
 
-                                    if (rejectedCount == signatoryInfoNode.Count - 1)
+                                    if (signedCount == signatoryInfoNode.Count - 1)
                                     {
                                         status = "Completed";
                                     }
@@ -1427,7 +1427,7 @@ namespace KHelperFunctions
                 mysqlDataReader = command.ExecuteReader();
                 if (mysqlDataReader.Read())
                 {
-                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                     if (mysqlDataReader != null)
                     {
                         mysqlDataReader.Close();
@@ -1456,7 +1456,7 @@ namespace KHelperFunctions
                                 {
                                     XmlNode root = doc.SelectSingleNode("/securedocument");
                                     XmlNode root1 = doc.SelectSingleNode("/securedocument");
-                                    int rejectedCount = 0;
+                                    int signedCount = 0;
                                     foreach (XmlNode schild in signatoryInfoNode)
                                     {
                                         XmlNode signflag = schild.SelectSingleNode("hassigned");
@@ -1465,12 +1465,12 @@ namespace KHelperFunctions
                                         {
                                             if (signflag.InnerText.Equals("Yes", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                rejectedCount++;
+                                                signedCount++;
                                             }
                                         }
                                     }
 
-                                    if (rejectedCount == signatoryInfoNode.Count - 1)
+                                    if (signedCount == signatoryInfoNode.Count - 1)
                                     {
                                         status = "Completed";
                                     }
@@ -1633,7 +1633,7 @@ namespace KHelperFunctions
                     mysqlDataReader = command.ExecuteReader();
                 if (mysqlDataReader.Read())
                 {
-                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                     if(mysqlDataReader != null)
                     {
                         mysqlDataReader.Close();
@@ -1668,20 +1668,20 @@ namespace KHelperFunctions
                                         bool readyToMove = false;
 
                                         XmlNode signatoryNode = metadataInfo.SelectSingleNode("signatories");
-                                        XmlNodeList signatoryInfo1 = signatoryNode.SelectNodes("signatoryinfo");
+                                        XmlNodeList signatoryInfoNode = signatoryNode.SelectNodes("signatoryinfo");
                                         List<SignatoryInfo> signatoryinfolist = new List<SignatoryInfo>();
                                         if (signtype.Equals("Parallel", StringComparison.OrdinalIgnoreCase))
                                         {
 
-                                            nextidtobeupdated = signatoryInfo1.Count;
+                                            nextidtobeupdated = signatoryInfoNode.Count;
                                         }
                                         else
                                         {
-                                            if (signatoryInfo1.Count > 0)
+                                            if (signatoryInfoNode.Count > 0)
                                             {
-                                                for (int index = 0; index < signatoryInfo1.Count; index++)
+                                                for (int index = 0; index < signatoryInfoNode.Count; index++)
                                                 {
-                                                    XmlNode sigininfonode = signatoryInfo1.Item(index);
+                                                    XmlNode sigininfonode = signatoryInfoNode.Item(index);
                                                     if (sigininfonode["signatoryname"] != null)
                                                     {
                                                         string name = sigininfonode["signatoryname"].InnerText;
@@ -1696,14 +1696,14 @@ namespace KHelperFunctions
                                             }
                                         }
                                         transaction = connection.BeginTransaction();
-                                        if (signatoryInfo1.Count > 0)
+                                        if (signatoryInfoNode.Count > 0)
                                         {
-                                            int val = 0;
+                                            int nextSignatoryIndex = 0;
                                             string nameOfNextSignatory = "";
                                             string metadatatobeupdated = "";
                                                 for (int index = 0; index <= nextidtobeupdated; index++)
                                                 {
-                                                    XmlNode sigininfonode = signatoryInfo1.Item(index);
+                                                    XmlNode sigininfonode = signatoryInfoNode.Item(index);
                                                     string name = string.Empty;
                                                     if (sigininfonode != null && sigininfonode["signatoryname"] != null)
                                                     {
@@ -1713,7 +1713,7 @@ namespace KHelperFunctions
                                                         signatoryinfolist.Add(new SignatoryInfo() { SignatoryName = name, 
                                                             SignatoryOrderforNotification = Convert.ToInt32(order) });
                                                     readyToMove = UpdateSignStatusofsignatoryForHybrid(name, strReferanceNo, strLoginId, false, 
-                                                            strHasDeclined, strDeclineReason, out val, connection, transaction,out nameOfNextSignatory,out metadatatobeupdated);
+                                                            strHasDeclined, strDeclineReason, out nextSignatoryIndex, connection, transaction,out nameOfNextSignatory,out metadatatobeupdated);
 
                                                     }
 
@@ -1721,15 +1721,15 @@ namespace KHelperFunctions
                                             
                                             if (readyToMove)
                                             {
-                                                if (val != 0 && signtype.Equals("sequential", StringComparison.OrdinalIgnoreCase)
-                                                    && signatoryInfo1.Count != val)
+                                                if (nextSignatoryIndex != 0 && signtype.Equals("sequential", StringComparison.OrdinalIgnoreCase)
+                                                    && signatoryInfoNode.Count != nextSignatoryIndex)
                                                 {
                                                     string strerror = "";
-                                                    XmlNode vnode1 = signatoryInfo1.Item(val);
+                                                    XmlNode nextSignatoryNode = signatoryInfoNode.Item(nextSignatoryIndex);
                                                     string nextsigname = string.Empty;
-                                                    if (vnode1 != null && vnode1["signatoryname"] != null)
+                                                    if (nextSignatoryNode != null && nextSignatoryNode["signatoryname"] != null)
                                                     {
-                                                        nextsigname = vnode1["signatoryname"].InnerText;
+                                                        nextsigname = nextSignatoryNode["signatoryname"].InnerText;
                                                     }
 
 
@@ -1835,18 +1835,18 @@ namespace KHelperFunctions
                     {
                         // read the data form the file into a byte array
                         byte[] data = new byte[fs.Length];
-                        int br = (int)fs.Length;
+                        int nBytesRemaining = (int)fs.Length;
                         int offset = 0;
-                        while (br > 0)
+                        while (nBytesRemaining > 0)
                         {
-                            int bytesRead = fs.Read(data, offset, br);
+                            int bytesRead = fs.Read(data, offset, nBytesRemaining);
                             if (bytesRead == 0)
                             {
                                 break;
                             }
 
                             offset += bytesRead;
-                            br -= bytesRead;
+                            nBytesRemaining -= bytesRead;
                         }
 
                         strGroupsXML = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
@@ -1874,7 +1874,7 @@ namespace KHelperFunctions
                                 {
                                     XmlNode root = doc.SelectSingleNode("/securedocument");
                                     XmlNode root1 = doc.SelectSingleNode("/securedocument");
-                                    int rejectedCount = 0;
+                                    int signedCount = 0;
                                     foreach (XmlNode schild in signatoryInfoNode)
                                     {
                                         XmlNode signflag = schild.SelectSingleNode("hassigned");
@@ -1883,12 +1883,12 @@ namespace KHelperFunctions
                                         {
                                             if (signflag.InnerText.Equals("Yes", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                rejectedCount++;
+                                                signedCount++;
                                             }
                                         }
                                     }
 
-                                    if (rejectedCount == signatoryInfoNode.Count - 1)
+                                    if (signedCount == signatoryInfoNode.Count - 1)
                                     {
                                         Status = "Completed";
                                     }
@@ -2008,7 +2008,7 @@ namespace KHelperFunctions
 
 
 
-        public static bool updateNextSignatory(string strReferanceNo, string Status, string strIndividualFolderPath, XmlNodeList signatoryInfo1, int signatoryindexToBeUpdated, string metadata,
+        public static bool updateNextSignatory(string strReferanceNo, string Status, string strIndividualFolderPath, XmlNodeList signatoryInfoNode, int signatoryindexToBeUpdated, string metadata,
             string signmethod,out string strError,MySqlConnection connection,MySqlTransaction transaction)
         {
             MySqlCommand command = null;
@@ -2020,13 +2020,13 @@ namespace KHelperFunctions
 
             try
             {
-                if (signatoryInfo1.Count != signatoryindexToBeUpdated && signmethod.Equals("Sequential", StringComparison.OrdinalIgnoreCase))
+                if (signatoryInfoNode.Count != signatoryindexToBeUpdated && signmethod.Equals("Sequential", StringComparison.OrdinalIgnoreCase))
                 {
                     if (Status.Equals("In Progress"))
                     {
 
-                        XmlNode vnode1 = signatoryInfo1[signatoryindexToBeUpdated];
-                        string name = vnode1.SelectSingleNode("signatoryname").InnerText;
+                        XmlNode nextSignatoryNode = signatoryInfoNode[signatoryindexToBeUpdated];
+                        string name = nextSignatoryNode.SelectSingleNode("signatoryname").InnerText;
 
                         name = name.ToLower();
 
@@ -2036,7 +2036,7 @@ namespace KHelperFunctions
                         mysqlDataReader = command.ExecuteReader();
                         if (mysqlDataReader.Read())
                         {
-                            string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                            string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                             string strGroupsXML = string.Empty;
                             if (!SymmIOS.Decrypt(fileTobeChecked, Constants.IOSEXCHANGE, ref strGroupsXML))
                             {
@@ -2068,8 +2068,7 @@ namespace KHelperFunctions
                                 {
                                     if (string.IsNullOrEmpty(strGroupsXML))
                                     {
-                                        string newcontent = "<securedocument><metadata>" + metadata + "</metadata></securedocument>";
-                                        content = newcontent;
+                                        content = "<securedocument><metadata>" + metadata + "</metadata></securedocument>";
                                         dofurthermodification = true;
                                     }
                                     else
@@ -2210,7 +2209,7 @@ namespace KHelperFunctions
                         mysqlDataReader = command.ExecuteReader();
                         if (mysqlDataReader.Read())
                         {
-                            string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                            string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                             string strGroupsXML = string.Empty;
                             if (mysqlDataReader != null)
                             {
@@ -2249,8 +2248,7 @@ namespace KHelperFunctions
                                 {
                                     if (string.IsNullOrEmpty(strGroupsXML))
                                     {
-                                        string newcontent = "<securedocument><metadata>" + metadata + "</metadata></securedocument>";
-                                        content = newcontent;
+                                        content = "<securedocument><metadata>" + metadata + "</metadata></securedocument>";
                                         dofurthermodification = true;
                                     }
                                     else
@@ -2490,7 +2488,7 @@ namespace KHelperFunctions
                     mysqlDataReader = command.ExecuteReader();
                     if (mysqlDataReader.Read())
                     {
-                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                         if (mysqlDataReader != null)
                         {
                             mysqlDataReader.Close();
@@ -2653,7 +2651,7 @@ namespace KHelperFunctions
                     mysqlDataReader = command.ExecuteReader();
                     if (mysqlDataReader.Read())
                     {
-                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                         if (mysqlDataReader != null)
                         {
                             mysqlDataReader.Close();
@@ -2977,7 +2975,7 @@ namespace KHelperFunctions
                     mysqlDataReader = command.ExecuteReader();
                     if (mysqlDataReader.Read())
                     {
-                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                         
                         string strGroupsXML = string.Empty;
                         if (!SymmIOS.Decrypt(fileTobeChecked, Constants.IOSEXCHANGE, ref strGroupsXML))
@@ -3010,8 +3008,7 @@ namespace KHelperFunctions
                             {
                                 if (string.IsNullOrEmpty(strGroupsXML))
                                 {
-                                    string newcontent = "<securedocument><metadata>" + xmlparameter + "</metadata></securedocument>";
-                                    content = newcontent;
+                                    content = "<securedocument><metadata>" + xmlparameter + "</metadata></securedocument>";
                                     dofurthermodification = true;
                                 }
                                 else
@@ -3251,7 +3248,7 @@ namespace KHelperFunctions
                                         for (int sindex = 0; sindex < signatoryInfoInfo.Count; sindex++)
                                         {
                                             XmlNode signatorySingleInfo = signatoryInfoInfo.Item(sindex);
-                                            string sigingaotryemail = signatorySingleInfo["signatoryname"].InnerText;
+                                            string signatoryEmail = signatorySingleInfo["signatoryname"].InnerText;
                                             string signstatusvalue = signatorySingleInfo["hassigned"].InnerText;
                                             if (signstatusvalue.ToLower().Equals("yes"))
                                             {
@@ -3322,19 +3319,19 @@ namespace KHelperFunctions
                                             for (int sindex = 0; sindex < signatoryInfoInfo.Count; sindex++)
                                             {
                                                 XmlNode signatorySingleInfo = signatoryInfoInfo.Item(sindex);
-                                                string sigingaotryemail = signatorySingleInfo["signatoryname"].InnerText;
-                                                sigingaotryemail = sigingaotryemail.ToLower();
+                                                string signatoryEmail = signatorySingleInfo["signatoryname"].InnerText;
+                                                signatoryEmail = signatoryEmail.ToLower();
 
-                                                string secureSignMetaDataFilePathsignatoryEmail = Path.Combine(strIndividualFolderPath, sigingaotryemail, "ToBeSigned", "metadata.xml");
+                                                string secureSignMetaDataFilePathsignatoryEmail = Path.Combine(strIndividualFolderPath, signatoryEmail, "ToBeSigned", "metadata.xml");
 
 
-                                                if (!Directory.Exists(Path.Combine(strIndividualFolderPath, sigingaotryemail)))
+                                                if (!Directory.Exists(Path.Combine(strIndividualFolderPath, signatoryEmail)))
                                                 {
-                                                    Directory.CreateDirectory(Path.Combine(strIndividualFolderPath, sigingaotryemail));
+                                                    Directory.CreateDirectory(Path.Combine(strIndividualFolderPath, signatoryEmail));
                                                 }
-                                                if (!Directory.Exists(Path.Combine(strIndividualFolderPath, sigingaotryemail, "ToBeSigned")))
+                                                if (!Directory.Exists(Path.Combine(strIndividualFolderPath, signatoryEmail, "ToBeSigned")))
                                                 {
-                                                    Directory.CreateDirectory(Path.Combine(strIndividualFolderPath, sigingaotryemail, "ToBeSigned"));
+                                                    Directory.CreateDirectory(Path.Combine(strIndividualFolderPath, signatoryEmail, "ToBeSigned"));
                                                 }
                                                 if (File.Exists(secureSignMetaDataFilePathsignatoryEmail))
                                                 {
@@ -3647,7 +3644,7 @@ namespace KHelperFunctions
             MySqlCommand command = null;
 
             string commandText = "";
-            string strname = "";
+            string strEphemeralIds = "";
             try
             {
 
@@ -3657,7 +3654,7 @@ namespace KHelperFunctions
                 mysqlDataReader = command.ExecuteReader();
                 while (mysqlDataReader.Read())
                 {
-                    strname = strname + "<ephemeral_id>" + mysqlDataReader["ephemeral_id"].ToString() + "</ephemeral_id>";
+                    strEphemeralIds = strEphemeralIds + "<ephemeral_id>" + mysqlDataReader["ephemeral_id"].ToString() + "</ephemeral_id>";
                 }
             }
             catch (Exception)
@@ -3676,7 +3673,7 @@ namespace KHelperFunctions
                     connection.Close();
                 }
             }
-            return strname;
+            return strEphemeralIds;
         }
 
         /// <summary>
@@ -3702,22 +3699,22 @@ namespace KHelperFunctions
                 command.Connection = connection;
                 MySqlParameter email = new MySqlParameter("?email", MySqlDbType.VarChar);
                 MySqlParameter actiontype = new MySqlParameter("?action", MySqlDbType.VarChar);                
-                MySqlParameter device_serial_number = new MySqlParameter("?machine_ip", MySqlDbType.VarChar);
-                MySqlParameter device_id = new MySqlParameter("?machine_name", MySqlDbType.VarChar);             
-                MySqlParameter platform_type = new MySqlParameter("?details", MySqlDbType.VarChar);              
+                MySqlParameter machine_ip_param = new MySqlParameter("?machine_ip", MySqlDbType.VarChar);
+                MySqlParameter machine_name_param = new MySqlParameter("?machine_name", MySqlDbType.VarChar);             
+                MySqlParameter details_param = new MySqlParameter("?details", MySqlDbType.VarChar);              
                 MySqlParameter action_date = new MySqlParameter("?action_date", MySqlDbType.DateTime);
                 email.Value = strLoginID;
                 actiontype.Value = action;
-                device_serial_number.Value = machine_ip;
-                device_id.Value = machine_name;
-                platform_type.Value = metadata;
+                machine_ip_param.Value = machine_ip;
+                machine_name_param.Value = machine_name;
+                details_param.Value = metadata;
                 
                 action_date.Value = DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss");
                 command.Parameters.Add(email);
                 command.Parameters.Add(actiontype);
-                command.Parameters.Add(device_serial_number);
-                command.Parameters.Add(device_id);
-                command.Parameters.Add(platform_type);
+                command.Parameters.Add(machine_ip_param);
+                command.Parameters.Add(machine_name_param);
+                command.Parameters.Add(details_param);
                 command.Parameters.Add(action_date);
                 int affectedrows = command.ExecuteNonQuery();
                 if (affectedrows > 0)
@@ -3771,22 +3768,22 @@ namespace KHelperFunctions
                 command.Connection = connection;
                 MySqlParameter email = new MySqlParameter("?email", MySqlDbType.VarChar);
                 MySqlParameter actiontype = new MySqlParameter("?action", MySqlDbType.VarChar);
-                MySqlParameter device_serial_number = new MySqlParameter("?machine_ip", MySqlDbType.VarChar);
-                MySqlParameter device_id = new MySqlParameter("?machine_name", MySqlDbType.VarChar);
-                MySqlParameter platform_type = new MySqlParameter("?details", MySqlDbType.VarChar);
+                MySqlParameter machine_ip_param = new MySqlParameter("?machine_ip", MySqlDbType.VarChar);
+                MySqlParameter machine_name_param = new MySqlParameter("?machine_name", MySqlDbType.VarChar);
+                MySqlParameter details_param = new MySqlParameter("?details", MySqlDbType.VarChar);
                 MySqlParameter action_date = new MySqlParameter("?action_date", MySqlDbType.DateTime);
                 email.Value = strLoginID;
                 actiontype.Value = action;
-                device_serial_number.Value = machine_ip;
-                device_id.Value = machine_name;
-                platform_type.Value = metadata;
+                machine_ip_param.Value = machine_ip;
+                machine_name_param.Value = machine_name;
+                details_param.Value = metadata;
 
                 action_date.Value = DateTime.UtcNow.ToString("yyyy/MM/dd HH:mm:ss");
                 command.Parameters.Add(email);
                 command.Parameters.Add(actiontype);
-                command.Parameters.Add(device_serial_number);
-                command.Parameters.Add(device_id);
-                command.Parameters.Add(platform_type);
+                command.Parameters.Add(machine_ip_param);
+                command.Parameters.Add(machine_name_param);
+                command.Parameters.Add(details_param);
                 command.Parameters.Add(action_date);
                 int affectedrows = command.ExecuteNonQuery();
                 if (affectedrows > 0)
@@ -3845,7 +3842,7 @@ namespace KHelperFunctions
                 mysqlDataReader = command.ExecuteReader();
                 if (mysqlDataReader.Read())
                 {
-                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                     if (mysqlDataReader != null)
                     {
                         mysqlDataReader.Close();
@@ -3881,19 +3878,19 @@ namespace KHelperFunctions
                                         bool readyToMove = false;
 
                                         XmlNode signatoryNode = metadataInfo.SelectSingleNode("signatories");
-                                        XmlNodeList signatoryInfo1 = signatoryNode.SelectNodes("signatoryinfo");
+                                        XmlNodeList signatoryInfoNode = signatoryNode.SelectNodes("signatoryinfo");
                                         List<SignatoryInfo> signatoryinfolist = new List<SignatoryInfo>();
                                         if (signtype.Equals("Parallel", StringComparison.OrdinalIgnoreCase))
                                         {
-                                            nextidtobeupdated = signatoryInfo1.Count;
+                                            nextidtobeupdated = signatoryInfoNode.Count;
                                         }
                                         else
                                         {
-                                            if (signatoryInfo1.Count > 0)
+                                            if (signatoryInfoNode.Count > 0)
                                             {
-                                                for (int index = 0; index < signatoryInfo1.Count; index++)
+                                                for (int index = 0; index < signatoryInfoNode.Count; index++)
                                                 {
-                                                    XmlNode sigininfonode = signatoryInfo1.Item(index);
+                                                    XmlNode sigininfonode = signatoryInfoNode.Item(index);
                                                     if (sigininfonode["signatoryname"] != null)
                                                     {
                                                         string name = sigininfonode["signatoryname"].InnerText;
@@ -3913,14 +3910,14 @@ namespace KHelperFunctions
                                             mysqlDataReader = null;
                                         }
                                         transaction = connection.BeginTransaction();
-                                        if (signatoryInfo1.Count > 0)
+                                        if (signatoryInfoNode.Count > 0)
                                         {
-                                            int val = 0;
+                                            int nextSignatoryIndex = 0;
                                             string nameOfNextSignatory = "";
                                             string metadatatobeupdated = "";
                                             for (int index = 0; index <= nextidtobeupdated; index++)
                                             {
-                                                XmlNode sigininfonode = signatoryInfo1.Item(index);
+                                                XmlNode sigininfonode = signatoryInfoNode.Item(index);
                                                 string name = string.Empty;
                                                 if (sigininfonode != null && sigininfonode["signatoryname"] != null)
                                                 {
@@ -3938,7 +3935,7 @@ namespace KHelperFunctions
                                                         mysqlDataReader = null;
                                                     }
                                                     readyToMove = UpdateSignStatusofsignatoryFromOwnerService(name, strReferanceNo, strLoginId, false,
-                                                            strHasDeclined, strDeclineReason, out val, connection, transaction, out nameOfNextSignatory, out metadatatobeupdated);
+                                                            strHasDeclined, strDeclineReason, out nextSignatoryIndex, connection, transaction, out nameOfNextSignatory, out metadatatobeupdated);
 
                                                 }
 
@@ -3946,15 +3943,15 @@ namespace KHelperFunctions
 
                                             if (readyToMove)
                                             {
-                                                if (val != 0 && signtype.Equals("sequential", StringComparison.OrdinalIgnoreCase)
-                                                    && signatoryInfo1.Count != val)
+                                                if (nextSignatoryIndex != 0 && signtype.Equals("sequential", StringComparison.OrdinalIgnoreCase)
+                                                    && signatoryInfoNode.Count != nextSignatoryIndex)
                                                 {
                                                     string strerror = "";
-                                                    XmlNode vnode1 = signatoryInfo1.Item(val);
+                                                    XmlNode nextSignatoryNode = signatoryInfoNode.Item(nextSignatoryIndex);
                                                     string nextsigname = string.Empty;
-                                                    if (vnode1 != null && vnode1["signatoryname"] != null)
+                                                    if (nextSignatoryNode != null && nextSignatoryNode["signatoryname"] != null)
                                                     {
-                                                        nextsigname = vnode1["signatoryname"].InnerText;
+                                                        nextsigname = nextSignatoryNode["signatoryname"].InnerText;
                                                     }
                                                     if (mysqlDataReader != null)
                                                     {
@@ -4077,7 +4074,7 @@ namespace KHelperFunctions
 
                 if (mysqlDataReader.Read())
                 {
-                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                     if (mysqlDataReader != null)
                     {
                         mysqlDataReader.Close();
@@ -4109,7 +4106,7 @@ namespace KHelperFunctions
                                 {
                                     XmlNode root = doc.SelectSingleNode("/securedocument");
                                     XmlNode root1 = doc.SelectSingleNode("/securedocument");
-                                    int rejectedCount = 0;
+                                    int signedCount = 0;
                                     foreach (XmlNode schild in signatoryInfoNode)
                                     {
                                         XmlNode signflag = schild.SelectSingleNode("hassigned");
@@ -4118,12 +4115,12 @@ namespace KHelperFunctions
                                         {
                                             if (signflag.InnerText.Equals("Yes", StringComparison.OrdinalIgnoreCase))
                                             {
-                                                rejectedCount++;
+                                                signedCount++;
                                             }
                                         }
                                     }
 
-                                    if (rejectedCount == signatoryInfoNode.Count - 1)
+                                    if (signedCount == signatoryInfoNode.Count - 1)
                                     {
                                         status = "Completed";
                                     }
@@ -4299,7 +4296,7 @@ namespace KHelperFunctions
                 mysqlDataReader = command.ExecuteReader();
                 if (mysqlDataReader.Read())
                 {
-                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                    string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                     string strGroupsXML = string.Empty;
                     if (mysqlDataReader != null)
                     {
@@ -4338,8 +4335,7 @@ namespace KHelperFunctions
                         {
                             if (string.IsNullOrEmpty(strGroupsXML))
                             {
-                                string newcontent = "<securedocument><metadata>" + metadata + "</metadata></securedocument>";
-                                content = newcontent;
+                                content = "<securedocument><metadata>" + metadata + "</metadata></securedocument>";
                                 dofurthermodification = true;
                             }
                             else
@@ -4598,7 +4594,7 @@ namespace KHelperFunctions
                     mysqlDataReader = command.ExecuteReader();
                     if (mysqlDataReader.Read())
                     {
-                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]).ToString();
+                        string fileTobeChecked = System.Text.Encoding.UTF8.GetString((byte[])mysqlDataReader["metadata"]);
                         if (mysqlDataReader != null)
                         {
                             mysqlDataReader.Close();
