@@ -76,23 +76,23 @@ namespace KHelperFunctions
         /// <returns></returns>
         public byte[] ReadAllBytes(string strFilename)
         {
-            byte[] strText = null;
+            byte[] arrBytes = null;
             m_strError = "";
             try
             {
-                strText = System.IO.File.ReadAllBytes(strFilename);
+                arrBytes = System.IO.File.ReadAllBytes(strFilename);
             }
             catch (Exception exp)
             {
                 KHelper.fnCaptureLogsToModuleFile("Failed to ReadAllBytes of file " + strFilename + ", Exception : " + exp.Message, "DBKeyManager");
                 m_strError = exp.Message;
-                strText = null;
+                arrBytes = null;
             }
             finally
             {
                 
             }
-            return strText;
+            return arrBytes;
         }
 
 

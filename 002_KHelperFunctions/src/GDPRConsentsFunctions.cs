@@ -34,7 +34,7 @@ namespace KHelperFunctions
                 {
                     uiAppFolder = uiAppFolder + "\\";
                 }
-                var strconfigFilePath = uiAppFolder = uiAppFolder + "QuatefenConfig.xml";
+                string strconfigFilePath = uiAppFolder + "QuatefenConfig.xml";
                 KConfigMgr oKConfigMgr = new KConfigMgr(strconfigFilePath, true);
                 strGssFolderPath = oKConfigMgr.fnGetStringValue("gss", "gssfolderpath", "");
 
@@ -94,7 +94,7 @@ namespace KHelperFunctions
 
                 // UTC time in the invariant culture, e.g. "2024/03/05 14:07:09", so the stored
                 // format does not depend on the server locale.
-                string placeholder = DateTime.UtcNow.ToString("yyyy\\/MM\\/dd HH\\:mm\\:ss", CultureInfo.InvariantCulture);
+                string strModified = DateTime.UtcNow.ToString("yyyy\\/MM\\/dd HH\\:mm\\:ss", CultureInfo.InvariantCulture);
 
                 if (isNew)
                 {
@@ -111,7 +111,7 @@ namespace KHelperFunctions
                 cmd.Parameters.AddWithValue("@email", email);
                 cmd.Parameters.AddWithValue("@lowerEmail", email.ToLower());
                 cmd.Parameters.AddWithValue("@metadata", info);
-                cmd.Parameters.AddWithValue("@modified", placeholder);
+                cmd.Parameters.AddWithValue("@modified", strModified);
 
                 // True when at least one row was changed; an update can touch several rows if
                 // emails that differ only in case exist.

@@ -565,11 +565,11 @@ namespace KHelperFunctions
                 {
                     // The metadata column is cast directly to byte[]. A DBNull value would throw
                     // InvalidCastException here, which the catch reports through strerror.
-                    object dummyVal = DBReader["metadata"];
+                    object objMetadata = DBReader["metadata"];
                     string metadataVal = "";
-                    if (dummyVal != null)
+                    if (objMetadata != null)
                     {
-                        byte[] metadataBytes = (byte[])dummyVal;
+                        byte[] metadataBytes = (byte[])objMetadata;
                         if (metadataBytes != null && metadataBytes.Length > 0)
                         {
                             metadataVal = Encoding.UTF8.GetString(metadataBytes);
@@ -625,7 +625,7 @@ namespace KHelperFunctions
 
                                         strquery = "UPDATE gdpr_user_company_info SET metadata=@metadata,modified=@modified  WHERE Lower(email)=Lower(@email)";
                                         DbCommand = new MySql.Data.MySqlClient.MySqlCommand(strquery, connection);
-                                        byte[] strgetEncryptedString = System.Text.Encoding.UTF8.GetBytes(strXmlData);
+                                        byte[] arrEncryptedBytes = System.Text.Encoding.UTF8.GetBytes(strXmlData);
 
                                         DbCommand = new MySql.Data.MySqlClient.MySqlCommand();
                                         DbCommand.Connection = connection;
@@ -633,21 +633,21 @@ namespace KHelperFunctions
 
                                         MySql.Data.MySqlClient.MySqlParameter paramemail = new MySql.Data.MySqlClient.MySqlParameter("@email", MySql.Data.MySqlClient.MySqlDbType.VarChar);
                                         MySql.Data.MySqlClient.MySqlParameter parammodified = new MySql.Data.MySqlClient.MySqlParameter("@modified", MySql.Data.MySqlClient.MySqlDbType.DateTime);
-                                        MySql.Data.MySqlClient.MySqlParameter parammetadata = new MySql.Data.MySqlClient.MySqlParameter("@metadata", MySql.Data.MySqlClient.MySqlDbType.LongBlob, strgetEncryptedString.Length);
+                                        MySql.Data.MySqlClient.MySqlParameter parammetadata = new MySql.Data.MySqlClient.MySqlParameter("@metadata", MySql.Data.MySqlClient.MySqlDbType.LongBlob, arrEncryptedBytes.Length);
 
                                         paramemail.Value = emailid;
                                         // The modified time is passed as a formatted local-time
                                         // string and left to MySQL to parse as DATETIME.
                                         parammodified.Value = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                                        parammetadata.Value = strgetEncryptedString;
+                                        parammetadata.Value = arrEncryptedBytes;
 
                                         DbCommand.Parameters.Add(paramemail);
                                         DbCommand.Parameters.Add(parammodified);
                                         DbCommand.Parameters.Add(parammetadata);
 
-                                        var strret = DbCommand.ExecuteNonQuery();
+                                        var nRowsAffected = DbCommand.ExecuteNonQuery();
 
-                                        if (strret >= 1)
+                                        if (nRowsAffected >= 1)
                                         {
                                             boolReturnvalue = true;
                                         }
@@ -775,11 +775,11 @@ namespace KHelperFunctions
                         {
                             foreach (XmlNode xNode in xmlNodeList)
                             {
-                                XmlNode xmlEmail = xNode.SelectSingleNode("label");
-                                if (xmlEmail != null)
+                                XmlNode xmlStoredLabel = xNode.SelectSingleNode("label");
+                                if (xmlStoredLabel != null)
                                 {
-                                    string xmlemailid = xmlEmail.InnerText;
-                                    if (xmlemailid.Equals(field_label, StringComparison.OrdinalIgnoreCase))
+                                    string strStoredLabel = xmlStoredLabel.InnerText;
+                                    if (strStoredLabel.Equals(field_label, StringComparison.OrdinalIgnoreCase))
                                     {
                                         strerror = "Custom field already exists.";
                                         return boolResult;
@@ -1067,10 +1067,10 @@ namespace KHelperFunctions
                     {
                         for (int p = 0; p < xmlNodeList.Count; p++)
                         {
-                            XmlNode xmlNodeuser = xmlNodeList.Item(p);
-                            if (xmlNodeuser["label"] != null)
+                            XmlNode xmlNodecustomfield = xmlNodeList.Item(p);
+                            if (xmlNodecustomfield["label"] != null)
                             {
-                                string strchklabel = xmlNodeuser["label"].InnerText;
+                                string strchklabel = xmlNodecustomfield["label"].InnerText;
                                 // Labels match case-insensitively, the same way AddCustomField
                                 // detects duplicates.
                                 if (strchklabel.Equals(strlabel, StringComparison.OrdinalIgnoreCase))
@@ -1080,17 +1080,17 @@ namespace KHelperFunctions
                                     XmlNode xmlNodeNew = xmldoc.SelectSingleNode("/fieldlist");
 
 
-                                    XmlNode xmlnewuser = xmlNodeuser;
-                                    XmlNode xmloldnode = xmlNodeuser;
-                                    if (xmlnewuser != null)
+                                    XmlNode xmlnewfield = xmlNodecustomfield;
+                                    XmlNode xmloldnode = xmlNodecustomfield;
+                                    if (xmlnewfield != null)
                                     {
                                         // The whole content of the matched customfield is replaced
                                         // with the caller's raw XML fragment. Children the
                                         // fragment leaves out, such as createdon or
                                         // consents_count, are dropped. A fragment that is not well
                                         // formed throws and nothing is saved.
-                                        xmlnewuser.InnerXml = strxml;
-                                        xmlNodeNew.ReplaceChild(xmlnewuser, xmloldnode);
+                                        xmlnewfield.InnerXml = strxml;
+                                        xmlNodeNew.ReplaceChild(xmlnewfield, xmloldnode);
                                         xmldoc.ReplaceChild(xmlNodeNew, xmlNodeOriginal);
                                         xmldoc.Save(strFilePath);
                                         KHelper.EncryptFileData(strFilePath);
@@ -1204,7 +1204,7 @@ namespace KHelperFunctions
         /// <returns></returns>
         public static bool GetAllGdprGroups(string strloginid, MySql.Data.MySqlClient.MySqlConnection connection, out string strError, out string strResult)
         {
-            bool strreturnvalue = false;
+            bool boolReturnvalue = false;
             strError = "";
             strResult = string.Empty;
             MySql.Data.MySqlClient.MySqlDataReader DBReader = null;
@@ -1251,7 +1251,6 @@ namespace KHelperFunctions
                 while (DBReader.Read())
                 {
                     strGroupId = DBReader[0].ToString();
-                    string strGroupId1 = DBReader[0].ToString();
                     // Rows for a group arrive next to each other (ordered by gId). A new gId closes
                     // the previous groupinfo element (after the first one) and opens a new one;
                     // each row then adds one member. For example, rows (1,a), (1,b), (2,c) produce
@@ -1271,7 +1270,7 @@ namespace KHelperFunctions
                     strResult += "<member>" + SecurityElement.Escape(DBReader[3].ToString()) + "</member>";
                 }
                 strResult += "</members></groupinfo></grouplist>";
-                strreturnvalue = true;
+                boolReturnvalue = true;
             }
             catch (Exception ex)
             {
@@ -1291,7 +1290,7 @@ namespace KHelperFunctions
                     strGroupIdArray.Clear();
                 }
             }
-            return strreturnvalue;
+            return boolReturnvalue;
 
         }
 
@@ -1458,11 +1457,11 @@ namespace KHelperFunctions
                             {
                                 // The duplicate check compares each stored file name with the
                                 // new file name.
-                                XmlNode xmlEmail = xNode.SelectSingleNode("name");
-                                if (xmlEmail != null)
+                                XmlNode xmlStoredName = xNode.SelectSingleNode("name");
+                                if (xmlStoredName != null)
                                 {
-                                    string xmlemailid = xmlEmail.InnerText;
-                                    if (xmlemailid.Equals(name, StringComparison.OrdinalIgnoreCase))
+                                    string strStoredName = xmlStoredName.InnerText;
+                                    if (strStoredName.Equals(name, StringComparison.OrdinalIgnoreCase))
                                     {
                                         strerror = "File already Exists";
                                         return boolResult;
@@ -1721,14 +1720,14 @@ namespace KHelperFunctions
                             bool boolFlag = false;
                             foreach (XmlNode xNode in xmlNodeList)
                             {
-                                XmlNode xmlEmail = xNode.SelectSingleNode("refno");
+                                XmlNode xmlrefno = xNode.SelectSingleNode("refno");
                                 XmlNode xmlListOriginal = xmldoc.SelectSingleNode("/filelist");
                                 XmlNode xmlListNew = xmldoc.SelectSingleNode("/filelist");
 
-                                if (xmlEmail != null)
+                                if (xmlrefno != null)
                                 {
-                                    string xmlemailid = xmlEmail.InnerText;
-                                    if (xmlemailid.Equals(refno, StringComparison.OrdinalIgnoreCase))
+                                    string strrefno = xmlrefno.InnerText;
+                                    if (strrefno.Equals(refno, StringComparison.OrdinalIgnoreCase))
                                     {
                                         boolFlag = true;
                                         xmlListNew.RemoveChild(xNode);
@@ -1807,14 +1806,14 @@ namespace KHelperFunctions
                             foreach (XmlNode xNode in xmlNodeList)
                             {
                                 XmlNode xNode1 = xNode;
-                                XmlNode xmlEmail = xNode.SelectSingleNode("refno");
+                                XmlNode xmlrefno = xNode.SelectSingleNode("refno");
                                 XmlNode xmlListOriginal = xmldoc.SelectSingleNode("/filelist");
                                 XmlNode xmlListNew = xmldoc.SelectSingleNode("/filelist");
 
-                                if (xmlEmail != null)
+                                if (xmlrefno != null)
                                 {
-                                    string xmlemailid = xmlEmail.InnerText;
-                                    if (xmlemailid.Equals(refno, StringComparison.OrdinalIgnoreCase))
+                                    string strrefno = xmlrefno.InnerText;
+                                    if (strrefno.Equals(refno, StringComparison.OrdinalIgnoreCase))
                                     {
                                         bool edited = false;
                                         boolFlag = true;
@@ -1902,23 +1901,23 @@ namespace KHelperFunctions
                                         }
                                         else
                                         {
-                                            XmlNode xmlnoderequestref = xmldoc.CreateNode(XmlNodeType.Element, "isrequestpending", null);
-                                            xmlnoderequestref.InnerText = isrequestpending.ToString();
-                                            xNode.AppendChild(xmlnoderequestref);
+                                            XmlNode xmlnodeisrequestpending = xmldoc.CreateNode(XmlNodeType.Element, "isrequestpending", null);
+                                            xmlnodeisrequestpending.InnerText = isrequestpending.ToString();
+                                            xNode.AppendChild(xmlnodeisrequestpending);
                                             edited = true;
                                         }
 
 
                                         if (edited)
                                         {
-                                            XmlNode createdon = xNode.SelectSingleNode("modifeidon");
-                                            XmlNode createdonNew = xNode.SelectSingleNode("modifeidon");
+                                            XmlNode xmlmodifiedon = xNode.SelectSingleNode("modifeidon");
+                                            XmlNode xmlmodifiedonNew = xNode.SelectSingleNode("modifeidon");
                                             // Older entries without a modifeidon element keep
                                             // none; one is not created here.
-                                            if (createdon != null)
+                                            if (xmlmodifiedon != null)
                                             {
-                                                createdon.InnerText = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                                                xNode.ReplaceChild(createdon, createdonNew);
+                                                xmlmodifiedon.InnerText = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
+                                                xNode.ReplaceChild(xmlmodifiedon, xmlmodifiedonNew);
 
                                             }
 
@@ -2039,11 +2038,11 @@ namespace KHelperFunctions
                 DateTime dt = DateTime.Now;
                 if (DBReader.Read())
                 {
-                    object dummyVal = DBReader["metadata"];
+                    object objMetadata = DBReader["metadata"];
                     string metadataVal = "";
-                    if (dummyVal != null && dummyVal != DBNull.Value)
+                    if (objMetadata != null && objMetadata != DBNull.Value)
                     {
-                        byte[] metadataBytes = (byte[])dummyVal;
+                        byte[] metadataBytes = (byte[])objMetadata;
                         if (metadataBytes != null && metadataBytes.Length > 0)
                         {
                             metadataVal = Encoding.UTF8.GetString(metadataBytes);
@@ -2080,13 +2079,13 @@ namespace KHelperFunctions
                         {
                             foreach (XmlNode xNode in xmlNodeList)
                             {
-                                XmlNode xmlEmail = xNode.SelectSingleNode("companyname");
-                                if (xmlEmail != null)
+                                XmlNode xmlcompanyname = xNode.SelectSingleNode("companyname");
+                                if (xmlcompanyname != null)
                                 {
-                                    string xmlemailid = xmlEmail.InnerText;
+                                    string strcompanyname = xmlcompanyname.InnerText;
                                     // The duplicate check compares each stored companyname with
                                     // the new company name.
-                                    if (xmlemailid.Equals(name, StringComparison.OrdinalIgnoreCase))
+                                    if (strcompanyname.Equals(name, StringComparison.OrdinalIgnoreCase))
                                     {
                                         strerror = "company already Exists";
                                         return boolResult;
@@ -2136,7 +2135,7 @@ namespace KHelperFunctions
                             string strXmlData = KSecure.SymmIOS.Encrypt(companyxml, KSecure.Constants.IOSEXCHANGE);
                             strquery = "UPDATE gdpr_user_company_info SET metadata=@metadata,modified=@modified WHERE Lower(email)=Lower(@email)";
                             DbCommand = new MySql.Data.MySqlClient.MySqlCommand(strquery, connection);
-                            byte[] strgetEncryptedString = System.Text.Encoding.UTF8.GetBytes(strXmlData);
+                            byte[] arrEncryptedBytes = System.Text.Encoding.UTF8.GetBytes(strXmlData);
 
                             DbCommand = new MySql.Data.MySqlClient.MySqlCommand();
                             DbCommand.Connection = connection;
@@ -2144,22 +2143,22 @@ namespace KHelperFunctions
 
                             MySql.Data.MySqlClient.MySqlParameter paramemail = new MySql.Data.MySqlClient.MySqlParameter("@email", MySql.Data.MySqlClient.MySqlDbType.VarChar);
                             MySql.Data.MySqlClient.MySqlParameter parammodified = new MySql.Data.MySqlClient.MySqlParameter("@modified", MySql.Data.MySqlClient.MySqlDbType.DateTime);
-                            MySql.Data.MySqlClient.MySqlParameter parammetadata = new MySql.Data.MySqlClient.MySqlParameter("@metadata", MySql.Data.MySqlClient.MySqlDbType.LongBlob, strgetEncryptedString.Length);
+                            MySql.Data.MySqlClient.MySqlParameter parammetadata = new MySql.Data.MySqlClient.MySqlParameter("@metadata", MySql.Data.MySqlClient.MySqlDbType.LongBlob, arrEncryptedBytes.Length);
 
                             paramemail.Value = emailid;
                             parammodified.Value = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                            parammetadata.Value = strgetEncryptedString;
+                            parammetadata.Value = arrEncryptedBytes;
 
                             DbCommand.Parameters.Add(paramemail);
                             DbCommand.Parameters.Add(parammodified);
                             DbCommand.Parameters.Add(parammetadata);
 
-                            var strret = DbCommand.ExecuteNonQuery();
+                            var nRowsAffected = DbCommand.ExecuteNonQuery();
 
                             // The update affects one row per matching email. A count of 0 means
                             // the row vanished between the read and the write, and the method
                             // reports false.
-                            if (strret >= 1)
+                            if (nRowsAffected >= 1)
                             {
                                 boolResult = true;
                             }
@@ -2184,7 +2183,7 @@ namespace KHelperFunctions
                     xmldoc.AppendChild(xmlnodeCompanyList);
 
                     string strXmlData = KSecure.SymmIOS.Encrypt(xmldoc.InnerXml, KSecure.Constants.IOSEXCHANGE);
-                    byte[] strgetEncryptedString = System.Text.Encoding.UTF8.GetBytes(strXmlData);
+                    byte[] arrEncryptedBytes = System.Text.Encoding.UTF8.GetBytes(strXmlData);
 
                     DbCommand = new MySql.Data.MySqlClient.MySqlCommand();
                     DbCommand.Connection = connection;
@@ -2194,18 +2193,18 @@ namespace KHelperFunctions
                     DbCommand.CommandText = strquery;
                     MySql.Data.MySqlClient.MySqlParameter paramemail = new MySql.Data.MySqlClient.MySqlParameter("?email", MySql.Data.MySqlClient.MySqlDbType.VarChar);
                     MySql.Data.MySqlClient.MySqlParameter parammodified = new MySql.Data.MySqlClient.MySqlParameter("?modified", MySql.Data.MySqlClient.MySqlDbType.DateTime);
-                    MySql.Data.MySqlClient.MySqlParameter parammetadata = new MySql.Data.MySqlClient.MySqlParameter("?metadata", MySql.Data.MySqlClient.MySqlDbType.LongBlob, strgetEncryptedString.Length);
+                    MySql.Data.MySqlClient.MySqlParameter parammetadata = new MySql.Data.MySqlClient.MySqlParameter("?metadata", MySql.Data.MySqlClient.MySqlDbType.LongBlob, arrEncryptedBytes.Length);
 
                     paramemail.Value = emailid;
                     parammodified.Value = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                    parammetadata.Value = strgetEncryptedString;
+                    parammetadata.Value = arrEncryptedBytes;
 
                     DbCommand.Parameters.Add(paramemail);
                     DbCommand.Parameters.Add(parammodified);
                     DbCommand.Parameters.Add(parammetadata);
 
-                    var strret = DbCommand.ExecuteNonQuery();
-                    if (strret > 0)
+                    var nRowsAffected = DbCommand.ExecuteNonQuery();
+                    if (nRowsAffected > 0)
                     {
                         boolResult = true;
                     }
@@ -2292,11 +2291,11 @@ namespace KHelperFunctions
                 DBReader = DbCommand.ExecuteReader();
                 if (DBReader.Read())
                 {
-                    object dummyVal = DBReader["metadata"];
+                    object objMetadata = DBReader["metadata"];
                     string metadataVal = "";
-                    if (dummyVal != null && dummyVal != DBNull.Value)
+                    if (objMetadata != null && objMetadata != DBNull.Value)
                     {
-                        byte[] metadataBytes = (byte[])dummyVal;
+                        byte[] metadataBytes = (byte[])objMetadata;
                         if (metadataBytes != null && metadataBytes.Length > 0)
                         {
                             metadataVal = Encoding.UTF8.GetString(metadataBytes);
@@ -2843,9 +2842,9 @@ namespace KHelperFunctions
                 {
                     // Only group names are returned, each trimmed and wrapped in its own name
                     // element directly under grouplist.
-                    string strGroupId = DBReader[0].ToString().Trim();
+                    string strGroupName = DBReader[0].ToString().Trim();
 
-                    strResult += "<name>" + SecurityElement.Escape(strGroupId) + "</name>";
+                    strResult += "<name>" + SecurityElement.Escape(strGroupName) + "</name>";
                 }
                 strResult += "</grouplist>";
                 boolReturnvalue = true;
@@ -2907,20 +2906,20 @@ namespace KHelperFunctions
                     {
                         for (int p = 0; p < xmlNodeList.Count; p++)
                         {
-                            XmlNode xmlNodeuser = xmlNodeList.Item(p);
-                            if (xmlNodeuser["refno"] != null)
+                            XmlNode xmlNoderequest = xmlNodeList.Item(p);
+                            if (xmlNoderequest["refno"] != null)
                             {
-                                string strchklabel = xmlNodeuser["refno"].InnerText;
+                                string strchkrefno = xmlNoderequest["refno"].InnerText;
                                 // The reference number is compared ordinally and case-sensitively
                                 // here. The lookups by refno in the file-info methods ignore case
                                 // instead.
-                                if (strchklabel.Equals(sRefNo))
+                                if (strchkrefno.Equals(sRefNo))
                                 {
                                     XmlNode xmlNodeOriginal = xmldoc.SelectSingleNode("/requests");
                                     XmlNode xmlNodeNew = xmldoc.SelectSingleNode("/requests");
-                                    XmlNode xmlnewuser = xmlNodeuser;
-                                    XmlNode xmloldnode = xmlNodeuser;
-                                    if (xmlnewuser != null)
+                                    XmlNode xmlnewrequest = xmlNoderequest;
+                                    XmlNode xmloldnode = xmlNoderequest;
+                                    if (xmlnewrequest != null)
                                     {
                                         // The request's status is written by position, not by
                                         // name: it goes into the sixth child of the matched
@@ -2929,8 +2928,8 @@ namespace KHelperFunctions
                                         // status, so index 5 lands on status. Inserting or
                                         // reordering children there would change which element
                                         // this line overwrites.
-                                        xmlnewuser.ChildNodes[5].InnerText = sStatus;
-                                        xmlNodeNew.ReplaceChild(xmlnewuser, xmloldnode);
+                                        xmlnewrequest.ChildNodes[5].InnerText = sStatus;
+                                        xmlNodeNew.ReplaceChild(xmlnewrequest, xmloldnode);
                                         xmldoc.ReplaceChild(xmlNodeNew, xmlNodeOriginal);
 
                                         xmldoc.Save(sGDPRRequestsXML);

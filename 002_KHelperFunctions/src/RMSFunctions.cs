@@ -96,15 +96,14 @@ namespace KHelperFunctions
                             foreach (XmlNode xmlnode in xmlnodelist)
                             {
                                 XmlNode xmlnoderef = xmlnode;
-                                XmlNode requester = xmlnode.SelectSingleNode("gxkid");
-                                // Despite its name, this node holds the status element. When a
-                                // request has no status element, reading InnerText below throws,
+                                XmlNode storedgxkidnode = xmlnode.SelectSingleNode("gxkid");
+                                // When a request has no status element, reading InnerText below throws,
                                 // and the whole add fails through the catch.
-                                XmlNode requesteremail = xmlnode.SelectSingleNode("status");
-                                string emailofrequesterfromxml = string.Empty;
-                                if (requester != null)
+                                XmlNode storedstatusnode = xmlnode.SelectSingleNode("status");
+                                string gxkidfromxml = string.Empty;
+                                if (storedgxkidnode != null)
                                 {
-                                    emailofrequesterfromxml = requester.InnerText;
+                                    gxkidfromxml = storedgxkidnode.InnerText;
                                 }
 
                                 XmlNode requestedemails = xmlnode.SelectSingleNode("emails");
@@ -115,16 +114,16 @@ namespace KHelperFunctions
                                     strrequestedemailsfromxml = requestedemails.InnerText;
                                 }
 
-                                string strstatusfromxml = requesteremail.InnerText;
+                                string strstatusfromxml = storedstatusnode.InnerText;
 
-                                XmlNode reqeusterfromxml = xmlnode.SelectSingleNode("requester");
+                                XmlNode requesternode = xmlnode.SelectSingleNode("requester");
                                 string requesterfromxml = string.Empty;
-                                if (reqeusterfromxml != null)
+                                if (requesternode != null)
                                 {
-                                    requesterfromxml = reqeusterfromxml.InnerText;
+                                    requesterfromxml = requesternode.InnerText;
                                 }
                                 //The requester in the file and requester in the xml node should be the same
-                                if (emailofrequesterfromxml.Equals(gxkid, StringComparison.OrdinalIgnoreCase) && !strstatusfromxml.Equals("Denied",StringComparison.OrdinalIgnoreCase) && requesterfromxml.Equals(strRequester,StringComparison.OrdinalIgnoreCase))
+                                if (gxkidfromxml.Equals(gxkid, StringComparison.OrdinalIgnoreCase) && !strstatusfromxml.Equals("Denied",StringComparison.OrdinalIgnoreCase) && requesterfromxml.Equals(strRequester,StringComparison.OrdinalIgnoreCase))
                                 {
                                     int matchedemailscount = 0;
                                     if (!string.IsNullOrEmpty(strrequestedemailsfromxml))
@@ -639,9 +638,9 @@ namespace KHelperFunctions
 
                                 // InnerXml drops the wrapping request element, so the row is
                                 // stored again in the same unwrapped form it was read in.
-                                string strencryptedxmlsource = xmlnode.InnerXml;
+                                string strxmlsource = xmlnode.InnerXml;
 
-                                string encxmlsource = SymmIOS.Encrypt(strencryptedxmlsource, KSecure.Constants.IOSEXCHANGE);
+                                string encxmlsource = SymmIOS.Encrypt(strxmlsource, KSecure.Constants.IOSEXCHANGE);
 
 
                                 // The stored columns are compared after Lower() but the parameters
@@ -654,8 +653,8 @@ namespace KHelperFunctions
                                 cmd.Parameters.Add("@modified", MySqlDbType.VarChar).Value = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
                                 cmd.Parameters.Add("@gxkid", MySqlDbType.VarChar).Value = gxkid.ToLower();
                                 cmd.Parameters.Add("@requestid", MySqlDbType.VarChar).Value = requestid.ToLower();
-								int num = cmd.ExecuteNonQuery();
-                                if (num >= 1)
+								int nRowsAffected = cmd.ExecuteNonQuery();
+                                if (nRowsAffected >= 1)
                                 {
                                     blnretres = true;
                                 }
@@ -729,7 +728,7 @@ namespace KHelperFunctions
                     cmd.Parameters.Add("@requestid", MySqlDbType.VarChar).Value = reqguid;
                     cmd.Parameters.Add("@sender", MySqlDbType.VarChar).Value = sender ?? string.Empty;
                     cmd.Parameters.Add("@xmldata", MySqlDbType.VarChar).Value = strxmlgenerated ?? string.Empty;
-					int num1 = cmd.ExecuteNonQuery();
+					cmd.ExecuteNonQuery();
                     blnretres = true;
 
                 }
@@ -765,7 +764,7 @@ namespace KHelperFunctions
         /// an id nor a requester, cmd stays null and ExecuteReader throws a NullReferenceException,
         /// which the catch rethrows.
         /// </summary>
-        public static bool fnCheckRMSStatus_Cloud(MySqlConnection connection,string gxkid, string requestid,string requster, out string strerror, out string requestxml)
+        public static bool fnCheckRMSStatus_Cloud(MySqlConnection connection,string gxkid, string requestid,string requester, out string strerror, out string requestxml)
         {
             
 			
@@ -788,7 +787,7 @@ namespace KHelperFunctions
 					cmd.Parameters.Add("@gxkid", MySqlDbType.VarChar).Value = gxkid;
 					cmd.Parameters.Add("@requestid", MySqlDbType.VarChar).Value = requestid;
 				}
-                else if(!string.IsNullOrEmpty(requster))
+                else if(!string.IsNullOrEmpty(requester))
                 {
                     strquery = "SELECT xmldata FROM rms WHERE Lower(gxkid)=Lower(@gxkid)";
                     cmd = new MySqlCommand(strquery, connection);
@@ -819,7 +818,7 @@ namespace KHelperFunctions
                         break;
 
                     }
-                    else if (!string.IsNullOrEmpty(requster))
+                    else if (!string.IsNullOrEmpty(requester))
                     {
                         decxmldata = "<request>" + decxmldata + "</request>";
                         XmlDocument xmldoc = new XmlDocument();
@@ -844,14 +843,13 @@ namespace KHelperFunctions
                                     string gxkidfromnodexml = inputgxkidnode.InnerText;
 
                                     //If the recipient is the person who has sent the mail
-                                    if (requesternodefromxml.Equals(requster, StringComparison.OrdinalIgnoreCase) && gxkid.Equals(gxkidfromnodexml, StringComparison.OrdinalIgnoreCase))
+                                    if (requesternodefromxml.Equals(requester, StringComparison.OrdinalIgnoreCase) && gxkid.Equals(gxkidfromnodexml, StringComparison.OrdinalIgnoreCase))
                                     {
-                                        string rootnode = decxmldata;
                                         // Matching bodies are concatenated with no common root,
                                         // for example
                                         // "<request>..</request><request>..</request>". Callers
                                         // must wrap the result before parsing it.
-                                        requestxml = requestxml + "" + rootnode;
+                                        requestxml = requestxml + "" + decxmldata;
                                         blnretres = true;
                                     }
                                 }
@@ -1383,8 +1381,8 @@ namespace KHelperFunctions
                             cmd.Parameters.Add("@modified", MySqlDbType.VarChar).Value = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
                             cmd.Parameters.Add("@gxkid", MySqlDbType.VarChar).Value = gxkid.ToLower();
                             cmd.Parameters.Add("@requestid", MySqlDbType.VarChar).Value = requestid.ToLower();
-							int num = cmd.ExecuteNonQuery();
-                            if (num >= 1)
+							int nRowsAffected = cmd.ExecuteNonQuery();
+                            if (nRowsAffected >= 1)
                             {
                                 blnretres = true;
                             }

@@ -60,7 +60,7 @@ namespace KHelperFunctions
                         string strExtractorPublicKey = oXmlInfo.SelectSingleNode("/info/lp").InnerText;
                         // Convert.ToBoolean accepts only "True" or "False" in any case; other text
                         // throws.
-                        bool oIsExtractorKeyPublic = Convert.ToBoolean(strExtractorPublicKey);
+                        bool bIsExtractorKeyPublic = Convert.ToBoolean(strExtractorPublicKey);
                         bool bCheck = true;
                         int nCurrentServerVersion = -1;
                         // With a database connection the key version comes from the keys tables;
@@ -104,12 +104,12 @@ namespace KHelperFunctions
                             string strKeyVersionFile = fnCombineInside(strKeyVersionsFolder, strIdentityEmail + ".ver");
                             if (File.Exists(strKeyVersionFile))
                             {
-                                string strKeyVersion2 = File.ReadAllText(strKeyVersionFile);
+                                string strServerKeyVersion = File.ReadAllText(strKeyVersionFile);
                                 // An empty version file leaves the version at -1, giving the code
                                 // 3 answer.
-                                if (!string.IsNullOrEmpty(strKeyVersion2))
+                                if (!string.IsNullOrEmpty(strServerKeyVersion))
                                 {
-                                    nCurrentServerVersion = Convert.ToInt32(strKeyVersion2);
+                                    nCurrentServerVersion = Convert.ToInt32(strServerKeyVersion);
                                 }
                             }
                             else
@@ -134,7 +134,7 @@ namespace KHelperFunctions
                                     // same lower-cased identity and file name before it is moved.
                                     File.AppendAllText(strSampleFile, strData);
                                     //move the file if needed
-                                    if (oIsExtractorKeyPublic)
+                                    if (bIsExtractorKeyPublic)
                                     {
                                         //this is a public key, move this file to
                                         string strFinalDataFilePath = Path.Combine(strSOTDataFolder, "data");
