@@ -60,17 +60,17 @@ namespace KHelperFunctions
 			{
 				lock (m_toLock)
 				{
-					string address = Thread.CurrentThread.ManagedThreadId + "  ";
-					address = address + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss:fff", CultureInfo.InvariantCulture) + "  ";
+					string strLogLine = Thread.CurrentThread.ManagedThreadId + "  ";
+					strLogLine = strLogLine + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss:fff", CultureInfo.InvariantCulture) + "  ";
 					if (nSeverity == ERROR) strSeverityText = "Error";
 					if (nSeverity == WARNING) strSeverityText = "Warning";
-					address = address + strSeverityText + "  ";
+					strLogLine = strLogLine + strSeverityText + "  ";
 					if (null != objExcp)
 					{
 						strMessage = strMessage + " Stack Trace = " + objExcp.StackTrace;
 					}
-					address = address + strMessage + "   \r\n";                    
-					File.AppendAllText(this.m_strLogFilePath, address);
+					strLogLine = strLogLine + strMessage + "   \r\n";                    
+					File.AppendAllText(this.m_strLogFilePath, strLogLine);
 
 					if (bLogEvent)
 					{

@@ -284,8 +284,8 @@ namespace KHelperFunctions
 
 		public static byte[] fnGetByte(string strData)
 		{
-			UTF8Encoding bytTemp = new UTF8Encoding();
-			return bytTemp.GetBytes(strData);
+			UTF8Encoding oUTF8Encoding = new UTF8Encoding();
+			return oUTF8Encoding.GetBytes(strData);
 		}
 
 		public static Boolean fnCheckIfURLIsValid(string strUrl)
@@ -518,24 +518,24 @@ namespace KHelperFunctions
 			string serverName = uri.DnsSafeHost;  //https://en.wikipedia.org/wiki/Hostname check for definition of host
 
 			bool bSuccess = false;
-			System.Net.IPHostEntry hostname = null;
+			System.Net.IPHostEntry hostEntry = null;
 			System.Net.IPAddress ipaddress = null;
 			System.Net.IPAddress resolvedAddress;
 			try
 			{
 				if (System.Net.IPAddress.TryParse(serverName, out ipaddress) == false)
 				{
-					hostname = System.Net.Dns.GetHostEntry(serverName);
-					if (null != hostname && null != hostname.AddressList && hostname.AddressList.Length > 0)
+					hostEntry = System.Net.Dns.GetHostEntry(serverName);
+					if (null != hostEntry && null != hostEntry.AddressList && hostEntry.AddressList.Length > 0)
 					{
-						if (hostname.AddressList.Length == 1)
+						if (hostEntry.AddressList.Length == 1)
 						{
-							ipaddress = hostname.AddressList[0];
+							ipaddress = hostEntry.AddressList[0];
 							bSuccess = true;
 						}
 						else
 						{
-							foreach (System.Net.IPAddress address in hostname.AddressList)
+							foreach (System.Net.IPAddress address in hostEntry.AddressList)
 							{
 								if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
 								{

@@ -377,11 +377,11 @@ namespace KHelperFunctions
                 {
                     // Attempt to send the email independently
                     char[] sep = { '|' };
-                    string[] sa = strServerUrl.Split(sep);
-                    string strSmtpHost = sa[1];
-                    string strPortNumber = sa[2];
-                    string strSslBoolean = sa[3];
-                    string strEmailIDOfsender = sa[4];
+                    string[] arrServerUrlParts = strServerUrl.Split(sep);
+                    string strSmtpHost = arrServerUrlParts[1];
+                    string strPortNumber = arrServerUrlParts[2];
+                    string strSslBoolean = arrServerUrlParts[3];
+                    string strEmailIDOfsender = arrServerUrlParts[4];
 
                     // Decrypt the password
                     strPassword = KHelper.Decrypt(strPassword, "");
@@ -482,10 +482,10 @@ namespace KHelperFunctions
                     {
                         AmazonMailer.AmazonMailClient mc = new AmazonMailer.AmazonMailClient();
                         string[] arrCreds = strServerUrl.Split(new char[] { '|' });
-                        string strField3 = arrCreds[1];
+                        string strRegion = arrCreds[1];
                         mc.AWSId = strUserName;
                         mc.AWSSecretKey = KHelper.Decrypt(strPassword, "");
-                        mc.Region = strField3;
+                        mc.Region = strRegion;
                         mc.FromName = strSendersName;
                         mc.FromEmailID = "notifications@vendor.example";
 

@@ -35,13 +35,13 @@ namespace KHelperFunctions
                 // A trailing backslash is added so the config file name is appended inside the
                 // folder rather than onto its last name.
                 if (!strAppliancedir.EndsWith("\\")) { strAppliancedir += "\\"; }
-                string logFilePath = strAppliancedir += "Log4Net.config.xml";
-                if (File.Exists(logFilePath))
+                string strConfigFilePath = strAppliancedir + "Log4Net.config.xml";
+                if (File.Exists(strConfigFilePath))
                 {
                     // ConfigureAndWatch reloads the settings whenever the file changes, so edits
                     // take effect without a restart.
-                    XmlConfigurator.ConfigureAndWatch(new FileInfo(logFilePath));
-                    FileLog.fnLogToFile("Syslog Initialized From File:" + logFilePath, 4, false, false, "");
+                    XmlConfigurator.ConfigureAndWatch(new FileInfo(strConfigFilePath));
+                    FileLog.fnLogToFile("Syslog Initialized From File:" + strConfigFilePath, FileLog.INFO, false, false, "");
 
                 }
                 else
@@ -49,7 +49,7 @@ namespace KHelperFunctions
                     // Falls back to the configuration in the application's own config file when
                     // the folder has no Log4Net.config.xml.
                     XmlConfigurator.Configure();
-                    FileLog.fnLogToFile("Syslog Initialized", 4, false, false, "");
+                    FileLog.fnLogToFile("Syslog Initialized", FileLog.INFO, false, false, "");
                 }
             }
             else

@@ -28,7 +28,7 @@ namespace KHelperFunctions
 				KHelper.fnCaptureInfoToLogs("TwoFAFilePath: " + TwoFAFilePath);
 				bool OTP_not_null = false;
 				bool UserFileExists = false;
-				bool deviceinfo_login_id_not_found = false;
+				bool bLoginIDFound = false;
 				if (!string.IsNullOrEmpty(strOTP))
 				{
 					OTP_not_null = true;
@@ -65,7 +65,7 @@ namespace KHelperFunctions
 										string lid = oNSearch.SelectSingleNode("lid").InnerText;
 										if (string.Compare(lid, strLoginID, true) == 0)
 										{
-											deviceinfo_login_id_not_found = true;
+											bLoginIDFound = true;
 											if (tfa.ValidateTwoFactorPIN(strSecret, strOTP))
 											{
 												bolStatus = true;
@@ -74,7 +74,7 @@ namespace KHelperFunctions
 										}
 									}
 								}
-								if (!deviceinfo_login_id_not_found)
+								if (!bLoginIDFound)
 								{
 									bolStatus = true;
 								}
@@ -119,7 +119,7 @@ namespace KHelperFunctions
 		public static List<string> fnCheckIfTheLoginIDHas2FAEnabled(string strKeysIndividualFolder,string strLoginID)
 		{
 			List<string> status = new List<string>();
-			bool nodecrypterror = false;
+			bool bLoginIDFound = false;
 			bool OTPAvailable = false;
 			string deviceName = String.Empty;
 			try
@@ -155,7 +155,7 @@ namespace KHelperFunctions
 												deviceName = oNSearch.SelectSingleNode("devicename").InnerText;
 											}
 										}
-										nodecrypterror = true;
+										bLoginIDFound = true;
 									}
 								}
 							}
@@ -167,7 +167,7 @@ namespace KHelperFunctions
 			{
 				KHelper.fnCaptureExceptionToLogs("TwoFactorFunctions", "Application", System.Reflection.MethodBase.GetCurrentMethod().ToString(), e);
 			}
-			status.Add(nodecrypterror.ToString());
+			status.Add(bLoginIDFound.ToString());
 			status.Add(OTPAvailable.ToString());
 			status.Add(deviceName);
 			return status;
@@ -279,8 +279,8 @@ namespace KHelperFunctions
 											{
 												if (null != oNSearch.SelectSingleNode("devicename"))
 												{
-													string deviceid = oNSearch.SelectSingleNode("devicename").InnerText;
-													if (deviceid.Equals(Phone))
+													string devicename = oNSearch.SelectSingleNode("devicename").InnerText;
+													if (devicename.Equals(Phone))
 													{
 														status = true;
 														break;
@@ -351,7 +351,7 @@ namespace KHelperFunctions
 							}
 						}
 
-						string strUpdatedDoc = (string)oXmlDocResult.OuterXml;;
+						string strUpdatedDoc = oXmlDocResult.OuterXml;
 						string strEncryptedSecurityKey = KSecure.SymmIOS.Encrypt(strUpdatedDoc, KSecure.Constants.IOSEXCHANGE);
 						manager.WriteAllText(TwoFAFilePath, strEncryptedSecurityKey);
 						bResult = true;
@@ -515,7 +515,7 @@ namespace KHelperFunctions
 								oUpdated.AppendChild(newNode);
 								oXmlDoc.ReplaceChild(oUpdated, oCloneable);
 
-								string strUpdatedDoc = (string)oXmlDoc.OuterXml; ;
+								string strUpdatedDoc = oXmlDoc.OuterXml;
 								string strEncryptedSecurityKey = KSecure.SymmIOS.Encrypt(strUpdatedDoc, KSecure.Constants.IOSEXCHANGE);
 
 								manager.WriteAllText(TwoFAFilePath, strEncryptedSecurityKey);
@@ -535,8 +535,7 @@ namespace KHelperFunctions
 								paramXML.fnAddParameter("devicename", deviceName, true);
 								string paramsXML = "<twofactorauthentication><deviceinfo>" + paramXML.fnGetXml("", false) + "</deviceinfo></twofactorauthentication>";
 
-								string strClearvalue = paramsXML;
-								string strEncryptedSecurityKey = KSecure.SymmIOS.Encrypt(strClearvalue, KSecure.Constants.IOSEXCHANGE);
+																string strEncryptedSecurityKey = KSecure.SymmIOS.Encrypt(paramsXML, KSecure.Constants.IOSEXCHANGE);
 								manager.WriteAllText(TwoFAFilePath, strEncryptedSecurityKey);
 								bolResult = true;
 							}
@@ -566,7 +565,7 @@ namespace KHelperFunctions
 								XmlNode oUpdated = oXmlDoc.SelectSingleNode("/twofactorauthentication");
 								oUpdated.AppendChild(newNode);
 								oXmlDoc.ReplaceChild(oUpdated, oCloneable);
-								string strUpdatedDoc = (string)oXmlDoc.OuterXml; ;
+								string strUpdatedDoc = oXmlDoc.OuterXml;
 								string strEncryptedSecurityKey = KSecure.SymmIOS.Encrypt(strUpdatedDoc, KSecure.Constants.IOSEXCHANGE);
 								manager.WriteAllText(TwoFAFilePath, strEncryptedSecurityKey);
 								bolResult = true;
@@ -585,8 +584,7 @@ namespace KHelperFunctions
 					paramXML.fnAddParameter("devicename", deviceName, true);
 					string paramsXML = "<twofactorauthentication><deviceinfo>" + paramXML.fnGetXml("", false) + "</deviceinfo></twofactorauthentication>";
 
-					string strClearvalue = paramsXML;
-					string strEncryptedSecurityKey = KSecure.SymmIOS.Encrypt(strClearvalue, KSecure.Constants.IOSEXCHANGE);
+										string strEncryptedSecurityKey = KSecure.SymmIOS.Encrypt(paramsXML, KSecure.Constants.IOSEXCHANGE);
 					
 					manager.WriteAllText(TwoFAFilePath, strEncryptedSecurityKey);
 					bolResult = true;					
@@ -692,8 +690,7 @@ namespace KHelperFunctions
 				string paramsXML = "<twofactorauthenticationsms>" + paramXML.fnGetXml("", false) + "</twofactorauthenticationsms>";
 
 				DBKeyManager manager = new DBKeyManager();
-				string strClearvalue = paramsXML;
-				string strEncryptedSecurityKey = KSecure.SymmIOS.Encrypt(strClearvalue, KSecure.Constants.IOSEXCHANGE);
+								string strEncryptedSecurityKey = KSecure.SymmIOS.Encrypt(paramsXML, KSecure.Constants.IOSEXCHANGE);
 				manager.WriteAllText(filepath, strEncryptedSecurityKey);
 
 
@@ -740,12 +737,12 @@ namespace KHelperFunctions
 									{
 										if (oNSearch.SelectSingleNode("twofatype").InnerText.Equals("SMS"))
 										{
-											string devicename = oNSearch.SelectSingleNode("secret").InnerText;
-											string devideid = oNSearch.SelectSingleNode("devicename").InnerText;
+											string strSecret = oNSearch.SelectSingleNode("secret").InnerText;
+											string strPhone = oNSearch.SelectSingleNode("devicename").InnerText;
 											Google.Authenticator.TwoFactorAuthenticator tfa = new Google.Authenticator.TwoFactorAuthenticator();
-											string PIN = tfa.GetCurrentPIN(devicename);
+											string PIN = tfa.GetCurrentPIN(strSecret);
 											string msbody = "OTP for Quatefen Manager Login is " + PIN + ". This OTP is valid for 5 minutes. OTP is confidential. Please do not share it with anyone.";
-											bResult = SendSMS.sendSMS_for2FA(devideid, msbody);
+											bResult = SendSMS.sendSMS_for2FA(strPhone, msbody);
 										}
 									}
 							}

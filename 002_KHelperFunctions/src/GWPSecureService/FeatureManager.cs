@@ -82,25 +82,25 @@ namespace GWPSecureService
             strJSON += "\"password_expiry_days\":" + JsonConvert.ToString(this.Pwd_Expiry_Days) + ",";
             strJSON += "\"feature_extended_conf_data\":" + JsonConvert.ToString(this.feature_extended_conf_data) + ",";
             strJSON += "\"products\":[";
-            foreach (ProductAndFeatureDetails x in this.lstProductDetails)
+            foreach (ProductAndFeatureDetails oProduct in this.lstProductDetails)
             {
 
                 // Each product and each feature object ends with a comma, which the TrimEnd below
                 // strips off the last entry.
                 strJSON += "{";
-                strJSON += "\"description\":" + JsonConvert.ToString(x.description) + ",";
-                strJSON += "\"active\":\"" + x.active.ToString() + "\",";
+                strJSON += "\"description\":" + JsonConvert.ToString(oProduct.description) + ",";
+                strJSON += "\"active\":\"" + oProduct.active.ToString() + "\",";
 
                 strJSON += "\"features\":[";
-                foreach (Features y in x.lstFeatures)
+                foreach (Features oFeature in oProduct.lstFeatures)
                 {
                     strJSON += "{";
-                    strJSON += "\"name\":" + JsonConvert.ToString(y.name) + ",";
-                    strJSON += "\"code\":" + JsonConvert.ToString(y.code) + ",";
-                    strJSON += "\"category\":" + JsonConvert.ToString(y.category) + ",";
-                    strJSON += "\"default_enabled_value\":\"" + y.default_enabled_value.ToString() + "\",";
-                    strJSON += "\"bEnabledForTheGroup\":\"" + y.bEnabledForTheGroup.ToString() + "\",";
-                    strJSON += "\"bEnabledForCorporate\":\"" + y.bEnabledForCorporate.ToString() + "\"";
+                    strJSON += "\"name\":" + JsonConvert.ToString(oFeature.name) + ",";
+                    strJSON += "\"code\":" + JsonConvert.ToString(oFeature.code) + ",";
+                    strJSON += "\"category\":" + JsonConvert.ToString(oFeature.category) + ",";
+                    strJSON += "\"default_enabled_value\":\"" + oFeature.default_enabled_value.ToString() + "\",";
+                    strJSON += "\"bEnabledForTheGroup\":\"" + oFeature.bEnabledForTheGroup.ToString() + "\",";
+                    strJSON += "\"bEnabledForCorporate\":\"" + oFeature.bEnabledForCorporate.ToString() + "\"";
 
                     strJSON += "},";
                 }
@@ -170,15 +170,15 @@ namespace GWPSecureService
             {
                 if (!string.IsNullOrEmpty(strAdditionalConfiguration))
                 {
-                    string strGroupConfigBase = KHelper.fnConvertFromBase64(strAdditionalConfiguration);
+                    string strAdditionalConfigBase = KHelper.fnConvertFromBase64(strAdditionalConfiguration);
                     string strCorporateConfigBase = KHelper.fnConvertFromBase64(this.feature_extended_conf_data);
 
-                    Newtonsoft.Json.Linq.JObject objGroupJObj = new Newtonsoft.Json.Linq.JObject();
+                    Newtonsoft.Json.Linq.JObject objAdditionalJObj = new Newtonsoft.Json.Linq.JObject();
                     Newtonsoft.Json.Linq.JObject objCorporateJObj = new Newtonsoft.Json.Linq.JObject();
 
-                    if (!string.IsNullOrEmpty(strGroupConfigBase))
+                    if (!string.IsNullOrEmpty(strAdditionalConfigBase))
                     {
-                        objGroupJObj = Newtonsoft.Json.Linq.JObject.Parse(strGroupConfigBase);
+                        objAdditionalJObj = Newtonsoft.Json.Linq.JObject.Parse(strAdditionalConfigBase);
                     }
 
                     if (!string.IsNullOrEmpty(strCorporateConfigBase))
@@ -187,9 +187,9 @@ namespace GWPSecureService
                     }
 
                     //Merge the JSON
-                    if (objGroupJObj != null)
+                    if (objAdditionalJObj != null)
                     {
-                        objCorporateJObj.Merge(objGroupJObj);
+                        objCorporateJObj.Merge(objAdditionalJObj);
                     }
 
                     this.feature_extended_conf_data = objCorporateJObj.ToString();

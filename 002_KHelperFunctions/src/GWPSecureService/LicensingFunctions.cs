@@ -804,10 +804,10 @@ namespace GWPSecureService
                 xmlDoc.LoadXml("<gwp>" + strXMLParametersE + "</gwp>");
 
                 // Get the identity from the parameters
-                string strGWPParameters1 = xmlDoc.SelectSingleNode("/gwp/parameters").InnerText;
-                SymmIOS.Decrypt(strGWPParameters1, Constants.IOSEXCHANGE, ref strGWPParameters1);
-                KHelperFunctions.KHelper.fnCaptureInfoToLogs(strGWPParameters1, false);
-                if (!string.IsNullOrEmpty(strGWPParameters1))
+                string strGWPParameters = xmlDoc.SelectSingleNode("/gwp/parameters").InnerText;
+                SymmIOS.Decrypt(strGWPParameters, Constants.IOSEXCHANGE, ref strGWPParameters);
+                KHelperFunctions.KHelper.fnCaptureInfoToLogs(strGWPParameters, false);
+                if (!string.IsNullOrEmpty(strGWPParameters))
                 {
 
                     connection = new MySqlConnection(masterconnectionstring);
@@ -815,14 +815,14 @@ namespace GWPSecureService
                     sharedConnection = new MySqlConnection(sharedmasterconnectionstring);
                     sharedConnection.Open();
 
-                    XmlDocument xmlDoc1 = new XmlDocument();
-                    xmlDoc1.LoadXml(strGWPParameters1);
+                    XmlDocument xmlParameters = new XmlDocument();
+                    xmlParameters.LoadXml(strGWPParameters);
 
-                    string strIdentity = xmlDoc1.SelectSingleNode("/gwp/parameters/identity").InnerText;
-                    string strDomain1 = "";
-                    if (xmlDoc1.SelectSingleNode("/gwp/parameters/domain") != null)
+                    string strIdentity = xmlParameters.SelectSingleNode("/gwp/parameters/identity").InnerText;
+                    string strDomainFromLicensing = "";
+                    if (xmlParameters.SelectSingleNode("/gwp/parameters/domain") != null)
                     {
-                        strDomain1 = xmlDoc1.SelectSingleNode("/gwp/parameters/domain").InnerText;
+                        strDomainFromLicensing = xmlParameters.SelectSingleNode("/gwp/parameters/domain").InnerText;
                     }
 
                     // Added so that email is always in lowercase     
@@ -841,10 +841,10 @@ namespace GWPSecureService
                     // If they do match then we can continue to load the rest of the information
                     bool bIsDomainProduct = false;
                     string strDomainForWhichTheUserHasCollaborated = strIdentity.Split(new char[] { '@' })[1].ToLower().Trim();
-                    if (!(String.IsNullOrEmpty(strDomain1)))
+                    if (!(String.IsNullOrEmpty(strDomainFromLicensing)))
                     {
                         // Okay its decrypted information, we need to remove base64 encoding
-                        strDomain1 = KHelperFunctions.KHelper.fnConvertFromBase64(strDomain1);
+                        strDomainFromLicensing = KHelperFunctions.KHelper.fnConvertFromBase64(strDomainFromLicensing);
                         bIsDomainProduct = true;
                     }
 
@@ -997,7 +997,7 @@ namespace GWPSecureService
 
                             // Fetch the corporate ID and then check whether it equals -1 or not, if it equals -1 then this is not a corporate account
                             // so you need to match the domain directly with the email identity Not with owner information as you do for corporate accounts
-                            if (strDomain1.Equals("quatefenworkspace.com", StringComparison.OrdinalIgnoreCase))
+                            if (strDomainFromLicensing.Equals("quatefenworkspace.com", StringComparison.OrdinalIgnoreCase))
                             {
                                 // You need to check for the sender email and figure out whether
                                 //      individual users domain == sender's domain, or not
@@ -1029,7 +1029,7 @@ namespace GWPSecureService
                                 }
                             }
 
-                            if (companyName.Equals(strDomain1, StringComparison.OrdinalIgnoreCase))
+                            if (companyName.Equals(strDomainFromLicensing, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (!(lstCompanies.Contains(companyName)))
                                 {
@@ -1108,7 +1108,7 @@ namespace GWPSecureService
 
                             if (bIsCorporateUser)
                             {
-                                bDomainMatchesWithTheKeyOwner = strDomainForWhichTheUserHasCollaborated.Trim().Equals(strDomain1, StringComparison.OrdinalIgnoreCase);
+                                bDomainMatchesWithTheKeyOwner = strDomainForWhichTheUserHasCollaborated.Trim().Equals(strDomainFromLicensing, StringComparison.OrdinalIgnoreCase);
                             }
                             
 
@@ -1223,9 +1223,9 @@ namespace GWPSecureService
                 xmlDoc.LoadXml("<gwp>" + strXMLParametersE + "</gwp>");
 
                 // Get the identity from the parameters
-                string strGWPParameters1 = xmlDoc.SelectSingleNode("/gwp/parameters").InnerText;
-                SymmIOS.Decrypt(strGWPParameters1, Constants.IOSEXCHANGE, ref strGWPParameters1);
-                if (!string.IsNullOrEmpty(strGWPParameters1))
+                string strGWPParameters = xmlDoc.SelectSingleNode("/gwp/parameters").InnerText;
+                SymmIOS.Decrypt(strGWPParameters, Constants.IOSEXCHANGE, ref strGWPParameters);
+                if (!string.IsNullOrEmpty(strGWPParameters))
                 {
 
                     connection = new MySqlConnection(masterconnectionstring);
@@ -1233,15 +1233,15 @@ namespace GWPSecureService
                     sharedConnection = new MySqlConnection(sharedmasterconnectionstring);
                     sharedConnection.Open();
 
-                    XmlDocument xmlDoc1 = new XmlDocument();
-                    xmlDoc1.LoadXml(strGWPParameters1);
+                    XmlDocument xmlParameters = new XmlDocument();
+                    xmlParameters.LoadXml(strGWPParameters);
 
-                    string token = xmlDoc1.SelectSingleNode("/gwp/parameters/token").InnerText;
+                    string token = xmlParameters.SelectSingleNode("/gwp/parameters/token").InnerText;
                     List<string> listOfactiveDomains = new List<string>();
                     string strDomainFromLicensing = "";
-                    if (xmlDoc1.SelectSingleNode("/gwp/parameters/domain") != null)
+                    if (xmlParameters.SelectSingleNode("/gwp/parameters/domain") != null)
                     {
-                        strDomainFromLicensing = xmlDoc1.SelectSingleNode("/gwp/parameters/domain").InnerText;
+                        strDomainFromLicensing = xmlParameters.SelectSingleNode("/gwp/parameters/domain").InnerText;
                         strDomainFromLicensing = KHelperFunctions.KHelper.fnConvertFromBase64ForUTF8(strDomainFromLicensing);
                         listOfactiveDomains.Add(strDomainFromLicensing); // This has to be the highest priority
                     }
@@ -3127,9 +3127,9 @@ namespace GWPSecureService
                 strLicensingConfiguration = KHelperFunctions.KHelper.fnConvertToBase64ForUTF8(strReturnData);
 
             }
-            catch (Exception exx)
+            catch (Exception ex)
             {
-                KHelperFunctions.KHelper.fnCaptureExceptionToLogs("fnGetLicensingCorporateConfiguration", "Application", MethodBase.GetCurrentMethod().ToString(), exx, "CID:" + nCorporateID, "");
+                KHelperFunctions.KHelper.fnCaptureExceptionToLogs("fnGetLicensingCorporateConfiguration", "Application", MethodBase.GetCurrentMethod().ToString(), ex, "CID:" + nCorporateID, "");
             }
             finally
             {
@@ -3306,7 +3306,7 @@ namespace GWPSecureService
         public static string fnProcessCodes(List<string> lstCurrentCodes, string strChange, MySqlConnection connection)
         {
 
-            string strDisabledFeautresList = "";
+            string strDisabledFeaturesList = "";
             try
             {
                 string strDecodedChange = KHelperFunctions.KHelper.fnConvertFromBase64(strChange);
@@ -3337,9 +3337,9 @@ namespace GWPSecureService
 
                                 string strProductAndCode = nProductID.ToString() + "|" + strFeatureCode;
                                 bool bCodeAvailableInCurrentList = false;
-                                foreach (string strCurrentCodes in lstCurrentCodes)
+                                foreach (string strCurrentCode in lstCurrentCodes)
                                 {
-                                    if (strCurrentCodes == strProductAndCode)
+                                    if (strCurrentCode == strProductAndCode)
                                     {
                                         bCodeAvailableInCurrentList = true;
                                         break;
@@ -3382,7 +3382,7 @@ namespace GWPSecureService
                         }
                     }
 
-                    strDisabledFeautresList = string.Join(",", lstCurrentCodes);
+                    strDisabledFeaturesList = string.Join(",", lstCurrentCodes);
                 }
             }
             catch (Exception)
@@ -3390,7 +3390,7 @@ namespace GWPSecureService
                 throw;
             }
 
-            return strDisabledFeautresList;
+            return strDisabledFeaturesList;
         }
 
         #region Classification

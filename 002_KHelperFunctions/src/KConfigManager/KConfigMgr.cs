@@ -188,43 +188,43 @@ namespace KConfigManager
                     else
                     {                      
                         strQuery = "//" + strTopLevelKey;
-                        XmlNode xn3 = null;
+                        XmlNode xnTarget = null;
                         // Only the missing levels of the path are created; levels that already
                         // exist are reused.
-                        XmlNode xn1 = m_objXML.SelectSingleNode(strQuery);
-                        if(xn1 == null)
+                        XmlNode xnTopLevel = m_objXML.SelectSingleNode(strQuery);
+                        if(xnTopLevel == null)
                         {
-                            xn1 = m_objXML.CreateNode(XmlNodeType.Element, strTopLevelKey, null);
-                            root.AppendChild(xn1);
+                            xnTopLevel = m_objXML.CreateNode(XmlNodeType.Element, strTopLevelKey, null);
+                            root.AppendChild(xnTopLevel);
                         }
                         strQuery =  "//" + strTopLevelKey + "//" + strFirstLevelKey;
-                        XmlNode xn2 = m_objXML.SelectSingleNode(strQuery);
-                        if (xn2 == null)
+                        XmlNode xnFirstLevel = m_objXML.SelectSingleNode(strQuery);
+                        if (xnFirstLevel == null)
                         {
-                            xn2 = m_objXML.CreateNode(XmlNodeType.Element, strFirstLevelKey, null);
-                            xn1.AppendChild(xn2);
+                            xnFirstLevel = m_objXML.CreateNode(XmlNodeType.Element, strFirstLevelKey, null);
+                            xnTopLevel.AppendChild(xnFirstLevel);
                         }
                         if ((strSecondLevelKey != null) && (strSecondLevelKey.Length > 0))
                         {
                             strQuery = strQuery + "//" + strSecondLevelKey;
-                            XmlNode xn4 = m_objXML.SelectSingleNode(strQuery);
-                            if (xn4 == null)
+                            XmlNode xnSecondLevel = m_objXML.SelectSingleNode(strQuery);
+                            if (xnSecondLevel == null)
                             {
 
-                                xn4 = m_objXML.CreateNode(XmlNodeType.Element, strSecondLevelKey, null);
-                                xn2.AppendChild(xn4);
+                                xnSecondLevel = m_objXML.CreateNode(XmlNodeType.Element, strSecondLevelKey, null);
+                                xnFirstLevel.AppendChild(xnSecondLevel);
 
                             }
-                            xn3 = xn4;
+                            xnTarget = xnSecondLevel;
                         }
                         else
                         {
-                            xn3 = xn2;
+                            xnTarget = xnFirstLevel;
                         }
-                        xn3.InnerText = strValue;
-                        xn1 = null;
-                        xn2 = null;
-                        xn3 = null;
+                        xnTarget.InnerText = strValue;
+                        xnTopLevel = null;
+                        xnFirstLevel = null;
+                        xnTarget = null;
                     }
                 }
 
