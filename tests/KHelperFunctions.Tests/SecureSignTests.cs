@@ -31,7 +31,7 @@ namespace KHelperFunctions.Tests
             fnExecute("DELETE FROM securesign WHERE email_id LIKE 'securesign.%'; DELETE FROM securesign_transactions WHERE email LIKE 'securesign.%'; DELETE FROM user_notification WHERE email_id LIKE 'securesign.%'");
         }
 
-        #region Jobs
+        #region Signing, editing, expiry and audit
         [Fact]
         public void ParallelDocument_IsSavedListedSignedDeclinedAndNotified()
         {

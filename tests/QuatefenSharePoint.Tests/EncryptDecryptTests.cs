@@ -74,7 +74,7 @@ namespace QuatefenSharePoint.Tests
             }
         }
 
-        #region Jobs
+        #region Encrypt, decrypt, synchronise and the handshake
         [Fact]
         public void HandshakeThenEncryptFile()
         {
@@ -154,7 +154,7 @@ namespace QuatefenSharePoint.Tests
         }
         #endregion
 
-        #region Rules
+        #region Files left alone, refused users and session timeout
         [Fact]
         public void AlreadyEncryptedFileIsNotEncryptedAgain()
         {

@@ -83,7 +83,7 @@ namespace Quatefen.SharePoint.Common
                 if (value.Length > 0)
                 {
                     string sPassword = KSecure.Symm.fnGetDynamicPassword();
-                    password_used = KSecure.Symm.Encrypt((string)value, sPassword);
+                    password_used = KSecure.Symm.Encrypt(value, sPassword);
                     value = password_used;
                 }
             }

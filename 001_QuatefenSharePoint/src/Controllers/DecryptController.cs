@@ -177,9 +177,9 @@ namespace Quatefen.SharePoint.Controllers
                     operationResult.fnAddTaskResult(new TaskResult(Task.ListItems, true), true);
 
 
-                    List<string> strSharedEmailAddress;
+                    List<string> lstSharedEmailAddresses;
                     List<Document> myDocuments = fileManager.fnGetUserAccessInformation(clientContextCollection, ref myListItems,
-                                                                                        strSiteTitle, out strSharedEmailAddress,
+                                                                                        strSiteTitle, out lstSharedEmailAddresses,
                                                                                         Operation.Decryption, strLoggedInUserEmail);
 
 

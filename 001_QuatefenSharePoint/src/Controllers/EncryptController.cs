@@ -177,21 +177,21 @@ namespace Quatefen.SharePoint.Controllers
                     operationResult.fnAddTaskResult(new TaskResult(Task.ListItems, true), true);
 
 
-                    List<string> strSharedEmailAddress;
+                    List<string> lstSharedEmailAddresses;
                     List<Document> myDocuments = fileManager.fnGetUserAccessInformation(clientContextCollection, ref myListItems,
-                                                                                        strSiteTitle, out strSharedEmailAddress, 
+                                                                                        strSiteTitle, out lstSharedEmailAddresses, 
                                                                                         Operation.Encryption, strLoggedInUserEmail);
 
-                    List<string> strEmailForEncryption;
-                    if ((myDocuments != null) && (myDocuments.Count > 0) && (strSharedEmailAddress != null) &&
-                        (GMemoryCache.fnUpdateCache(strSiteTitle, strLoggedInUserEmail, strSharedEmailAddress, out strEmailForEncryption)))
+                    List<string> lstUnregisteredUsers;
+                    if ((myDocuments != null) && (myDocuments.Count > 0) && (lstSharedEmailAddresses != null) &&
+                        (GMemoryCache.fnUpdateCache(strSiteTitle, strLoggedInUserEmail, lstSharedEmailAddresses, out lstUnregisteredUsers)))
                     {
-                        if (!strEmailForEncryption.Contains(strLoggedInUserEmail, StringComparer.InvariantCultureIgnoreCase))
+                        if (!lstUnregisteredUsers.Contains(strLoggedInUserEmail, StringComparer.InvariantCultureIgnoreCase))
                         {
 
                             foreach (Document d in myDocuments)
                             {
-                                if ((d.Initialised) && (!d.fnEncrypt(gieOfCurrentUser, strEmailForEncryption, ref operationResult)))
+                                if ((d.Initialised) && (!d.fnEncrypt(gieOfCurrentUser, lstUnregisteredUsers, ref operationResult)))
                                 {
                                     bOverallOperation = false;
                                 }

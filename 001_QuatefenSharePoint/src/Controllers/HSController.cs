@@ -214,12 +214,12 @@ namespace Quatefen.SharePoint.Controllers
 
                 if (!string.IsNullOrEmpty(id))
                 {
-                    string sessionData = "";
-                    if (KSecure.SymmIOS.Decrypt(KHelper.fnConvertFromBase64(id), KSecure.Constants.OTHER, ref sessionData))
+                    string strTempToken = "";
+                    if (KSecure.SymmIOS.Decrypt(KHelper.fnConvertFromBase64(id), KSecure.Constants.OTHER, ref strTempToken))
                     {
-                        string tokenKey = SessionManager.fnGetTokenKey(sessionData, strSiteTitle);
-                        string authData = SessionManager.fnGetEncryptedDataFromTemporarySession(sessionData, "auth", strSiteTitle);
-                        string pklistData = SessionManager.fnGetEncryptedDataFromTemporarySession(sessionData, "pklist", strSiteTitle);
+                        string tokenKey = SessionManager.fnGetTokenKey(strTempToken, strSiteTitle);
+                        string authData = SessionManager.fnGetEncryptedDataFromTemporarySession(strTempToken, "auth", strSiteTitle);
+                        string pklistData = SessionManager.fnGetEncryptedDataFromTemporarySession(strTempToken, "pklist", strSiteTitle);
 
                         if ((!string.IsNullOrEmpty(tokenKey)) && (!string.IsNullOrEmpty(authData)) && (!string.IsNullOrEmpty(pklistData)))
                         {
@@ -229,8 +229,8 @@ namespace Quatefen.SharePoint.Controllers
                                 AuthenticationDetails auth = new AuthenticationDetails(decrypted, strSiteTitle);
 
 
-                                SessionManager.fnDeleteTokenFolder(sessionData, strSiteTitle);
-                                SessionManager.fnDeleteTemporarySessionFiles(sessionData, strSiteTitle);
+                                SessionManager.fnDeleteTokenFolder(strTempToken, strSiteTitle);
+                                SessionManager.fnDeleteTemporarySessionFiles(strTempToken, strSiteTitle);
 
 
                                 string strPkList = SessionManager.fnGetPkListForSharePointSessionFromPkList(auth, pklistData, strToken, strUserMail, strSiteTitle);

@@ -166,7 +166,7 @@ namespace Quatefen.SharePoint.Controllers
 
                     FileManager fileManager = FileManager.GetFileManager();
 
-                    List<ListItem> lstList = fileManager.fnGetListItemsFromRequest(
+                    List<ListItem> lstListItems = fileManager.fnGetListItemsFromRequest(
                         clientContextCollection.AddinClientContext, 
                         Request, 
                         strSiteTitle, 
@@ -175,19 +175,19 @@ namespace Quatefen.SharePoint.Controllers
 
                     operationResult.fnAppendToOriginalUrl(url);
 
-                    if (lstList != null && lstList.Count > 0)
+                    if (lstListItems != null && lstListItems.Count > 0)
                     {
                         operationResult.fnAddTaskResult(new TaskResult(Task.ListItems, true), true);
 
                         List<Document> lstDocument = fileManager.fnGetUserAccessInformation(
                             clientContextCollection,
-                            ref lstList,
+                            ref lstListItems,
                             strSiteTitle,
-                            out List<string> lstAllUswerEmailIds,
+                            out List<string> lstAllUserEmailIds,
                             Operation.Synchronisation,
                             strLoggedInUserEmail);
 
-                        if (lstDocument != null && lstDocument.Count > 0 && lstAllUswerEmailIds != null && GMemoryCache.fnUpdateCache(strSiteTitle, strLoggedInUserEmail, lstAllUswerEmailIds, out List<string> lstMissingUsers))
+                        if (lstDocument != null && lstDocument.Count > 0 && lstAllUserEmailIds != null && GMemoryCache.fnUpdateCache(strSiteTitle, strLoggedInUserEmail, lstAllUserEmailIds, out List<string> lstMissingUsers))
                         {
                             if (!lstMissingUsers.Contains(strLoggedInUserEmail, StringComparer.InvariantCultureIgnoreCase))
                             {

@@ -313,9 +313,9 @@ namespace Quatefen.SharePoint.Models
 
                     if (arrDocuments != null)
                     {
-                        foreach (SecuredDocument objSecuredDocuemnt in arrDocuments)
+                        foreach (SecuredDocument objSecuredDocument in arrDocuments)
                         {
-                            gxkFile.fnAddDocument(objSecuredDocuemnt);
+                            gxkFile.fnAddDocument(objSecuredDocument);
                         }
                     }
 

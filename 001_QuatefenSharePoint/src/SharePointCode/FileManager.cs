@@ -126,8 +126,8 @@ namespace Quatefen.SharePoint.SharePointCode
                                     clientContextCollection.AddinClientContext.Load(ra.Member);
                                     clientContextCollection.AddinClientContext.ExecuteQuery();
 
-                                    var member = ra.Member.PrincipalType;
-                                    if (member.Equals(PrincipalType.SharePointGroup))
+                                    var principalType = ra.Member.PrincipalType;
+                                    if (principalType.Equals(PrincipalType.SharePointGroup))
                                     {
 
                                         adGroup = clientContextCollection.AddinClientContext.Web.SiteGroups.GetById(ra.Member.Id);
@@ -163,7 +163,7 @@ namespace Quatefen.SharePoint.SharePointCode
                                             }
                                         }
                                     }
-                                    else if (member.Equals(PrincipalType.User))
+                                    else if (principalType.Equals(PrincipalType.User))
                                     {
                                         User user = null;
                                         try
