@@ -47,7 +47,7 @@ done
 DLL=$WEB/bin/QuatefenSharePoint.dll
 HOST=$ROOT/stubs/StandInHost/bin/StandInHost.exe
 SERVICES=$ROOT/stubs/QuatefenServices/bin/QuatefenServices.exe
-if [ ! -f "$DLL" ] || [ ! -f "$HOST" ] || [ ! -f "$SERVICES" ] || [ -n "$(find 001_QuatefenSharePoint/src 002_KHelperFunctions/src stubs -newer "$DLL" \( -name '*.cs' -o -name '*.csproj' \) | head -n 1)" ]; then
+if [ ! -f "$DLL" ] || [ ! -f "$HOST" ] || [ ! -f "$SERVICES" ] || [ -n "$(find 001_QuatefenSharePoint/src KHelperFunctions/src stubs -newer "$DLL" \( -name '*.cs' -o -name '*.csproj' \) | head -n 1)" ]; then
   dotnet build "$WEB/QuatefenSharePoint.csproj" -nologo -v q
   dotnet build stubs/StandInHost/StandInHost.csproj -nologo -v q
   dotnet build stubs/QuatefenServices/QuatefenServices.csproj -nologo -v q

@@ -15,7 +15,7 @@ mariadb -e "DROP DATABASE IF EXISTS quatefen_test; CREATE DATABASE quatefen_test
   CREATE USER IF NOT EXISTS 'quatefen'@'127.0.0.1' IDENTIFIED BY 'quatefen';
   CREATE USER IF NOT EXISTS 'quatefen'@'localhost' IDENTIFIED BY 'quatefen';
   GRANT ALL ON quatefen_test.* TO 'quatefen'@'127.0.0.1'; GRANT ALL ON quatefen_test.* TO 'quatefen'@'localhost';" \
-  && mariadb quatefen_test < 002_KHelperFunctions/schema/quatefen.sql || { echo "0 passed, 1 failed"; exit 1; }
+  && mariadb quatefen_test < KHelperFunctions/schema/quatefen.sql || { echo "0 passed, 1 failed"; exit 1; }
 
 runner=~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 rm -rf /tmp/quatefen-tests; mkdir -p /tmp/quatefen-tests

@@ -1,4 +1,4 @@
--- Tables and columns read and written by the SQL in 002_KHelperFunctions/src.
+-- Tables and columns read and written by the SQL in KHelperFunctions/src.
 -- One database holds everything (quatefendb, quatefentransactiondb and
 -- quatefensecurecollabtxn may all point at it). Run against an existing database.
 -- Boolean-like columns are TINYINT(1): the code reads them with
