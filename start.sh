@@ -3,12 +3,12 @@
 #   builds if a source is newer than the build, copies the sample SharePoint site to run/site (a fresh copy each
 #   start), starts the site stand-in (stubs/StandInHost), the Quatefen services stand-in (stubs/QuatefenServices),
 #   fastcgi-mono-server4 with the web root and nginx in front.
-# Ports come from 001_QuatefenSharePoint/Web.config: webapp_url (nginx; fastcgi on the next port), sp_site_url,
+# Ports come from QuatefenSharePoint/Web.config: webapp_url (nginx; fastcgi on the next port), sp_site_url,
 # manager_url (the Quatefen services stand-in, which is also gwp_url).
 set -eu
 cd "$(dirname "$0")"
 ROOT=$PWD
-WEB=$ROOT/001_QuatefenSharePoint
+WEB=$ROOT/QuatefenSharePoint
 RUN=$ROOT/run
 export MONO_IOMAP=all
 
@@ -47,7 +47,7 @@ done
 DLL=$WEB/bin/QuatefenSharePoint.dll
 HOST=$ROOT/stubs/StandInHost/bin/StandInHost.exe
 SERVICES=$ROOT/stubs/QuatefenServices/bin/QuatefenServices.exe
-if [ ! -f "$DLL" ] || [ ! -f "$HOST" ] || [ ! -f "$SERVICES" ] || [ -n "$(find 001_QuatefenSharePoint/src KHelperFunctions/src stubs -newer "$DLL" \( -name '*.cs' -o -name '*.csproj' \) | head -n 1)" ]; then
+if [ ! -f "$DLL" ] || [ ! -f "$HOST" ] || [ ! -f "$SERVICES" ] || [ -n "$(find QuatefenSharePoint/src KHelperFunctions/src stubs -newer "$DLL" \( -name '*.cs' -o -name '*.csproj' \) | head -n 1)" ]; then
   dotnet build "$WEB/QuatefenSharePoint.csproj" -nologo -v q
   dotnet build stubs/StandInHost/StandInHost.csproj -nologo -v q
   dotnet build stubs/QuatefenServices/QuatefenServices.csproj -nologo -v q
