@@ -10,7 +10,7 @@ using Xunit;
 namespace KHelperFunctions.Tests
 {
     /// <summary>
-    /// Licensing jobs of GWPSecureService.LicensingFunctions on rows the tests put in (ids 9090xx, product 10,
+    /// Licensing functions of GWPSecureService.LicensingFunctions on rows the tests put in (ids 9090xx, product 10,
     /// e-mails lic-*). A corporate "LIC Corp" (909001) with two active licences (Enterprise, Workspace), an
     /// expired one, groups "LIC Sales" and "LIC Ops"; a corporate "LIC Small" (909002, not migrated, a product
     /// without L8/L11); managed, free (e-mail, old, workspace) and individual (Essentials) users.

@@ -10,7 +10,7 @@ using Xunit;
 namespace KHelperFunctions.Tests
 {
     /// <summary>
-    /// Two-factor jobs of TwoFactorFunctions: app pairing, OTP validation, SMS pairing and the login SMS
+    /// Two-factor functions of TwoFactorFunctions: app pairing, OTP validation, SMS pairing and the login SMS
     /// (the MessageBird stand-in's outbox is the appSetting sms_outbox_folder).
     /// </summary>
     [Collection("Library")]
